@@ -36,18 +36,5 @@ static partial class Cfg
 		catch { }
 	}
 
-	// Salvataggio immediato del singolo valore
-	public static void Set(string key, int value)
-	{
-		var dict = Load();
-		dict[key] = value;
-		Save(dict);
-	}
-
-	public static int GetInt(string key, int def)
-	{
-		var dict = Load();
-		int v;
-		return dict.TryGetValue(key, out v) ? v : def;
-	}
+	static string CfgPath() { return FilePath; }
 }

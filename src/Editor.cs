@@ -8,7 +8,6 @@ using System.Drawing.Text;
 using System.Linq;
 using System.Resources;
 using System.Windows.Forms;
-using NicePhotoEditor;
 
 internal static class PdfVec {
   // ============================================================

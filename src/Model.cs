@@ -40,7 +40,7 @@ internal static class Th
 }
 
 // Persisted user preferences (%APPDATA%\NicePhotoEditor\settings.ini)
-internal static class Cfg
+internal static partial class Cfg
 {
     private static Dictionary<string, string> data;
     private static string Dir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NicePhotoEditor"); } }

@@ -123,7 +123,7 @@ internal static class PngEnc {
 
     // indicizzato se e' richiesta una tavolozza, altrimenti grigio o
     // truecolor, con alfa solo se serve.
-    public static byte[] Encode(int[] px, int w, int h, bool best, int palette, bool dither) {
+    public static byte[] Encode(int[] px, int w, int h, bool best, int palette = 0, bool dither = false) {
         bool opaque = true, gray = true;
         for (var i = 0; i < px.Length; i++) {
             var c = px[i];

@@ -104,7 +104,7 @@ internal class DarkRenderer : ToolStripProfessionalRenderer
 // --------------------------------------------------------------------------
 internal static class UI
 {
-    public static Button Btn(string text, int x, int y, int w, int h, Color back, Action click, ToolTip tips, string tip, Font font)
+    public static Button Btn(string text, int x, int y, int w, int h, Color back, Action click, ToolTip tips = null, string tip = null, Font font = null)
     {
         Button b = new Button();
         b.Text = text; b.Left = x; b.Top = y; b.Width = w; b.Height = h;
@@ -122,7 +122,7 @@ internal static class UI
         return b;
     }
 
-    public static Label Lbl(string text, int x, int y, int w, Color col, Font f)
+    public static Label Lbl(string text, int x, int y, int w, Color col = default(Color), Font f = null)
     {
         Label l = new Label();
         // The height is fixed at 20 px; text too long for the width is cut with an ellipsis.
@@ -131,7 +131,7 @@ internal static class UI
         return l;
     }
 
-    public static NumericUpDown Num(int x, int y, int w, decimal min, decimal max, decimal val, int dec)
+    public static NumericUpDown Num(int x, int y, int w, decimal min, decimal max, decimal val, int dec = 0)
     {
         NumericUpDown n = new NumericUpDown();
         n.Left = x; n.Top = y; n.Width = w; n.Minimum = min; n.Maximum = max;
