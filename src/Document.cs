@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
 class WarpMesh
@@ -586,4 +588,281 @@ class DocState
     public List<int[]> Px;
     public List<byte[]> Masks;
     public List<LinkedSrc> Links;
+}
+
+// Ombra esterna (Drop) o interna (Inner) di un livello. Blend indexes BlendModes.Names,
+// Opacity is 0..100, Angle in degrees (light from that direction), Dist, Spread (percent of
+// Size that is solid) and Size (blur) in pixels.
+class ShadowFx
+{
+    public bool On;
+    public Color Col = Color.Black;
+    public int Blend = 1, Opacity = 75, Angle = 120, Dist = 10, Spread, Size = 10;
+    public ShadowFx Clone() { return (ShadowFx)MemberwiseClone(); }
+}
+
+// Un livello: pixel ARGB del formato del documento, maschera (255 = visibile) ed effetti.
+class Layer
+{
+    public string Name;
+    public int[] Px;
+    public bool Visible = true, LockAlpha, MaskOn = true, EditMask;
+    public int Opacity = 100, Blend;
+    public byte[] Mask;
+    public ShadowFx Drop, Inner;
+    public LinkedSrc Linked;
+    // Ver changes on every Touch; the layer list redraws a thumbnail whose version is older.
+    public int Ver, ThumbVer = -1, MaskThumbVer = -1;
+    public Bitmap Thumb, MaskThumb;
+
+    public Layer(string name, int w, int h) { Name = name; Px = new int[w * h]; }
+    public bool HasFx { get { return (Drop != null && Drop.On) || (Inner != null && Inner.On); } }
+    public void Touch() { Ver++; }
+    public Layer Clone()
+    {
+        return new Layer(Name, 0, 0) { Px = (int[])Px.Clone(), Visible = Visible, LockAlpha = LockAlpha, MaskOn = MaskOn, EditMask = EditMask,
+            Opacity = Opacity, Blend = Blend, Mask = Mask == null ? null : (byte[])Mask.Clone(),
+            Drop = Drop == null ? null : Drop.Clone(), Inner = Inner == null ? null : Inner.Clone(), Linked = Linked == null ? null : Linked.Clone() };
+    }
+}
+
+static class BlendModes
+{
+    public static readonly string[] Names = { "Normale", "Moltiplica", "Scolora", "Sovrapponi", "Scurisci", "Schiarisci", "Differenza", "Luce soffusa" };
+    public static readonly string[] Psd = { "norm", "mul ", "scrn", "over", "dark", "lite" };
+    public static int FromPsd(string key) { return Math.Max(0, Array.IndexOf(Psd, key)); }
+
+    // Il canale risultante del metodo di fusione m, con s sopra e d sotto (0..255).
+    public static int Mix(int m, int s, int d)
+    {
+        switch (m)
+        {
+            case 1: return s * d / 255;
+            case 2: return 255 - (255 - s) * (255 - d) / 255;
+            case 3: return d < 128 ? 2 * s * d / 255 : 255 - 2 * (255 - s) * (255 - d) / 255;
+            case 4: return Math.Min(s, d);
+            case 5: return Math.Max(s, d);
+            case 6: return Math.Abs(s - d);
+            case 7: return ((255 - 2 * s) * d / 255 * d + 2 * s * d) / 255;
+            default: return s;
+        }
+    }
+}
+
+// Il documento: livelli, composito (Comp, e CompBmp per il disegno), selezione e tracciati.
+class Document : IDisposable
+{
+    public int W, H, Cur;
+    public List<Layer> Layers = new List<Layer>();
+    public int[] Comp;
+    public Bitmap CompBmp;
+    // FxDefer: while a gesture runs the shadows are left out, and composed once at its end.
+    public bool FxDefer, Dirty;
+    public byte[] Sel;
+    public Layer MaskView;
+    public List<PathItem> Paths = new List<PathItem>();
+    public int PathSel = -1;
+    public string Path, SourcePath, LinkPath;
+    public int SourceQuality = 90;
+    public bool SourceLossless;
+    byte[] antsFor, boundsFor;
+    List<float[]> ants;
+    Rectangle bounds;
+
+    public Document(int w, int h) { Resize(w, h); }
+    public Layer Current { get { return Cur >= 0 && Cur < Layers.Count ? Layers[Cur] : null; } }
+    public void Dispose() { if (CompBmp != null) CompBmp.Dispose(); CompBmp = null; }
+
+    // New size: the composite is remade and the selection dropped; the layers are the caller's.
+    public void Resize(int w, int h)
+    {
+        W = w; H = h; Comp = new int[w * h]; Sel = null; MaskView = null;
+        Dispose(); CompBmp = new Bitmap(Math.Max(1, w), Math.Max(1, h), PixelFormat.Format32bppArgb);
+    }
+
+    public void Compose() { antsFor = boundsFor = null; Compose(new Rectangle(0, 0, W, H)); }
+
+    public void Compose(Rectangle r)
+    {
+        r.Intersect(new Rectangle(0, 0, W, H));
+        if (r.Width <= 0 || r.Height <= 0) return;
+        if (MaskView != null && MaskView.Mask != null)
+        {
+            byte[] m = MaskView.Mask;
+            for (int y = r.Top; y < r.Bottom; y++) for (int x = r.Left; x < r.Right; x++) { int g = m[y * W + x]; Comp[y * W + x] = unchecked((int)0xFF000000) | g << 16 | g << 8 | g; }
+        }
+        else
+        {
+            var vis = Layers.FindAll(L => L.Visible && L.Opacity > 0 && L.Px.Length == W * H);
+            byte[][] drop = new byte[vis.Count][], inner = new byte[vis.Count][];
+            for (int k = 0; k < vis.Count && !FxDefer; k++)
+            {
+                Layer L = vis[k];
+                if (L.Drop != null && L.Drop.On) drop[k] = Shadow(L, L.Drop, false);
+                if (L.Inner != null && L.Inner.On) inner[k] = Shadow(L, L.Inner, true);
+            }
+            Parallel.For(r.Top, r.Bottom, y =>
+            {
+                for (int x = r.Left; x < r.Right; x++)
+                {
+                    int i = y * W + x, c = 0;
+                    for (int k = 0; k < vis.Count; k++)
+                    {
+                        Layer L = vis[k];
+                        ShadowFx d = L.Drop, n = L.Inner;
+                        if (drop[k] != null) c = Over(c, d.Col.ToArgb(), drop[k][i] * d.Opacity * L.Opacity / 10000, d.Blend);
+                        int p = L.Px[i], a = (p >> 24) & 255;
+                        if (L.Mask != null && L.MaskOn) a = a * L.Mask[i] / 255;
+                        if (a == 0) continue;
+                        if (inner[k] != null) p = Over(p | unchecked((int)0xFF000000), n.Col.ToArgb(), inner[k][i] * n.Opacity / 100, n.Blend);
+                        c = Over(c, p, a * L.Opacity / 100, L.Blend);
+                    }
+                    Comp[i] = c;
+                }
+            });
+        }
+        BitmapData bd = CompBmp.LockBits(r, ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+        for (int y = 0; y < r.Height; y++) Marshal.Copy(Comp, (r.Y + y) * W + r.X, bd.Scan0 + y * bd.Stride, r.Width);
+        CompBmp.UnlockBits(bd);
+    }
+
+    // Colour s with alpha a (0..255) blended in mode m over the backdrop b.
+    static int Over(int b, int s, int a, int m)
+    {
+        if (a <= 0) return b;
+        int ab = (b >> 24) & 255, ao = a * 255 + ab * (255 - a);
+        int o = (ao + 127) / 255 << 24;
+        for (int sh = 0; sh < 24; sh += 8)
+        {
+            int cs = (s >> sh) & 255, cb = (b >> sh) & 255;
+            if (m != 0) cs = ((255 - ab) * cs + ab * BlendModes.Mix(m, cs, cb)) / 255;
+            o |= (a * 255 * cs + ab * (255 - a) * cb) / ao << sh;
+        }
+        return o;
+    }
+
+    // Alpha of a drop shadow (the layer's alpha moved, spread and blurred) or of an inner shadow
+    // (the same from the outside, kept inside the layer).
+    byte[] Shadow(Layer L, ShadowFx fx, bool inside)
+    {
+        int n = W * H;
+        byte[] a = new byte[n];
+        double rad = fx.Angle * Math.PI / 180;
+        int dx = (int)Math.Round(-Math.Cos(rad) * fx.Dist), dy = (int)Math.Round(Math.Sin(rad) * fx.Dist);
+        for (int y = 0; y < H; y++) for (int x = 0; x < W; x++)
+        {
+            int sx = x - dx, sy = y - dy, v = 0;
+            if (sx >= 0 && sy >= 0 && sx < W && sy < H)
+            {
+                int j = sy * W + sx; v = (L.Px[j] >> 24) & 255;
+                if (L.Mask != null && L.MaskOn) v = v * L.Mask[j] / 255;
+            }
+            a[y * W + x] = (byte)(inside ? 255 - v : v);
+        }
+        a = Img.BlurMask(a, W, H, fx.Size / 2.0);
+        int spread = Math.Max(0, Math.Min(99, fx.Spread));
+        for (int i = 0; i < n; i++)
+        {
+            int v = Math.Min(255, a[i] * 100 / (100 - spread));
+            if (inside) { int la = (L.Px[i] >> 24) & 255; if (L.Mask != null && L.MaskOn) la = la * L.Mask[i] / 255; v = v * la / 255; }
+            a[i] = (byte)v;
+        }
+        return a;
+    }
+
+    // The composite as a new bitmap; white puts it over a white background.
+    public Bitmap Flatten(bool white)
+    {
+        int[] px = (int[])Comp.Clone();
+        if (white) for (int i = 0; i < px.Length; i++) px[i] = Over(unchecked((int)0xFFFFFFFF), px[i], (px[i] >> 24) & 255, 0);
+        return PxIO.ToBitmap(px, W, H);
+    }
+
+    public void SetSel(byte[] m) { Sel = m; }
+
+    // mode 0 replaces the selection, 1 adds to it, 2 subtracts from it; an empty result deselects.
+    public void ApplySel(byte[] m, int mode)
+    {
+        byte[] o = new byte[m.Length];
+        bool any = false;
+        for (int i = 0; i < o.Length; i++)
+        {
+            int s = Sel != null ? Sel[i] : 0;
+            o[i] = (byte)(mode == 1 ? Math.Max(s, m[i]) : mode == 2 ? Math.Min(s, 255 - m[i]) : m[i]);
+            any |= o[i] != 0;
+        }
+        Sel = any ? o : null;
+    }
+
+    public void InvertSel()
+    {
+        byte[] o = new byte[W * H];
+        for (int i = 0; i < o.Length; i++) o[i] = (byte)(255 - (Sel != null ? Sel[i] : 0));
+        Sel = o;
+    }
+
+    // The polygon filled with anti-aliasing, its corners on pixel edges.
+    public byte[] PolyMask(IList<PointF> pts)
+    {
+        byte[] m = new byte[W * H];
+        if (pts.Count < 3) return m;
+        using (Bitmap b = new Bitmap(W, H, PixelFormat.Format32bppArgb))
+        {
+            using (Graphics g = Graphics.FromImage(b))
+            {
+                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
+                g.FillPolygon(Brushes.White, new List<PointF>(pts).ToArray());
+            }
+            int w, h; int[] px = PxIO.FromBitmap(b, out w, out h);
+            for (int i = 0; i < m.Length; i++) m[i] = (byte)(px[i] >> 24);
+        }
+        return m;
+    }
+
+    public Rectangle SelBounds
+    {
+        get
+        {
+            if (Sel == null) return Rectangle.Empty;
+            if (boundsFor == Sel) return bounds;
+            int x0 = W, y0 = H, x1 = -1, y1 = -1;
+            for (int y = 0; y < H; y++) for (int x = 0; x < W; x++)
+                if (Sel[y * W + x] != 0) { x0 = Math.Min(x0, x); x1 = Math.Max(x1, x); y0 = Math.Min(y0, y); y1 = Math.Max(y1, y); }
+            boundsFor = Sel;
+            return bounds = x1 < 0 ? Rectangle.Empty : Rectangle.FromLTRB(x0, y0, x1 + 1, y1 + 1);
+        }
+    }
+
+    // The area that commands work on: the selection's bounds, or the whole image.
+    public Rectangle WorkRect { get { return Sel != null ? SelBounds : new Rectangle(0, 0, W, H); } }
+
+    // Marching ants: the edges between selected (128 or more) and unselected pixels, as x0,y0,x1,y1
+    // segments in image pixels.
+    public List<float[]> Ants
+    {
+        get
+        {
+            if (Sel == null) return null;
+            if (antsFor == Sel) return ants;
+            var a = new List<float[]>();
+            Func<int, int, bool> inSel = (x, y) => x >= 0 && y >= 0 && x < W && y < H && Sel[y * W + x] >= 128;
+            for (int y = 0; y <= H; y++)
+                for (int x = 0; x < W; x++)
+                {
+                    if (inSel(x, y - 1) == inSel(x, y)) continue;
+                    int x0 = x; while (x + 1 < W && inSel(x + 1, y - 1) != inSel(x + 1, y) && inSel(x + 1, y) == inSel(x0, y)) x++;
+                    a.Add(new float[] { x0, y, x + 1, y });
+                }
+            for (int x = 0; x <= W; x++)
+                for (int y = 0; y < H; y++)
+                {
+                    if (inSel(x - 1, y) == inSel(x, y)) continue;
+                    int y0 = y; while (y + 1 < H && inSel(x - 1, y + 1) != inSel(x, y + 1) && inSel(x, y + 1) == inSel(x, y0)) y++;
+                    a.Add(new float[] { x, y0, x, y + 1 });
+                }
+            antsFor = Sel;
+            return ants = a;
+        }
+    }
 }

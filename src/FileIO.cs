@@ -209,9 +209,8 @@ static class FileIO
     // per rotazioni di 90/180/270 gradi e ribaltamenti orizzontali o verticali.
     static Bitmap LoadBitmap(string path)
     {
-        byte[] data = File.ReadAllBytes(path);
-        using (var ms = new MemoryStream(data))
-        using (Image raw = Image.FromStream(ms, true, false))
+        // From the file, not a stream: Mono's libgdiplus reads EXIF tags only from files.
+        using (Image raw = Image.FromFile(path, true))
         {
             var bmp = new Bitmap(raw.Width, raw.Height, PixelFormat.Format32bppArgb);
             using (Graphics gr = Graphics.FromImage(bmp))
