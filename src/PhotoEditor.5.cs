@@ -52,7 +52,7 @@ partial class PhotoEditor : Form {
         Item(image,"Dimensione tela...", Keys.Control|Keys.Alt|Keys.C, delegate { CanvasSize(); });
         Sep(image);
         Item(image,"Rimuovi sfondo con AI", Keys.None, delegate { RemoveBackground(); });
-        Item(image,"Riduci rumore con AI (lento)", Keys.None, delegate { DenoiseAi(); });
+        Item(image,"Riduci rumore con AI (lento)", Keys.None, delegate { DenoiseImage(); });
         Item(image,"Ingrandisci con AI 2×", Keys.None, delegate { UpscaleAi(2); });
         Item(image,"Ingrandisci con AI 4×", Keys.None, delegate { UpscaleAi(4); });
         Sep(image);
@@ -173,7 +173,7 @@ partial class PhotoEditor : Form {
             } else if (ti == TWarp) {
                 b.Text = ""; b.Image = ToolIcons.WarpGrid(Th.Text); b.ImageAlign = ContentAlignment.MiddleCenter;
             }
-            b.Click += delegate { SelectTool(ti); };
+            b.Click += delegate { SetTool(ti); };
             tips.SetToolTip(b, PathToolTip(i));
             toolBtns[i] = b;
             toolPanel.Controls.Add(b);

@@ -140,6 +140,16 @@ partial class PhotoEditor : Form
         }
     }
 
+    static decimal Clamp(decimal v, decimal a, decimal b) { return Math.Max(a, Math.Min(b, v)); }
+
+    // Opens the file of a linked layer (--edit-linked): Save writes the image back into it, and
+    // the link watch of the window that launched this one reloads the layer.
+    void OpenLinked(string path)
+    {
+        OpenFile(path);
+        if (doc != null && doc.Path == null) { doc.LinkPath = path; UpdateTitle(); }
+    }
+
     // file vettoriale: scegli a quale dimensione disegnarlo nitido
     int AskVectorSide(string path)
     {
@@ -486,6 +496,14 @@ partial class PhotoEditor : Form
     /// change must assign new arrays, not modify the current ones. before holds references, and an
     /// in-place edit would alter it too.
     /// </summary>
+    // Gives L a mask of the document's size, revealing everything, where it has none.
+    void InitMask(Layer L)
+    {
+        if (L.Mask != null) return;
+        L.Mask = new byte[doc.W * doc.H];
+        for (int i = 0; i < L.Mask.Length; i++) L.Mask[i] = 255;
+    }
+
     void MaskCmd(string name, Action change)
     {
         Layer L = doc.Current;

@@ -17,11 +17,11 @@ internal partial class PhotoEditor : Form {
         // The selection is cloned because the preview overwrites doc.Sel in place, and the dialog
         // needs the unmodified original.
         Document d = doc; Layer L = doc.Current; byte[] orig = (byte[])doc.Sel.Clone();
-        MaskSnap pre = GetMaskState(L);               // maschera prima dell'anteprima
+        MaskState pre = GetMaskState(L);               // maschera prima dell'anteprima
         // Each preview first puts the layer mask back to its pre-dialog state, then writes the
         // candidate into the live selection array in place. The candidate must be the same length
         // as doc.Sel.
-        Action<byte[]> preview = delegate(byte[] m) { SetMaskState(L, pre.M, pre.On, pre.Edit); if (d.Sel != null) Buffer.BlockCopy(m, 0, d.Sel, 0, m.Length); doc.Compose(); };
+        Action<byte[]> preview = delegate(byte[] m) { SetMaskState(L, pre); if (d.Sel != null) Buffer.BlockCopy(m, 0, d.Sel, 0, m.Length); doc.Compose(); };
         using (RefineDialog rd = new RefineDialog(orig, d.W, d.H, d.SelBounds, preview)) {
             bool ok = rd.ShowDialog(this) == DialogResult.OK;
             // ripristina la maschera com'era prima dell'anteprima

@@ -28,13 +28,6 @@ partial class PhotoEditor : Form
         public int W, H;
     }
 
-    class MaskState
-    {
-        public byte[] M;
-        public bool On, Edit;
-        public int[] Px;
-    }
-
     void AdjLevels()
     {
         if (doc != null && doc.Current != null && !EditingMask && !PixelsEditable(doc.Current, "applicare questa correzione")) return;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -90,6 +91,53 @@ partial class PhotoEditor : Form
             if (f != null) { f.End(); f = null; }
             MessageBox.Show(this, "Riduzione del rumore non riuscita:\n" + ex.Message, "Nice Photo Editor", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             SetStatus("Riduzione del rumore non riuscita.");
+        }
+        finally { aiBusy = false; if (f != null) f.End(); }
+    }
+
+    private async void UpscaleAi(int factor)
+    {
+        if (doc == null || aiBusy || removing) return;
+        if ((long)doc.W * factor * doc.H * factor > Upscale.MaxOutputPixels)
+            { SetStatus("L'immagine ingrandita " + factor + "× sarebbe troppo grande."); return; }
+        if (!await EnsureAi(false, true, "ingrandire l'immagine")) return;
+        if (doc == null) return;
+        CommitFloatSilently();
+        var doc0 = doc;
+        int W = doc0.W, H = doc0.H;
+        // Each layer goes through the model on its own, so the layers stay apart; the bar runs
+        // over the tiles of all of them, and empty layers are only resized.
+        var pxs = doc0.Layers.ConvertAll(L => L.Px);
+        var tiles = pxs.ConvertAll(p => Upscale.TileCount(p, W, H));
+        int total = 0; foreach (int t in tiles) total += t;
+        var f = new AiProgressForm(this, "Ingrandisci con AI " + factor + "×");
+        f.Begin();
+        aiBusy = true;
+        var sw = Stopwatch.StartNew();
+        try
+        {
+            var res = new Dictionary<int[], int[]>();
+            await Task.Run(() =>
+            {
+                for (int i = 0, done = 0; i < pxs.Count; done += tiles[i], i++)
+                {
+                    int d0 = done, n = tiles[i];
+                    res[pxs[i]] = n == 0 ? Img.Resize(pxs[i], W, H, W * factor, H * factor, true)
+                        : Upscale.Run(pxs[i], W, H, factor, fr => f.Report("Ingrandimento in corso...", (d0 + fr * n) / total), () => f.Cts.IsCancellationRequested);
+                }
+            });
+            if (!ReferenceEquals(doc, doc0)) return;
+            f.End(); f = null;
+            // One undo step, as the other image commands; masks are resized.
+            ImageOp("Ingrandisci con AI " + factor + "×", W * factor, H * factor, px => { int[] r; return res.TryGetValue(px, out r) ? r : Img.Resize(px, W, H, W * factor, H * factor, true); });
+            SetStatus("Immagine ingrandita " + factor + "× in " + FmtSec(sw.Elapsed.TotalSeconds) + ": ora è " + doc.W + " x " + doc.H + " px.");
+        }
+        catch (OperationCanceledException) { SetStatus("Ingrandimento annullato."); }
+        catch (Exception ex)
+        {
+            if (f != null) { f.End(); f = null; }
+            MessageBox.Show(this, "Ingrandimento non riuscito:\n" + ex.Message, "Nice Photo Editor", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            SetStatus("Ingrandimento non riuscito.");
         }
         finally { aiBusy = false; if (f != null) f.End(); }
     }

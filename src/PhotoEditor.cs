@@ -21,6 +21,8 @@ internal partial class PhotoEditor : Form
     public const int TText = 8;
     public const int TClone = 9;
     private const double RotZone = 40d;
+    // Tool indices in the order of the tool bar (BuildTools, ToolNames); the later tools follow.
+    enum Tools { Move, Select, Lasso, MagicWand, Brush, Eraser, Pipette, Fill, Text, Clone }
     public const int THist = 10;
     public const int TWarp = 11;
     private const long HistMaxPx = 90000000L;
@@ -43,7 +45,7 @@ internal partial class PhotoEditor : Form
     private Label lLkScale;
     private Label lLkRot;
     private bool linkUiShown;
-    private float z;
+    private float z = 1;
     private float ox;
     private float oy;
     private bool panningView;
@@ -62,7 +64,7 @@ internal partial class PhotoEditor : Form
     private float adjHard0;
     private bool cloneSet;
     private bool cloneOffsetSet;
-    private bool cloneAligned;
+    private bool cloneAligned = true;
     private bool cloneAll;
     private PointF cloneSrc;
     private int cloneDx;
@@ -89,7 +91,7 @@ internal partial class PhotoEditor : Form
     private int selCorner;
     private int selOp;
     private bool polyDragged;
-    private readonly List<PointF> pPoly;
+    private readonly List<PointF> pPoly = new List<PointF>();
     private bool fActive;
     private OvLayerFloat fl;
     private PointF[] fQuad;
@@ -111,7 +113,7 @@ internal partial class PhotoEditor : Form
     private bool wLive;
     private WarpMesh wMesh;
     private WarpMesh wMesh0;
-    private readonly HashSet<int> wSel;
+    private readonly HashSet<int> wSel = new HashSet<int>();
     private int wDrag;
     private int wLineIdx;
     private int wPullI;
@@ -151,7 +153,7 @@ internal partial class PhotoEditor : Form
     private Cursor curConv;
     private int pSegI;
     private double pSegT;
-    private readonly HashSet<PNode> pMulti;
+    private readonly HashSet<PNode> pMulti = new HashSet<PNode>();
     private PointF pMqA;
     private PointF pMqB;
     private bool pAlt;
@@ -165,23 +167,23 @@ internal partial class PhotoEditor : Form
     private Panel pathsPanel;
     private Button tabLayers;
     private Button tabPaths;
-    private List<Control> layerBlock;
+    private List<Control> layerBlock = new List<Control>();
     private bool pathsTab;
     private bool pathUiSet;
     private Document doc;
     private string docName;
     private CanvasCtl cv;
-    private readonly ToolTip tips;
+    private readonly ToolTip tips = new ToolTip();
     private int tool;
     private int prevTool;
-    private Color fg;
-    private Color bgc;
+    private Color fg = Color.Black;
+    private Color bgc = Color.White;
     private bool editBg;
     private float bSize;
     private float bHard;
     private int bOpac;
     private int tol;
-    private bool contiguous;
+    private bool contiguous = true;
     private MenuStrip menu;
     private Panel toolPanel;
     private Panel optPanel;
@@ -219,7 +221,7 @@ internal partial class PhotoEditor : Form
     private Button applyBtn;
     private Button cancelBtn;
     private Control[] optSel;
-    private readonly List<HAction> hist;
+    private readonly List<HAction> hist = new List<HAction>();
     private int hpos;
     private bool cvInit;
     private Panel cvHost;

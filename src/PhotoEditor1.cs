@@ -390,6 +390,19 @@ internal partial class PhotoEditor : Form
         rightPanel.Resize += (s, e) => PlaceHexBtn();
     }
 
+    // The R, G, B fields keep to the right edge of the panel, each label before its field; the
+    // hex field takes the width left of them.
+    void PlaceHexBtn()
+    {
+        int right = rightPanel.ClientSize.Width - THist;
+        for (int i = 0; i < 3; i++)
+        {
+            rgb[i].Left = right - 46 - (2 - i) * 60;
+            rightPanel.Controls[rightPanel.Controls.GetChildIndex(rgb[i]) - 1].Left = rgb[i].Left - TPen;
+        }
+        hexBox.Width = Math.Max(60, rgb[0].Left - TPen - 8 - hexBox.Left);
+    }
+
     /// <summary>Colore della selezione attiva (primario o secondario).</summary>
     Color CurColor()
     {
