@@ -41,7 +41,7 @@ partial class PhotoEditor : Form {
         Item(sel,"Seleziona tutto", Keys.Control|Keys.A, delegate {
             // While warp mode is active, Select All goes to the warp grid and leaves the selection
             // alone.
-            if (wOn) WarpSelectAll(); else SelChange(AllMask(), 0, "Seleziona tutto"); });
+            if (wOn) WarpSelectAll(); else if (doc != null) SelChange(AllMask(), 0, "Seleziona tutto"); });
         Item(sel,"Deseleziona", Keys.Control|Keys.D, delegate { SelChange(null, 0, "Deseleziona"); });
         Item(sel,"Inverti selezione", Keys.Control|Keys.Shift|Keys.I, delegate { InvertSelection(); });
         Sep(sel);

@@ -314,7 +314,8 @@ internal partial class PhotoEditor : Form {
                 DataObject data = new DataObject();
                 // A PNG copy is stored alongside the bitmap so alpha survives the paste.
                 using (MemoryStream ms = new MemoryStream()) { bmp.Save(ms, ImageFormat.Png); data.SetData("PNG", ms.ToArray()); }
-                data.SetImage(bmp);
+                // A copy, because the clipboard may read the image after bmp is disposed.
+                data.SetImage((Bitmap)bmp.Clone());
                 Clipboard.SetDataObject(data, true);
             }
             // The sequence number lets a later paste tell whether the clipboard is still this

@@ -1,0 +1,108 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+
+// The main window behind the licence check, driven through its own menus, keys and handlers.
+sealed class Win : IDisposable
+{
+    const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+    public static readonly string Dir = Path.Combine(Path.GetTempPath(), "pe_win_tests");
+    public readonly PhotoEditor F;
+
+    public Win(params string[] args)
+    {
+        Directory.CreateDirectory(Dir);
+        F = new PhotoEditor(args);
+        F.Show();
+        Pump(args.Length > 0 ? 100 : 10);
+    }
+
+    public Document Doc { get { return F.CurrentDoc; } }
+    public Layer L { get { return Doc.Current; } }
+    public string Status { get { return Get<Label>("statusLbl").Text; } }
+
+    static Exception error;
+    static Win() { Application.ThreadException += (s, e) => error = e.Exception; }
+
+    // Runs the window's messages; an exception that a handler threw fails the test here.
+    public static void Pump(int n = 10)
+    {
+        for (int i = 0; i < n; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(5); }
+        Exception e = error; error = null;
+        if (e != null) throw new Exception("handler failed", e);
+    }
+
+    public T Get<T>(string field) { return (T)typeof(PhotoEditor).GetField(field, All).GetValue(F); }
+    public void Set(string field, object v) { typeof(PhotoEditor).GetField(field, All).SetValue(F, v); }
+    public object Call(string method, params object[] a)
+    {
+        var m = typeof(PhotoEditor).GetMethods(All).First(x => x.Name == method && x.GetParameters().Length == a.Length);
+        object r = m.Invoke(F, a);
+        Pump(2);
+        return r;
+    }
+
+    // Clicks a menu item by its path of texts, e.g. "Selezione", "Seleziona tutto".
+    public void Menu(params string[] path)
+    {
+        ToolStripItemCollection items = Get<MenuStrip>("menu").Items;
+        ToolStripMenuItem it = null;
+        foreach (string p in path) { it = items.OfType<ToolStripMenuItem>().First(x => x.Text == p); items = it.DropDownItems; }
+        it.PerformClick();
+        Pump(5);
+    }
+
+    public void Key(Keys k)
+    {
+        var m = new Message();
+        typeof(PhotoEditor).GetMethod("ProcessCmdKey", All).Invoke(F, new object[] { m, k });
+        Pump(2);
+    }
+
+    // A press, moves and release on the canvas at image coordinates.
+    public void Drag(MouseButtons b, params PointF[] pts)
+    {
+        Func<PointF, MouseEventArgs> ev = p => { PointF s = (PointF)Call("ImgToScr", p); return new MouseEventArgs(b, 1, (int)Math.Round(s.X), (int)Math.Round(s.Y), 0); };
+        Call("CvMouseDown", null, ev(pts[0]));
+        foreach (PointF p in pts.Skip(1)) Call("CvMouseMove", null, ev(p));
+        Call("CvMouseUp", null, ev(pts[pts.Length - 1]));
+    }
+
+    // Answers the next modal form of type T (a dialog, or a message box when T is Form) with
+    // act, then closes it with r.
+    public static void OnDialog<T>(Action<T> act, DialogResult r = DialogResult.OK) where T : Form
+    {
+        var t = new Timer { Interval = 30 };
+        t.Tick += delegate
+        {
+            T f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Modal);
+            if (f == null) return;
+            t.Stop(); t.Dispose();
+            if (act != null) act(f);
+            f.DialogResult = r;
+        };
+        t.Start();
+    }
+
+    public static T Ctl<T>(Control parent, int index = 0) where T : Control { return parent.Controls.OfType<T>().ElementAt(index); }
+
+    public static string Png(string name, int w, int h, Func<int, int, Color> c)
+    {
+        Directory.CreateDirectory(Dir);
+        string p = Path.Combine(Dir, name);
+        var px = new int[w * h];
+        for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) px[y * w + x] = c(x, y).ToArgb();
+        File.WriteAllBytes(p, PngEnc.Encode(px, w, h, false));
+        return p;
+    }
+
+    public void Dispose()
+    {
+        if (Doc != null) Doc.Dirty = false;
+        F.Close(); F.Dispose();
+        Pump(2);
+    }
+}
