@@ -82,7 +82,7 @@ internal partial class PhotoEditor : Form {
         // effects clipboard, cannot alter this history entry.
         ShadowFx od = CloneFx(L.Drop), oi = CloneFx(L.Inner), cd = CloneFx(nd), ci = CloneFx(ni);
         SetFx(L, cd, ci);
-        Push(name, delegate { SetFx(L, cd, ci); }, delegate { SetFx(L, od, oi); });
+        Push(name, delegate { SetFx(L, od, oi); }, delegate { SetFx(L, cd, ci); });
     }
 
     private void LayerStyle() {
@@ -150,7 +150,7 @@ internal partial class PhotoEditor : Form {
         if (nv == L.LockAlpha) return;
         bool ov = L.LockAlpha;
         SetLockAlpha(L, nv);
-        Push(nv ? "Blocca pixel trasparenti" : "Sblocca pixel trasparenti", delegate { SetLockAlpha(L, nv); }, delegate { SetLockAlpha(L, ov); });
+        Push(nv ? "Blocca pixel trasparenti" : "Sblocca pixel trasparenti", delegate { SetLockAlpha(L, ov); }, delegate { SetLockAlpha(L, nv); });
         SetStatus(nv ? "Pixel trasparenti bloccati: si scrive solo sulla parte visibile del livello." : "Pixel trasparenti sbloccati.");
     }
 
@@ -220,7 +220,7 @@ internal partial class PhotoEditor : Form {
         bool dimCh = nw != doc.W || nh != doc.H;
         ApplyState(s1);
         if (dimCh) FitView(false);
-        Push(name, delegate { ApplyState(s1); if (dimCh) FitView(false); }, delegate { ApplyState(s0); if (dimCh) FitView(false); });
+        Push(name, delegate { ApplyState(s0); if (dimCh) FitView(false); }, delegate { ApplyState(s1); if (dimCh) FitView(false); });
     }
 
     private void ImageSize() {

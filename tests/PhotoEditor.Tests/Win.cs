@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Xunit;
 
 // The main window behind the licence check, driven through its own menus, keys and handlers.
 sealed class Win : IDisposable
@@ -85,6 +86,29 @@ sealed class Win : IDisposable
             f.DialogResult = r;
         };
         t.Start();
+    }
+
+    // Everything undo has to bring back: size, layers with their settings, pixels and masks.
+    public string State()
+    {
+        Func<Array, string> h = a => a == null ? "-" : Convert.ToBase64String(System.Security.Cryptography.MD5.Create().ComputeHash(
+            a is int[] ? ((int[])a).SelectMany(BitConverter.GetBytes).ToArray() : (byte[])a));
+        return Doc.W + "x" + Doc.H + " " + Doc.Cur + string.Concat(Doc.Layers.Select(L => "|" + L.Name + L.Opacity + L.Blend + L.Visible + L.LockAlpha + L.MaskOn
+            + (L.Drop != null && L.Drop.On) + (L.Inner != null && L.Inner.On) + (L.Linked != null) + h(L.Px) + h(L.Mask)));
+    }
+
+    // Runs a job, then checks that Annulla brings back the state before it and Ripeti the state
+    // after it, pixel for pixel.
+    public void UndoRedo(Action job, int steps = 1)
+    {
+        string before = State();
+        job();
+        string after = State();
+        Assert.NotEqual(before, after);
+        for (int i = 0; i < steps; i++) Menu("Modifica", "Annulla");
+        Assert.Equal(before, State());
+        for (int i = 0; i < steps; i++) Menu("Modifica", "Ripeti");
+        Assert.Equal(after, State());
     }
 
     public static T Ctl<T>(Control parent, int index = 0) where T : Control { return parent.Controls.OfType<T>().ElementAt(index); }
