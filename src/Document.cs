@@ -721,8 +721,9 @@ class Document : IDisposable
                 }
             });
         }
-        BitmapData bd = CompBmp.LockBits(r, ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-        for (int y = 0; y < r.Height; y++) Marshal.Copy(Comp, (r.Y + y) * W + r.X, bd.Scan0 + y * bd.Stride, r.Width);
+        // The whole bitmap is locked: libgdiplus writes a part locked alone back at the origin too.
+        BitmapData bd = CompBmp.LockBits(new Rectangle(0, 0, W, H), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+        for (int y = r.Top; y < r.Bottom; y++) Marshal.Copy(Comp, y * W + r.X, bd.Scan0 + y * bd.Stride + r.X * 4, r.Width);
         CompBmp.UnlockBits(bd);
     }
 

@@ -167,8 +167,9 @@ public class DocumentTests
         {
             Near(Color.FromArgb(150, 125, 125), d.Comp[0]);
             Assert.Equal(bottom, d.Comp[1]);
-            half.MaskOn = false; d.Compose();
+            half.MaskOn = false; d.Compose(new Rectangle(1, 0, 1, 1));
             Near(Color.FromArgb(150, 125, 125), d.Comp[1]);
+            Assert.Equal(new[] { d.Comp[0], d.Comp[1] }, new[] { d.CompBmp.GetPixel(0, 0).ToArgb(), d.CompBmp.GetPixel(1, 0).ToArgb() });
             using (Bitmap flat = d.Flatten(false)) Assert.Equal(d.Comp[1], flat.GetPixel(1, 0).ToArgb());
         }
         var glass = Fill("g", 1, 1, Argb(0, 0, 0, 0));
