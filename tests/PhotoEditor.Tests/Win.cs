@@ -72,6 +72,14 @@ sealed class Win : IDisposable
         Call("CvMouseUp", null, ev(pts[pts.Length - 1]));
     }
 
+    // Holds a key down on the X server (as Native.KeyDown reads it) while act runs.
+    public static void Hold(string key, Action act)
+    {
+        Func<string, System.Diagnostics.Process> x = a => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", a) { UseShellExecute = false });
+        x("keydown " + key).WaitForExit();
+        try { Pump(2); act(); } finally { x("keyup " + key).WaitForExit(); Pump(2); }
+    }
+
     // Answers the next modal form of type T (a dialog, or a message box when T is Form) with
     // act, then closes it with r.
     public static void OnDialog<T>(Action<T> act, DialogResult r = DialogResult.OK) where T : Form
