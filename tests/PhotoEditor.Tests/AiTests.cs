@@ -102,8 +102,10 @@ public class AiTests
                     ask = f.Text;
                     Win.OnDialog<Form>(e => error = e.Text);
                 }, DialogResult.Yes);
+                // The progress form gives the window back just before it closes.
+                w.F.EnabledChanged += delegate { progress |= w.F.Enabled && Application.OpenForms.OfType<AiProgressForm>().Any(); };
                 w.Menu("Immagine", "Ingrandisci con AI 2×");
-                Until(() => { progress |= Application.OpenForms.OfType<AiProgressForm>().Any(); return error != null; });
+                Until(() => error != null);
                 Win.Pump(20);
                 Assert.Equal("Nice Photo Editor", ask);
                 Assert.True(progress);
