@@ -14,6 +14,8 @@ public class FileEditSelectTests
     {
         using (var w = new Win())
         {
+            w.Menu("Selezione", "Seleziona tutto");
+            Assert.Null(w.Doc);
             Win.OnDialog<NewDocDialog>(d => { Win.Ctl<ComboBox>(d, 0).SelectedIndex = 7; Win.Ctl<ComboBox>(d, 1).SelectedIndex = 1; });
             w.Menu("File", "Nuovo...");
             Assert.Equal(new Size(512, 512), new Size(w.Doc.W, w.Doc.H));
