@@ -241,6 +241,11 @@ public class ToolsPanelsTests
             w.Key(Keys.B);
             w.Set("bSize", 10f);
             w.Drag(MouseButtons.Right, P(10, 10), P(30, 12));
+            w.Get<Panel>("rightPanel").Width = 400;
+            typeof(Splitter).GetMethod("OnSplitterMoved", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(w.F.Controls.OfType<Splitter>().Single(), new object[] { new SplitterEventArgs(0, 0, 0, 0) });
+            Win.OnDialog<ExportDialog>(d => { Win.Ctl<ComboBox>(d, 0).SelectedIndex = 0; Win.Ctl<NumericUpDown>(d, 0).Value = 800; }, DialogResult.Cancel);
+            w.Menu("File", "Esporta per il web...");
         }
         typeof(Cfg).GetField("data", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         using (var w = new Win(Path.Combine(Win.Dir, "tools.png")))
@@ -248,6 +253,11 @@ public class ToolsPanelsTests
             Assert.Equal(55, w.Get<int>("bOpac"));
             Assert.Equal(21, w.Get<int>("tol"));
             Assert.True(w.Get<float>("bSize") > 10);
+            Assert.Equal(400, w.Get<Panel>("rightPanel").Width);
+            int[] exp = null;
+            Win.OnDialog<ExportDialog>(d => exp = new[] { Win.Ctl<ComboBox>(d, 0).SelectedIndex, (int)Win.Ctl<NumericUpDown>(d, 0).Value }, DialogResult.Cancel);
+            w.Menu("File", "Esporta per il web...");
+            Assert.Equal(new[] { 0, 800 }, exp);
         }
     }
 }
