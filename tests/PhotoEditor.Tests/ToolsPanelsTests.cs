@@ -151,6 +151,18 @@ public class ToolsPanelsTests
             Assert.Equal(1, list.Items.Count);
             w.Menu("Modifica", "Annulla");
             Assert.Null(w.Doc.Sel);
+            var pp = w.Get<Panel>("pathsPanel");
+            Func<string, Button> btn = t => pp.Controls.OfType<Button>().First(b => b.Text == t);
+            btn("⧉").PerformClick(); Win.Pump(2);
+            Assert.Equal(2, w.Doc.Paths.Count);
+            btn("⬭").PerformClick(); Win.Pump(2);
+            Assert.False(w.Doc.Paths[w.Doc.PathSel].Closed);
+            btn("✕").PerformClick(); Win.Pump(2);
+            Assert.Single(w.Doc.Paths);
+            btn("Tracciato → selezione").PerformClick(); Win.Pump(2);
+            Assert.NotNull(w.Doc.Sel);
+            btn("✒").PerformClick(); Win.Pump(2);
+            Assert.Equal(PhotoEditor.TPen, w.Get<int>("tool"));
         }
     }
 
@@ -213,6 +225,10 @@ public class ToolsPanelsTests
             Win.Pump(2);
             Assert.Equal(1, w.Get<int>("hpos"));
             Assert.Equal(unchecked((int)0xFF000000), w.L.Px[0]);
+            // The pencil at the left of a row makes that state the history brush's source.
+            typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(hl, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 10, 22 + 5, 0) });
+            Win.Pump(2);
+            Assert.Equal(unchecked((int)0xFF000000), ((int[])w.Call("HistPx", w.L))[0]);
 
             w.Get<TextBox>("hexBox").Text = "#336699";
             Assert.Equal(Color.FromArgb(0x33, 0x66, 0x99).ToArgb(), w.Get<Color>("fg").ToArgb());
