@@ -496,10 +496,11 @@ partial class PhotoEditor : Form
     /// change must assign new arrays, not modify the current ones. before holds references, and an
     /// in-place edit would alter it too.
     /// </summary>
-    // Gives L a mask of the document's size, revealing everything, where it has none.
+    // Gives L a mask of the document's size, revealing everything, where it has none, and a
+    // copy of its own otherwise: inside MaskCmd the mask is then written into a new array.
     void InitMask(Layer L)
     {
-        if (L.Mask != null) return;
+        if (L.Mask != null) { L.Mask = (byte[])L.Mask.Clone(); return; }
         L.Mask = new byte[doc.W * doc.H];
         for (int i = 0; i < L.Mask.Length; i++) L.Mask[i] = 255;
     }

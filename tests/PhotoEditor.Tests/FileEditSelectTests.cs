@@ -201,6 +201,13 @@ public class FileEditSelectTests
             Assert.Equal(2, w.Doc.Layers.Count);
             Assert.Equal(Img.RefineMask(before, 30, 30, 3, 0, 0, 0), w.L.Mask);
             Assert.Equal(before, w.Doc.Sel);
+            // Output 0 on a layer that has a mask multiplies it in, as one undo step.
+            byte[] mask = (byte[])w.L.Mask.Clone();
+            Win.OnDialog<RefineDialog>(d => Win.Ctl<NumericUpDown>(d, 0).Value = -3);
+            w.UndoRedo(() => w.Menu("Selezione", "Seleziona e maschera..."));
+            Assert.Equal(0, w.L.Mask[11 * 30 + 11]);
+            w.Menu("Modifica", "Annulla");
+            Assert.Equal(mask, w.L.Mask);
             Win.OnDialog<RefineDialog>(d => Win.Ctl<ComboBox>(d, 0).SelectedIndex = 1);
             w.Menu("Selezione", "Seleziona e maschera...");
             Assert.Equal(Img.RefineMask(before, 30, 30, 0, 0, 0, 0), w.Doc.Sel);
