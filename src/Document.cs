@@ -711,8 +711,7 @@ class Document : IDisposable
                         Layer L = vis[k];
                         ShadowFx d = L.Drop, n = L.Inner;
                         if (drop[k] != null) c = Over(c, d.Col.ToArgb(), drop[k][i] * d.Opacity * L.Opacity / 10000, d.Blend);
-                        int p = L.Px[i], a = (p >> 24) & 255;
-                        if (L.Mask != null && L.MaskOn) a = a * L.Mask[i] / 255;
+                        int p = L.Px[i], a = Alpha(L, i);
                         if (a == 0) continue;
                         if (inner[k] != null) p = Over(p | unchecked((int)0xFF000000), n.Col.ToArgb(), inner[k][i] * n.Opacity / 100, n.Blend);
                         c = Over(c, p, a * L.Opacity / 100, L.Blend);
@@ -725,6 +724,13 @@ class Document : IDisposable
         BitmapData bd = CompBmp.LockBits(new Rectangle(0, 0, W, H), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
         for (int y = r.Top; y < r.Bottom; y++) Marshal.Copy(Comp, y * W + r.X, bd.Scan0 + y * bd.Stride + r.X * 4, r.Width);
         CompBmp.UnlockBits(bd);
+    }
+
+    // The layer's alpha at pixel i, with its mask when the mask is on.
+    static int Alpha(Layer L, int i)
+    {
+        int a = (L.Px[i] >> 24) & 255;
+        return L.Mask != null && L.MaskOn ? a * L.Mask[i] / 255 : a;
     }
 
     // Colour s with alpha a (0..255) blended in mode m over the backdrop b.
@@ -753,11 +759,7 @@ class Document : IDisposable
         for (int y = 0; y < H; y++) for (int x = 0; x < W; x++)
         {
             int sx = x - dx, sy = y - dy, v = 0;
-            if (sx >= 0 && sy >= 0 && sx < W && sy < H)
-            {
-                int j = sy * W + sx; v = (L.Px[j] >> 24) & 255;
-                if (L.Mask != null && L.MaskOn) v = v * L.Mask[j] / 255;
-            }
+            if (sx >= 0 && sy >= 0 && sx < W && sy < H) v = Alpha(L, sy * W + sx);
             a[y * W + x] = (byte)(inside ? 255 - v : v);
         }
         a = Img.BlurMask(a, W, H, fx.Size / 2.0);
@@ -765,7 +767,7 @@ class Document : IDisposable
         for (int i = 0; i < n; i++)
         {
             int v = Math.Min(255, a[i] * 100 / (100 - spread));
-            if (inside) { int la = (L.Px[i] >> 24) & 255; if (L.Mask != null && L.MaskOn) la = la * L.Mask[i] / 255; v = v * la / 255; }
+            if (inside) v = v * Alpha(L, i) / 255;
             a[i] = (byte)v;
         }
         return a;
@@ -775,7 +777,7 @@ class Document : IDisposable
     public Bitmap Flatten(bool white)
     {
         int[] px = (int[])Comp.Clone();
-        if (white) for (int i = 0; i < px.Length; i++) px[i] = Over(unchecked((int)0xFFFFFFFF), px[i], (px[i] >> 24) & 255, 0);
+        if (white) for (int i = 0; i < px.Length; i++) px[i] = Img.Over(px[i], unchecked((int)0xFFFFFFFF));
         return PxIO.ToBitmap(px, W, H);
     }
 

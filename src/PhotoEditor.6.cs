@@ -492,10 +492,6 @@ partial class PhotoEditor : Form
         doc.Compose(); RefreshLayerUi();
     }
 
-    /// <summary>
-    /// change must assign new arrays, not modify the current ones. before holds references, and an
-    /// in-place edit would alter it too.
-    /// </summary>
     // Gives L a mask of the document's size, revealing everything, where it has none, and a
     // copy of its own otherwise: inside MaskCmd the mask is then written into a new array.
     void InitMask(Layer L)
@@ -505,6 +501,10 @@ partial class PhotoEditor : Form
         for (int i = 0; i < L.Mask.Length; i++) L.Mask[i] = 255;
     }
 
+    /// <summary>
+    /// change must assign new arrays, not modify the current ones. before holds references, and an
+    /// in-place edit would alter it too.
+    /// </summary>
     void MaskCmd(string name, Action change)
     {
         Layer L = doc.Current;
