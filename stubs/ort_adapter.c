@@ -4,9 +4,9 @@
  *
  * Built as an ELF shared object named onnxruntime.dll and put beside
  * PhotoEditor.exe, next to the real Linux libonnxruntime.so (NuGet package
- * Microsoft.ML.OnnxRuntime 1.20.1, runtimes/linux-x64/native/). src/Ort.cs loads
- * it through LoadLibraryW/GetProcAddress, calls OrtGetApiBase()->GetApi(17) and
- * then calls the C API by slot index.
+ * Microsoft.ML.OnnxRuntime 1.20.1, runtimes/linux-x64 or linux-arm64/native/).
+ * src/Ort.cs loads it through LoadLibraryW/GetProcAddress, calls
+ * OrtGetApiBase()->GetApi(17) and then calls the C API by slot index.
  *
  * The only difference between the two builds that matters to Ort.cs is
  * ORTCHAR_T: wchar_t (UTF-16) on Windows, char (UTF-8) on Linux. Of the API
