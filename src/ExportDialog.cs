@@ -22,6 +22,7 @@ class ExportDialog : DlgBase {
     private byte[] lastBytes;
     private ExportOpts lastOpts;
     private long pngBase = -1;
+    private int pngBaseW;
     private Color backColor = Color.White;
     private Timer deb;
     public string SavedPath;
@@ -174,9 +175,9 @@ class ExportDialog : DlgBase {
                 int w, h;
                 byte[] data = Exporter.Encode(doc, o, out w, out h);
                 long baseSz = -1;
-                // The lossless PNG reference size is encoded only once, on the first non-PNG
-                // estimate, and then cached in pngBase.
-                if (pngBase < 0 && o.Format != 0) {
+                // The lossless PNG reference size is encoded on the first non-PNG estimate at each
+                // maximum width, and then cached in pngBase.
+                if ((pngBase < 0 || pngBaseW != o.MaxWidth) && o.Format != 0) {
                     ExportOpts p = new ExportOpts { Format = 0, MaxWidth = o.MaxWidth };
                     int pw, ph;
                     baseSz = Exporter.Encode(doc, p, out pw, out ph).LongLength;
@@ -185,7 +186,7 @@ class ExportDialog : DlgBase {
                 BeginInvoke(new Action(delegate {
                     if (myVer != ver) return;
                     lastBytes = data; lastOpts = o;
-                    if (baseSz >= 0) pngBase = baseSz;
+                    if (baseSz >= 0) { pngBase = baseSz; pngBaseW = o.MaxWidth; }
                     sizeLbl.Text = "Dimensione del file: " + FmtSize(data.LongLength) + "   (" + w + " x " + h + " px)";
                     // Saving percent uses integer division. For example, 30000 bytes against a
                     // 120000-byte PNG gives 100 - 25 = 75%. A result larger than the PNG shows 0%.

@@ -415,19 +415,19 @@ partial class PhotoEditor : Form
         int idx = doc.Cur; Layer up = doc.Layers[idx], low = doc.Layers[idx - 1];
         // Every property reset below is saved, so undo can restore the same Layer object in place.
         int[] oldPx = low.Px; int oldOp = low.Opacity; int oldBl = low.Blend; bool oldVis = low.Visible;
-        byte[] oldMask = low.Mask; bool oldMaskOn = low.MaskOn; LinkedSrc oldLink = low.Linked;
+        byte[] oldMask = low.Mask; bool oldMaskOn = low.MaskOn; LinkedSrc oldLink = low.Linked; ShadowFx oldDrop = low.Drop, oldInner = low.Inner;
         Layer m = MergeTwo(low, up);
-        // Opacity 100, blend 0 and visible, because the merged pixels already contain those
-        // effects.
-        low.Px = m.Px; low.Mask = null; low.EditMask = false; low.Linked = null; low.Opacity = 100; low.Blend = 0; low.Visible = true; low.Touch();
+        // Opacity 100, blend 0, visible and no shadows, because the merged pixels already contain
+        // those effects.
+        low.Px = m.Px; low.Mask = null; low.EditMask = false; low.Linked = null; low.Opacity = 100; low.Blend = 0; low.Visible = true; low.Drop = low.Inner = null; low.Touch();
         doc.Layers.RemoveAt(idx); doc.Cur = idx - 1; doc.Compose();
         Push("Unisci livelli", () =>
         {
-            low.Px = oldPx; low.Opacity = oldOp; low.Blend = oldBl; low.Visible = oldVis; low.Mask = oldMask; low.MaskOn = oldMaskOn; low.Linked = oldLink; low.Touch();
+            low.Px = oldPx; low.Opacity = oldOp; low.Blend = oldBl; low.Visible = oldVis; low.Mask = oldMask; low.MaskOn = oldMaskOn; low.Linked = oldLink; low.Drop = oldDrop; low.Inner = oldInner; low.Touch();
             doc.Layers.Insert(idx, up); doc.Cur = idx; doc.Compose(); AfterHistory(null);
         }, () =>
         {
-            low.Px = m.Px; low.Mask = null; low.EditMask = false; low.Linked = null; low.Opacity = 100; low.Blend = 0; low.Visible = true; low.Touch();
+            low.Px = m.Px; low.Mask = null; low.EditMask = false; low.Linked = null; low.Opacity = 100; low.Blend = 0; low.Visible = true; low.Drop = low.Inner = null; low.Touch();
             doc.Layers.Remove(up); doc.Cur = idx - 1; doc.Compose(); AfterHistory(null);
         });
     }

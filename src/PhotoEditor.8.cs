@@ -232,6 +232,18 @@ partial class PhotoEditor : Form
         return base.ProcessCmdKey(ref msg, k);
     }
 
+    // Under Mono a NumericUpDown is a container control whose own ProcessCmdKey runs the menu
+    // shortcuts before the key reaches the form, so in this window its boxes hand the key to the
+    // form's rule above first.
+    internal class NumBox : NumericUpDown
+    {
+        protected override bool ProcessCmdKey(ref Message msg, Keys k)
+        {
+            PhotoEditor f = FindForm() as PhotoEditor;
+            return f != null ? f.ProcessCmdKey(ref msg, k) : base.ProcessCmdKey(ref msg, k);
+        }
+    }
+
     /// <summary>
     /// Walks down nested containers to the innermost focused control, because ActiveControl may
     /// only be a panel or user control.

@@ -319,9 +319,9 @@ internal partial class PhotoEditor
     {
         byte[] m = new byte[W * H];
         int target = px[sy * W + sx];
-        // Tolerance is a percentage mapped onto 0–255, so 50 becomes 127. The comparison uses the
-        // largest single-channel difference, alpha included.
-        int tolv = (int)(tolPct * 2.55);
+        // Tolerance is a percentage mapped onto 0–255, so 50 becomes 127 and 100 becomes 255. The
+        // comparison uses the largest single-channel difference, alpha included.
+        int tolv = tolPct * 255 / 100;
         if (!contig)
         {
             for (int i = 0; i < px.Length; i++) if (Similar(px[i], target, tolv)) m[i] = 255;

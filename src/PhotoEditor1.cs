@@ -32,11 +32,11 @@ internal partial class PhotoEditor : Form
         // Either the slider or the number box sets the value, and SyncBrushUi mirrors it to the
         // other. The uiSet guard stops the echo.
         sSize.ValueChanged += (s, e2) => { if (!uiSet) { bSize = sSize.Value; SyncBrushUi(); cv.Invalidate(); } };
-        nSize.ValueChanged += (s, e2) => { if (!uiSet) { bSize = (float)nSize.Value; SyncBrushUi(); cv.Invalidate(); } };
+        nSize.ValueChanged += (s, e2) => { if (!uiSet) { bSize = (float)nSize.Value; SyncBrushUi(); cv.Invalidate(); Cfg.Set("BrushSize", (int)bSize); } };
         sHard.ValueChanged += (s, e2) => { if (!uiSet) { bHard = sHard.Value / 100f; SyncBrushUi(); cv.Invalidate(); } };
-        nHard.ValueChanged += (s, e2) => { if (!uiSet) { bHard = (float)nHard.Value / 100f; SyncBrushUi(); cv.Invalidate(); } };
-        // Opacity and tolerance are saved on every change, while size and hardness are saved only
-        // when a drag ends or the field is left.
+        nHard.ValueChanged += (s, e2) => { if (!uiSet) { bHard = (float)nHard.Value / 100f; SyncBrushUi(); cv.Invalidate(); Cfg.Set("BrushHard", (int)(bHard * 100)); } };
+        // Opacity and tolerance are saved on every change, and so are size and hardness taken by
+        // their boxes, while their sliders save them only when a drag ends.
         sOpac.ValueChanged += (s, e2) => { if (!uiSet) { bOpac = sOpac.Value; SyncBrushUi(); Cfg.Set("BrushOpac", bOpac); } };
         nOpac.ValueChanged += (s, e2) => { if (!uiSet) { bOpac = (int)nOpac.Value; SyncBrushUi(); Cfg.Set("BrushOpac", bOpac); } };
         sTol.ValueChanged += (s, e2) => { if (!uiSet) { tol = sTol.Value; SyncBrushUi(); Cfg.Set("Tolerance", tol); } };
@@ -46,8 +46,6 @@ internal partial class PhotoEditor : Form
         sSize.DragEnd += (s, e2) => Cfg.Set("BrushSize", (int)bSize);
         // Hardness is stored as an integer percent, so 0.7 becomes 70.
         sHard.DragEnd += (s, e2) => Cfg.Set("BrushHard", (int)(bHard * 100));
-        nSize.Leave += (s, e2) => Cfg.Set("BrushSize", (int)bSize);
-        nHard.Leave += (s, e2) => Cfg.Set("BrushHard", (int)(bHard * 100));
         chkAlign = new CheckBox { Text = "Allineato", Top = TPen, Width = 90, Checked = true, ForeColor = Th.Text, Visible = false };
         // Changing alignment drops the stored clone offset, so the next stroke sets it up again.
         chkAlign.CheckedChanged += (s, e2) => { cloneAligned = chkAlign.Checked; cloneOffsetSet = false; };
@@ -370,8 +368,7 @@ internal partial class PhotoEditor : Form
             if (doc == null || doc.Current == null || layerOp.Value == opOld) return;
             Layer L = doc.Current;
             int nv = layerOp.Value;
-            doc.Current.Opacity = opOld;
-            Push("Opacità del livello", () => { L.Opacity = opOld; }, () => { L.Opacity = nv; });
+            Push("Opacità del livello", () => { L.Opacity = opOld; doc.Compose(); }, () => { L.Opacity = nv; doc.Compose(); });
         };
         layerBlend.SelectedIndexChanged += (s, e) =>
         {
@@ -385,7 +382,7 @@ internal partial class PhotoEditor : Form
             L.Blend = nv;
             doc.Compose();
             cv.Invalidate();
-            Push("Metodo di fusione", () => { L.Blend = ov; }, () => { L.Blend = nv; });
+            Push("Metodo di fusione", () => { L.Blend = ov; doc.Compose(); }, () => { L.Blend = nv; doc.Compose(); });
         };
         rightPanel.Resize += (s, e) => PlaceHexBtn();
     }

@@ -18,7 +18,7 @@ class RefineDialog : DlgBase {
         int[] min = { -50, 0, 0, 0 }, max = { 50, 20, 50, 100 };
         for (int i = 0; i < 4; i++) {
             Controls.Add(UI.Lbl(names[i], 16, 14 + i * 52, 240, Th.Dim));
-            NumericUpDown n = v[i] = UI.Num(268, 10 + i * 52, 86, min[i], max[i], 0); n.TextAlign = HorizontalAlignment.Right; Controls.Add(n);
+            NumericUpDown n = v[i] = UI.Num(268, 10 + i * 52, 86, min[i], max[i], 0); Controls.Add(n);
             Slim s = new Slim { Min = min[i], Max = max[i], Default = 0, Left = 8, Top = 34 + i * 52, Width = 345, BackColor = Th.Bg1 };
             Controls.Add(s);
             // The slider only moves the box; the box syncs the slider back and previews once.

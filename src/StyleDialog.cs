@@ -43,7 +43,7 @@ class StyleDialog : DlgBase {
     }
     void Row(int x, int y, string name, int min, int max, int val, Action<int> set) {
         Controls.Add(UI.Lbl(name, x + 8, y + 4, 180, Th.Dim));
-        NumericUpDown n = UI.Num(x + 208, y, 76, min, max, val); n.TextAlign = HorizontalAlignment.Right; Controls.Add(n);
+        NumericUpDown n = UI.Num(x + 208, y, 76, min, max, val); Controls.Add(n);
         Slim s = new Slim { Min = min, Max = max, Default = val, Left = x, Top = y + 24, Width = 292, BackColor = Th.Bg1 };
         s.SetSilently(val); Controls.Add(s);
         // The slider only moves the box; the box syncs the slider back and previews once.

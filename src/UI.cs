@@ -133,7 +133,7 @@ internal static class UI
 
     public static NumericUpDown Num(int x, int y, int w, decimal min, decimal max, decimal val, int dec = 0)
     {
-        NumericUpDown n = new NumericUpDown();
+        NumericUpDown n = new PhotoEditor.NumBox();
         n.Left = x; n.Top = y; n.Width = w; n.Minimum = min; n.Maximum = max;
         // Minimum and Maximum are set first and val is clamped, because NumericUpDown throws when
         // Value falls outside its range.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -112,14 +113,25 @@ public class FileEditSelectTests
         using (var w = new Win(Win.Png("exp.png", 64, 48, (x, y) => Color.FromArgb(255, x * 4, y * 5, 90))))
         {
             string size = null;
+            var png = new List<string>();
             Win.OnDialog<ExportDialog>(d =>
             {
                 Win.Ctl<ComboBox>(d, 0).SelectedIndex = 1;
-                for (int i = 0; i < 400 && (size == null || !size.StartsWith("Dimensione")); i++) { Win.Pump(2); size = d.Controls.OfType<Label>().Select(l => l.Text).FirstOrDefault(t => t.StartsWith("Dimensione") || t.StartsWith("Errore")); }
+                // The lossless PNG compared with is the one of the width asked for.
+                foreach (int maxW in new[] { 32, 0 })
+                {
+                    Win.Ctl<NumericUpDown>(d, 0).Value = maxW;
+                    size = null;
+                    for (int i = 0; i < 400 && (size == null || !size.StartsWith("Dimensione")); i++) { Win.Pump(2); size = d.Controls.OfType<Label>().Select(l => l.Text).FirstOrDefault(t => t.StartsWith("Dimensione") || t.StartsWith("Errore")); }
+                    png.Add(d.Controls.OfType<Label>().Select(l => l.Text).First(t => t.StartsWith("Un PNG")));
+                }
             }, DialogResult.Cancel);
             w.Menu("File", "Esporta per il web...");
             Assert.StartsWith("Dimensione del file", size);
             Assert.Contains("64 x 48", size);
+            int pw, ph;
+            for (int i = 0; i < 2; i++)
+                Assert.StartsWith("Un PNG senza perdita sarebbe " + ExportDialog.FmtSize(Exporter.Encode(w.Doc, new ExportOpts { MaxWidth = 32 * (1 - i) }, out pw, out ph).LongLength) + " ", png[i]);
         }
     }
 
@@ -191,13 +203,17 @@ public class FileEditSelectTests
             w.Menu("Selezione", "Seleziona tutto");
             Assert.True(w.Doc.Sel.All(b => b == 255));
             w.Menu("Selezione", "Inverti selezione");
-            Assert.True(w.Doc.Sel.All(b => b == 0));
+            Assert.Null(w.Doc.Sel);
+            w.Menu("Selezione", "Inverti selezione");
+            Assert.True(w.Doc.Sel.All(b => b == 255));
             w.Menu("Selezione", "Deseleziona");
             Assert.Null(w.Doc.Sel);
             w.Call("SelChange", w.Doc.PolyMask(new[] { new PointF(10, 10), new PointF(20, 10), new PointF(20, 20), new PointF(10, 20) }), 0, "t");
             byte[] before = (byte[])w.Doc.Sel.Clone();
-            Win.OnDialog<RefineDialog>(d => { Win.Ctl<NumericUpDown>(d, 0).Value = 3; Win.Ctl<ComboBox>(d, 0).SelectedIndex = 2; Win.Ctl<CheckBox>(d, 0).Checked = true; });
+            bool shown = false;
+            Win.OnDialog<RefineDialog>(d => { shown = Win.ShowsDigits(Win.Ctl<NumericUpDown>(d, 0)); Win.Ctl<NumericUpDown>(d, 0).Value = 3; Win.Ctl<ComboBox>(d, 0).SelectedIndex = 2; Win.Ctl<CheckBox>(d, 0).Checked = true; });
             w.Menu("Selezione", "Seleziona e maschera...");
+            Assert.True(shown);
             Assert.Equal(2, w.Doc.Layers.Count);
             Assert.Equal(Img.RefineMask(before, 30, 30, 3, 0, 0, 0), w.L.Mask);
             Assert.Equal(before, w.Doc.Sel);

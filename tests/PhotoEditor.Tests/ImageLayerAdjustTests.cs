@@ -90,6 +90,8 @@ public class ImageLayerAdjustTests
             Assert.Equal("Quadrato", w.L.Name);
             w.Menu("Modifica", "Annulla");
             Assert.Equal("Livello 2", w.L.Name);
+            // The blend mode from the layers panel, undone and redone on the canvas too.
+            w.UndoRedo(() => w.Get<ComboBox>("layerBlend").SelectedIndex = 1);
             w.Menu("Livello", "Blocca / sblocca pixel trasparenti");
             Assert.True(w.L.LockAlpha);
             w.Menu("Modifica", "Annulla");
@@ -121,8 +123,10 @@ public class ImageLayerAdjustTests
         {
             w.Menu("Livello", "Stile del livello", "Copia effetti");
             Assert.Equal("Questo livello non ha effetti da copiare.", w.Status);
-            Win.OnDialog<StyleDialog>(d => { Win.Ctl<CheckBox>(d, 0).Checked = true; Win.Ctl<NumericUpDown>(d, 2).Value = 8; });
+            bool shown = false;
+            Win.OnDialog<StyleDialog>(d => { shown = Win.ShowsDigits(Win.Ctl<NumericUpDown>(d, 1)); Win.Ctl<CheckBox>(d, 0).Checked = true; Win.Ctl<NumericUpDown>(d, 2).Value = 8; });
             w.UndoRedo(() => w.Menu("Livello", "Stile del livello", "Ombra esterna e interna..."));
+            Assert.True(shown);
             Assert.True(w.L.Drop.On);
             Assert.Equal(8, w.L.Drop.Dist);
             w.Menu("Livello", "Stile del livello", "Copia effetti");
@@ -175,10 +179,16 @@ public class ImageLayerAdjustTests
     {
         using (var w = TwoLayers())
         {
+            // An inner shadow on the lower layer is in the merged pixels once, not twice.
+            w.Call("SelectLayer", 0);
+            Win.OnDialog<StyleDialog>(d => Win.Ctl<CheckBox>(d, 1).Checked = true);
+            w.Menu("Livello", "Stile del livello", "Ombra esterna e interna...");
+            w.Call("SelectLayer", 1);
             int[] comp = (int[])w.Doc.Comp.Clone();
             w.UndoRedo(() => w.Menu("Livello", "Unisci con il livello sotto"));
             Assert.Single(w.Doc.Layers);
             Assert.Equal(comp, w.L.Px);
+            Assert.Equal(comp, w.Doc.Comp);
             w.Menu("Livello", "Unisci con il livello sotto");
             Assert.Equal("Non c'è un livello sotto.", w.Status);
             w.Menu("Modifica", "Annulla");

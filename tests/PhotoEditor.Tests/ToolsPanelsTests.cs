@@ -45,6 +45,12 @@ public class ToolsPanelsTests
             w.L.Px[0] = Color.FromArgb(255, 0, 0, 200).ToArgb();
             w.Drag(MouseButtons.Left, P(30, 20));
             Assert.Equal(255, w.Doc.Sel[0]);
+            // At tolerance 100 the wand takes every colour, white next to blue too.
+            w.L.Px[0] = Color.White.ToArgb();
+            w.Get<NumericUpDown>("nTol").Value = 100;
+            w.Drag(MouseButtons.Left, P(30, 20));
+            Assert.True(w.Doc.Sel.All(b => b == 255));
+            w.Get<NumericUpDown>("nTol").Value = 32;
         }
     }
 
@@ -81,6 +87,11 @@ public class ToolsPanelsTests
             float s0 = w.Get<float>("bSize");
             w.Drag(MouseButtons.Right, P(10, 10), P(30, 10));
             Assert.True(w.Get<float>("bSize") > s0);
+            // Delete typed into a box of the options bar is left to the box, not run on the image.
+            w.Menu("Selezione", "Seleziona tutto");
+            string state = w.State();
+            Assert.False(Win.KeyIn(w.Get<NumericUpDown>("nSize").Controls.OfType<TextBox>().Single(), Keys.Delete));
+            Assert.Equal(state, w.State());
         }
     }
 
@@ -185,8 +196,12 @@ public class ToolsPanelsTests
             Assert.Equal("Sfondo", w.Doc.Layers[1].Name);
             Assert.Equal(1, w.Doc.Cur);
 
-            w.Get<Slim>("layerOp").Value = 40;
-            Assert.Equal(40, w.L.Opacity);
+            // The opacity slider pressed at 100, dragged to 45 and released: one history step.
+            var op = w.Get<Slim>("layerOp");
+            Action<string, int> slide = (name, v) => typeof(Control).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(op, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 8 + (int)Math.Round((op.Width - 16) * v / 100.0), 10, 0) });
+            w.UndoRedo(() => { slide("OnMouseDown", 100); slide("OnMouseMove", 45); slide("OnMouseUp", 45); Win.Pump(2); });
+            Assert.Equal(new object[] { 45, 45, "45%" }, new object[] { w.L.Opacity, op.Value, w.Get<Label>("layerOpLbl").Text });
             w.Get<ComboBox>("layerBlend").SelectedIndex = 1;
             Assert.Equal(1, w.L.Blend);
             w.Get<CheckBox>("lockChk").Checked = true;
@@ -257,6 +272,7 @@ public class ToolsPanelsTests
             w.Key(Keys.B);
             w.Set("bSize", 10f);
             w.Drag(MouseButtons.Right, P(10, 10), P(30, 12));
+            Win.Type(w.Get<NumericUpDown>("nHard"), "ctrl+a 4 2 Tab");
             w.Get<Panel>("rightPanel").Width = 400;
             typeof(Splitter).GetMethod("OnSplitterMoved", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(w.F.Controls.OfType<Splitter>().Single(), new object[] { new SplitterEventArgs(0, 0, 0, 0) });
@@ -269,6 +285,7 @@ public class ToolsPanelsTests
             Assert.Equal(55, w.Get<int>("bOpac"));
             Assert.Equal(21, w.Get<int>("tol"));
             Assert.True(w.Get<float>("bSize") > 10);
+            Assert.Equal(0.42f, w.Get<float>("bHard"), 3);
             Assert.Equal(400, w.Get<Panel>("rightPanel").Width);
             int[] exp = null;
             Win.OnDialog<ExportDialog>(d => exp = new[] { Win.Ctl<ComboBox>(d, 0).SelectedIndex, (int)Win.Ctl<NumericUpDown>(d, 0).Value }, DialogResult.Cancel);

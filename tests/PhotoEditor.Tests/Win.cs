@@ -72,12 +72,45 @@ sealed class Win : IDisposable
         Call("CvMouseUp", null, ev(pts[pts.Length - 1]));
     }
 
+    static void X(string a) { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", a) { UseShellExecute = false }).WaitForExit(); }
+
     // Holds a key down on the X server (as Native.KeyDown reads it) while act runs.
     public static void Hold(string key, Action act)
     {
-        Func<string, System.Diagnostics.Process> x = a => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", a) { UseShellExecute = false });
-        x("keydown " + key).WaitForExit();
-        try { Pump(2); act(); } finally { x("keyup " + key).WaitForExit(); Pump(2); }
+        X("keydown " + key);
+        try { Pump(2); act(); } finally { X("keyup " + key); Pump(2); }
+    }
+
+    // Clicks into a box on the X server and presses keys there as a user types, e.g. "ctrl+a 4 2 Tab".
+    public static void Type(Control c, string keys)
+    {
+        Point p = c.PointToScreen(new Point(c.Width / 4, c.Height / 2));
+        X("mousemove " + p.X + " " + p.Y + " click 1"); Pump(10);
+        X("key --delay 30 " + keys); Pump(20);
+    }
+
+    // A key pressed in c as the program's message loop hands it on: first to
+    // PreProcessControlMessage, which runs the shortcuts; true when they took it.
+    public static bool KeyIn(Control c, Keys k)
+    {
+        c.Focus(); Pump(2);
+        Message m = Message.Create(c.Handle, 0x100, (IntPtr)(int)k, IntPtr.Zero);
+        bool taken = c.PreProcessControlMessage(ref m) == PreProcessControlState.MessageProcessed;
+        Pump(2);
+        return taken;
+    }
+
+    // Whether the screen shows light pixels, i.e. digits, in the left half of a number box.
+    public static bool ShowsDigits(NumericUpDown n)
+    {
+        Pump(10);
+        TextBox tb = n.Controls.OfType<TextBox>().Single();
+        using (var b = new Bitmap(tb.Width / 2, tb.Height))
+        using (Graphics g = Graphics.FromImage(b))
+        {
+            g.CopyFromScreen(tb.PointToScreen(Point.Empty), Point.Empty, b.Size);
+            return Enumerable.Range(0, b.Width * b.Height).Any(i => b.GetPixel(i % b.Width, i / b.Width).GetBrightness() > 0.6);
+        }
     }
 
     // Answers the next modal form of type T (a dialog, or a message box when T is Form) with
@@ -96,12 +129,13 @@ sealed class Win : IDisposable
         t.Start();
     }
 
-    // Everything undo has to bring back: size, layers with their settings, pixels and masks.
+    // Everything undo has to bring back: size, the composite shown, layers with their settings,
+    // pixels and masks.
     public string State()
     {
         Func<Array, string> h = a => a == null ? "-" : Convert.ToBase64String(System.Security.Cryptography.MD5.Create().ComputeHash(
             a is int[] ? ((int[])a).SelectMany(BitConverter.GetBytes).ToArray() : (byte[])a));
-        return Doc.W + "x" + Doc.H + " " + Doc.Cur + string.Concat(Doc.Layers.Select(L => "|" + L.Name + L.Opacity + L.Blend + L.Visible + L.LockAlpha + L.MaskOn
+        return Doc.W + "x" + Doc.H + " " + Doc.Cur + h(Doc.Comp) + string.Concat(Doc.Layers.Select(L => "|" + L.Name + L.Opacity + L.Blend + L.Visible + L.LockAlpha + L.MaskOn
             + (L.Drop != null && L.Drop.On) + (L.Inner != null && L.Inner.On) + (L.Linked != null) + h(L.Px) + h(L.Mask)));
     }
 
