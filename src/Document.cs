@@ -797,13 +797,12 @@ class Document : IDisposable
         Sel = any ? o : null;
     }
 
-    // Like ApplySel, an empty result deselects.
+    // Through ApplySel, so an empty result deselects.
     public void InvertSel()
     {
         byte[] o = new byte[W * H];
-        bool any = false;
-        for (int i = 0; i < o.Length; i++) { o[i] = (byte)(255 - (Sel != null ? Sel[i] : 0)); any |= o[i] != 0; }
-        Sel = any ? o : null;
+        for (int i = 0; i < o.Length; i++) o[i] = (byte)(255 - (Sel != null ? Sel[i] : 0));
+        ApplySel(o, 0);
     }
 
     // The polygon filled with anti-aliasing, its corners on pixel edges.
