@@ -104,7 +104,6 @@ class AdjustDialog : DlgBase {
             nu[i] = UI.Num(268, 10 + i * 52, 86, (decimal)p[i].Min, (decimal)p[i].Max, (decimal)p[i].Val, p[i].Dec);
             // One step is the smallest shown decimal, e.g. 0.01 for Dec 2.
             nu[i].Increment = (decimal)(1 / m);
-            nu[i].TextAlign = HorizontalAlignment.Right;
             Controls.Add(nu[i]);
             // Curved sliders span 0..GS. Linear ones span Min..Max scaled to integers by 10^Dec.
             sl[i] = new Slim { Min = curve ? 0 : (int)Math.Round(p[i].Min * m), Max = curve ? GS : (int)Math.Round(p[i].Max * m), Default = Pos(i, p[i].Val),

@@ -214,7 +214,9 @@ public class ImageLayerAdjustTests
                 Assert.Equal(outside, w.L.Px[10 * 40 + 30]);
                 w.Menu("Modifica", "Annulla");
             };
-            run("Regola", "Luminosità / Contrasto...", d => Win.Ctl<NumericUpDown>(d, 0).Value = 40);
+            bool shown = false;
+            run("Regola", "Luminosità / Contrasto...", d => { Win.Ctl<NumericUpDown>(d, 0).Value = 40; shown = Win.ShowsDigits(Win.Ctl<NumericUpDown>(d, 0)); });
+            Assert.True(shown);
             run("Regola", "Tonalità / Saturazione...", d => Win.Ctl<NumericUpDown>(d, 0).Value = 90);
             run("Filtro", "Sfocatura gaussiana...", d => Win.Ctl<NumericUpDown>(d, 0).Value = 4);
             run("Filtro", "Maschera di nitidezza...", d => Win.Ctl<NumericUpDown>(d, 0).Value = 5);
