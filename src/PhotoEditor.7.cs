@@ -431,7 +431,7 @@ internal partial class PhotoEditor : Form {
             else {
                 // Cancel restores only the rows of the work rectangle that the preview touched.
                 for (int y = r.Top; y < r.Bottom; y++) Array.Copy(orig, y * W + r.X, L.Px, y * W + r.X, r.Width);
-                L.Touch(); d.Compose(r); cv.Invalidate();
+                L.Touch(); d.Compose(r); cv.Invalidate(); layersCtl.Invalidate();
             }
         }
     }

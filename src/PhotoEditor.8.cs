@@ -111,6 +111,7 @@ partial class PhotoEditor : Form
                 L.Touch();
                 d.Compose(r);
                 cv.Invalidate();
+                layersCtl.Invalidate();
             }
         }
     }

@@ -48,7 +48,7 @@ public class DialogTests
         }
     }
 
-    static void Move(LevelsBar b, Action<LevelsBar> set)
+    internal static void Move(LevelsBar b, Action<LevelsBar> set)
     {
         set(b);
         ((EventHandler)typeof(LevelsBar).GetField("Changed", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(b))(b, EventArgs.Empty);

@@ -228,6 +228,16 @@ public class ImageLayerAdjustTests
                 Assert.Equal(outside, w.L.Px[10 * 40 + 30]);
                 w.Menu("Modifica", "Annulla");
             }
+            Action<Action> cancel = open =>
+            {
+                int[] before = (int[])w.L.Px.Clone();
+                open();
+                Win.Pump();
+                Assert.Equal(before, w.L.Px);
+                Assert.Equal(w.L.Ver, w.L.ThumbVer);
+            };
+            cancel(() => { Win.OnDialog<AdjustDialog>(d => Win.Ctl<NumericUpDown>(d, 0).Value = 85, DialogResult.Cancel); w.Menu("Regola", "Luminosità / Contrasto..."); });
+            cancel(() => { Win.OnDialog<LevelsDialog>(d => DialogTests.Move(Win.Ctl<LevelsBar>(d), b => b.Hi = 100), DialogResult.Cancel); w.Menu("Regola", "Livelli..."); });
             Win.OnDialog<LevelsDialog>(d => { var bar = Win.Ctl<LevelsBar>(d); bar.Lo = 120; d.Model.InB[0] = 120; });
             w.UndoRedo(() => w.Menu("Regola", "Livelli..."));
             Assert.Equal(157, Color.FromArgb(w.L.Px[12 * 40 + 11]).R);
