@@ -26,12 +26,14 @@ static partial class Cfg
 					dict[line.Substring(0, j).Trim()] = v;
 			}
 		}
-		catch { }
+		catch { unread = true; }
 		return dict;
 	}
 
 	public static void Save(Dictionary<string, int> dict)
 	{
+		// A file that could not be read is not written over with what was loaded without it.
+		if (unread) return;
 		try { File.WriteAllLines(CfgPath(), dict.Select(kv => kv.Key + "=" + kv.Value).ToArray()); }
 		catch { }
 	}

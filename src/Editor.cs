@@ -76,7 +76,7 @@ internal static class PdfVec {
     // Task.Run keeps the blocking WinRT waits off the WinForms thread. The AggregateException and
     // reflection wrappers are peeled off, so callers see the real WinRT error message.
     try { return System.Threading.Tasks.Task.Run(f).Result; }
-    catch (AggregateException ae) { Exception ex = ae.InnerException; while (ex is System.Reflection.TargetInvocationException && ex.InnerException != null) ex = ex.InnerException; throw ex; }
+    catch (AggregateException ae) { Exception ex = ae.InnerException; while ((ex is System.Reflection.TargetInvocationException || ex is AggregateException) && ex.InnerException != null) ex = ex.InnerException; throw ex; }
   }
   public static SizeF PageSize(string path) { return OnPool(() => { PageInfo info = OpenPage(path, 0); try { return new SizeF((float)info.W, (float)info.H); } finally { Close(info); } }); }
   public static int PageCount(string path) {

@@ -206,7 +206,7 @@ static class FileIO
     }
 
     // Legge l'immagine in un bitmap 32bpp ARGB e applica l'orientamento EXIF (tag 0x0112)
-    // per rotazioni di 90/180/270 gradi e ribaltamenti orizzontali o verticali.
+    // per rotazioni di 90/180/270 gradi, ribaltamenti orizzontali o verticali e trasposizioni.
     static Bitmap LoadBitmap(string path)
     {
         // From the file, not a stream: Mono's libgdiplus reads EXIF tags only from files.
@@ -225,6 +225,8 @@ static class FileIO
                                      : ori == 8 ? RotateFlipType.Rotate270FlipNone
                                      : ori == 2 ? RotateFlipType.RotateNoneFlipX
                                      : ori == 4 ? RotateFlipType.RotateNoneFlipY
+                                     : ori == 5 ? RotateFlipType.Rotate90FlipX
+                                     : ori == 7 ? RotateFlipType.Rotate270FlipX
                                      : RotateFlipType.RotateNoneFlipNone;
                     if (t != RotateFlipType.RotateNoneFlipNone) bmp.RotateFlip(t);
                 }

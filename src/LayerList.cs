@@ -90,7 +90,7 @@ class LayerList : Control {
                 using (var pen = new Pen(Th.Dim, 1.5f)) g.DrawArc(pen, px + 1.5f, pyy - 6, 7, 8, 180, 180);
                 using (var b = new SolidBrush(Th.Dim)) g.FillRectangle(b, px, pyy, 10, 8);
             }
-            if (L.HasFx) TextRenderer.DrawText(g, "fx", new Font("Segoe UI", 8, FontStyle.Bold | FontStyle.Italic),
+            if (L.HasFx) using (var fxFont = new Font("Segoe UI", 8, FontStyle.Bold | FontStyle.Italic)) TextRenderer.DrawText(g, "fx", fxFont,
                 new Rectangle(Width - 26, y + 14, 22, 16), Th.Accent, TextFormatFlags.NoPadding);
             TextRenderer.DrawText(g, L.Opacity + "%" + (L.Blend != 0 ? "  " + BlendModes.Names[L.Blend] : ""), Th.F8,
                 new Rectangle(tx, y + 24, Width - tx - 6, 16), Th.Dim, TextFormatFlags.NoPadding);

@@ -43,13 +43,15 @@ internal static class Th
 internal static partial class Cfg
 {
     private static Dictionary<string, string> data;
+    // Set when the settings file exists but could not be read; the file is then not written over.
+    private static bool unread;
     private static string Dir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NicePhotoEditor"); } }
     private static string FilePath { get { return Path.Combine(Dir, "settings.ini"); } }
 
     private static void Ensure()
     {
-        // Loaded once, on first use. If reading fails the dictionary stays empty and the file is
-        // not read again this session.
+        // Loaded once, on first use. If reading fails the dictionary stays empty, the file is
+        // not read again this session and unread keeps Set from writing over it.
         if (data != null) return;
         data = new Dictionary<string, string>();
         try
@@ -63,7 +65,7 @@ internal static partial class Cfg
                     if (i > 0) data[line.Substring(0, i).Trim()] = line.Substring(i + 1).Trim();
                 }
         }
-        catch { }
+        catch { unread = true; }
     }
     /// <summary>
     /// A missing key or an unparsable value both give def.
@@ -72,9 +74,10 @@ internal static partial class Cfg
     public static string GetStr(string key, string def) { Ensure(); string v; return data.TryGetValue(key, out v) ? v : def; }
     public static void Set(string key, string value)
     {
-        // Every Set rewrites the whole file. Write errors are swallowed, but the in-memory value
-        // still holds for the session.
+        // Every Set rewrites the whole file, unless it could not be read. Write errors are
+        // swallowed, but the in-memory value still holds for the session.
         Ensure(); data[key] = value;
+        if (unread) return;
         try
         {
             Directory.CreateDirectory(Dir);

@@ -76,7 +76,7 @@ partial class PhotoEditor
     void DrawEmpty(Graphics g)
     {
         string t = "Trascina qui un'immagine\r\noppure usa File > Nuovo / Apri";
-        TextRenderer.DrawText(g, t, new Font("Segoe UI", 13), cv.ClientRectangle, Th.Dim, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+        using (var f = new Font("Segoe UI", 13)) TextRenderer.DrawText(g, t, f, cv.ClientRectangle, Th.Dim, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
     }
     void DrawAnts(Graphics g)
     {

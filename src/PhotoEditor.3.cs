@@ -76,7 +76,8 @@ internal partial class PhotoEditor : Form
             var a = p.Nodes[i];
             var b = p.Nodes[(i + 1) % n];
             res.Add(a.P);
-            if (a.HasOut || b.HasIn)
+            // An open path has no segment from its last node back to the first.
+            if ((a.HasOut || b.HasIn) && (p.Closed || i < n - 1))
             {
                 // The sample count comes from half the sum of chord and handle lengths, held to
                 // 8..200. For example, a chord of 100 with handles of 30 and 30 gives 80 steps.

@@ -177,7 +177,7 @@ partial class PhotoEditor : Form
         // the size cannot be read.
         f.Controls.Add(UI.Btn("Apri", 150, 132, 100, 30, Th.Accent, () => { res = (int)nw.Value; f.Close(); }, null, null, Th.F9B));
         f.Controls.Add(UI.Btn("Annulla", 258, 132, 100, 30, Th.Bg3, () => f.Close()));
-        f.ShowDialog(this);
+        using (f) f.ShowDialog(this);
         return res;
     }
 

@@ -9,7 +9,7 @@ partial class PhotoEditor : Form
     private async void RemoveObject()
     {
         // SOLO AI: riempimento intelligente dell'area selezionata; il risultato va in un nuovo livello.
-        if (doc == null || doc.Current == null || removing) return;
+        if (doc == null || doc.Current == null || removing || aiBusy) return;
         if (doc.Sel == null)
             { SetStatus("Seleziona l'oggetto da togliere (anche in modo largo, con il lazo o il poligono) e poi usa Rimuovi oggetto."); return; }
         if (!await EnsureAi(true, false, "riempire le aree (rimozione degli oggetti)")) return;

@@ -576,6 +576,8 @@ partial class PhotoEditor
         m.Items.Add("Scegli tutti i punti", null, delegate { WarpSelectAll(); });
         m.Items.Add("Togli la scelta dei punti", null, delegate { wSel.Clear(); cv.Invalidate(); });
         m.Items.Add("Ripristina", null, delegate { WarpReset(); });
+        // Disposed once the menu has closed and its item has run.
+        m.Closed += delegate { BeginInvoke(new Action(m.Dispose)); };
         m.Show(cv, scr);
     }
 

@@ -542,22 +542,23 @@ internal partial class PhotoEditor : Form
         nLkScale = UI.Num(0, 11, 70, 1m, 5000m, 100m, 0);
         lLkRot = UI.Lbl("Rotazione (°)", 0, 14, 100, Th.Dim, Th.F9);
         nLkRot = UI.Num(0, 11, 70, -360m, 360m, 0m, 1);
-        nLkScale.ValueChanged += (s, e) => { if (uiSet || !CurLinked) return; ApplyLinkNumbers(); };
-        nLkRot.ValueChanged += (s, e) => { if (uiSet || !CurLinked) return; ApplyLinkNumbers(); };
+        nLkScale.ValueChanged += (s, e) => { if (uiSet || !CurLinked) return; ApplyLinkNumbers(true); };
+        nLkRot.ValueChanged += (s, e) => { if (uiSet || !CurLinked) return; ApplyLinkNumbers(false); };
         foreach (Control c in new Control[] { lLkScale, nLkScale, lLkRot, nLkRot }) {
             c.Visible = false;
             optPanel.Controls.Add(c);
         }
     }
 
-    private void ApplyLinkNumbers()
+    private void ApplyLinkNumbers(bool scaleBox)
     {
         Layer L = doc.Current;
         LinkedSrc src = L.Linked;
         LinkState before = LS(src);
-        // The control shows a percentage: 100 means scale 1.0.
-        src.Scale = (double)nLkScale.Value / 100d;
-        src.Rot = (double)nLkRot.Value;
+        // Only the box that changed is read, since the other shows its value rounded and clamped.
+        // The scale box shows a percentage: 100 means scale 1.0.
+        if (scaleBox) src.Scale = (double)nLkScale.Value / 100d;
+        else src.Rot = (double)nLkRot.Value;
         LinkState after = LS(src);
         // Position is not taken from the controls, so only scale and rotation are compared.
         if (Math.Abs(before.Scale - after.Scale) + Math.Abs(before.Rot - after.Rot) < 1e-09) return;

@@ -461,8 +461,8 @@ internal partial class PhotoEditor : Form
         // An "rgb" prefix is removed along with its brackets, so "rgb(10, 20, 30)" becomes "10,
         // 20, 30".
         if (t.StartsWith("rgb")) t = t.Substring(3).Trim(new char[] { '(', ')', ' ' });
-        // A comma or a space means a decimal triple; hex text contains neither.
-        if (t.IndexOf(',') >= 0 || t.IndexOf(' ') >= 0)
+        // A comma, a space or a semicolon means a decimal triple; hex text contains none of them.
+        if (t.IndexOf(',') >= 0 || t.IndexOf(' ') >= 0 || t.IndexOf(';') >= 0)
         {
             // RemoveEmptyEntries lets repeated separators such as ", " count as one.
             string[] p = t.Split(new char[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries);

@@ -63,6 +63,12 @@ internal class Slim : Control
         if (!drag) return;
         drag = false; Capture = false; if (DragEnd != null) DragEnd(this, EventArgs.Empty);
     }
+    // Capture lost mid-drag, e.g. to another window, ends the drag as a release does.
+    protected override void OnMouseCaptureChanged(EventArgs e)
+    {
+        base.OnMouseCaptureChanged(e);
+        if (drag && !Capture) OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+    }
     protected override void OnMouseDoubleClick(MouseEventArgs e)
     {
         // A Default below Min turns off double-click reset. DragStart and DragEnd wrap the reset

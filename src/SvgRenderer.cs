@@ -45,6 +45,10 @@ internal partial class SvgRenderer {
     private string par = "xMidYMid meet";
     // stato resa
     private Bitmap bmp; private Graphics g; private int pw, ph;
+    // The viewport in user units (the viewBox, or the intrinsic size without one), against which
+    // percentages of lengths drawn in user space are taken.
+    private double UW => hasVb ? vbW : Width;
+    private double UH => hasVb ? vbH : Height;
     private List<string> warn = new List<string>();
     private string baseDir;
     /// <summary>
@@ -423,11 +427,11 @@ internal partial class SvgRenderer {
         Func<string, string, double, double> num = (nm, def, rf) => {
             string sv = GAttr(gr, nm); if (sv.Length == 0) sv = def;
             // In bounding-box units a value is a fraction: "50%" and "0.5" both give 0.5. A unit
-            // suffix makes double.Parse throw. In user space, percentages are taken against pw/ph.
+            // suffix makes double.Parse throw. In user space, percentages are taken against UW/UH.
             return bbox ? (sv.EndsWith("%") ? double.Parse(sv.TrimEnd('%'), IC) / 100 : double.Parse(sv, IC)) : Len(sv, 0, rf);
         };
         if (gr.LocalName == "linearGradient") {
-            double x1 = num("x1", "0%", pw), y1 = num("y1", "0%", ph), x2 = num("x2", "100%", pw), y2 = num("y2", "0%", ph);
+            double x1 = num("x1", "0%", UW), y1 = num("y1", "0%", UH), x2 = num("x2", "100%", UW), y2 = num("y2", "0%", UH);
             if (Math.Abs(x2 - x1) < 1e-9 && Math.Abs(y2 - y1) < 1e-9) { gm.Dispose(); return new SolidBrush(col(stops[stops.Count - 1])); }
             // GDI+ ripete il gradiente oltre gli estremi, SVG (spread=pad) prolunga i colori finali:
             // allungo l'asse di 4 volte per lato e rimappo gli stop al centro, con i colori estremi ai bordi.
@@ -452,14 +456,14 @@ internal partial class SvgRenderer {
             br.MultiplyTransform(gm, MatrixOrder.Append);
             gm.Dispose(); return br;
         } else {
-            // A percentage r is taken against the normalised diagonal sqrt((pw²+ph²)/2). fx/fy
+            // A percentage r is taken against the normalised diagonal sqrt((UW²+UH²)/2). fx/fy
             // fall back to cx/cy when no gradient in the href chain sets them.
-            double cx = num("cx", "50%", pw), cy = num("cy", "50%", ph), r = num("r", "50%", Math.Sqrt((pw * pw + ph * ph) / 2));
+            double cx = num("cx", "50%", UW), cy = num("cy", "50%", UH), r = num("r", "50%", Math.Sqrt((UW * UW + UH * UH) / 2));
             string fxs = GAttr(gr, "fx"), fys = GAttr(gr, "fy");
-            double fx = fxs.Length > 0 ? num("fx", "50%", pw) : cx, fy = fys.Length > 0 ? num("fy", "50%", ph) : cy;
+            double fx = fxs.Length > 0 ? num("fx", "50%", UW) : cx, fy = fys.Length > 0 ? num("fy", "50%", UH) : cy;
             if (r <= 1e-9) { gm.Dispose(); return new SolidBrush(col(stops[stops.Count - 1])); }
             var path = new GraphicsPath(); path.AddEllipse((float)(cx - r), (float)(cy - r), (float)(2 * r), (float)(2 * r));
-            var pgb = new PathGradientBrush(path);
+            var pgb = new PathGradientBrush(path); path.Dispose();
             pgb.CenterPoint = new PointF((float)fx, (float)fy);
             var poss = new List<float>(); var cols = new List<Color>();
             // PathGradientBrush positions run from the ellipse edge (0) to the centre (1), the
@@ -501,8 +505,8 @@ internal partial class SvgRenderer {
         string stroke = st.Get("stroke", "none");
         if (stroke != "none") {
             double so; if (!double.TryParse(st.Get("stroke-opacity", "1"), NumberStyles.Float, IC, out so)) so = 1;
-            // A percentage stroke width uses the normalised pixel diagonal sqrt((pw²+ph²)/2).
-            double sw = Len(st.Get("stroke-width", "1"), 1, Math.Sqrt((pw * pw + ph * ph) / 2));
+            // A percentage stroke width uses the normalised viewport diagonal sqrt((UW²+UH²)/2).
+            double sw = Len(st.Get("stroke-width", "1"), 1, Math.Sqrt((UW * UW + UH * UH) / 2));
             // Returning here ends the method after the fill has already been drawn.
             if (sw <= 0) return;
             Color? under;
@@ -697,11 +701,11 @@ internal partial class SvgRenderer {
     }
     /// <summary>
     /// Text is flattened to one line: tspan positions are lost and only the first font family is
-    /// used. Bold means "bold" or "700" only. x/y percentages use pw/ph. An unknown family falls
+    /// used. Bold means "bold" or "700" only. x/y percentages use UW/UH. An unknown family falls
     /// back to sans serif.
     /// </summary>
     private void DrawText(XmlElement e, SvgStyle st, double opacity) {
-        double x = Len(e.GetAttribute("x"), 0, pw), y = Len(e.GetAttribute("y"), 0, ph);
+        double x = Len(e.GetAttribute("x"), 0, UW), y = Len(e.GetAttribute("y"), 0, UH);
         string txt = e.InnerText;
         if (string.IsNullOrWhiteSpace(txt)) return;
         txt = Regex.Replace(txt.Trim(), "\\s+", " ");
@@ -712,7 +716,7 @@ internal partial class SvgRenderer {
         if (st.Get("font-style", "normal") == "italic") fstyle |= FontStyle.Italic;
         FontFamily fam;
         try { fam = new FontFamily(ff); } catch { fam = FontFamily.GenericSansSerif; }
-        using (var gp = new GraphicsPath()) {
+        using (fam) using (var gp = new GraphicsPath()) {
             // GenericTypographic drops the padding GDI+ normally adds, so the measured width
             // matches the glyphs.
             var sf = new StringFormat(StringFormat.GenericTypographic);
@@ -730,6 +734,7 @@ internal partial class SvgRenderer {
             double ascent = fs * fam.GetCellAscent(fstyle) / fam.GetEmHeight(fstyle);
             gp.AddString(txt, fam, (int)fstyle, (float)fs, new PointF((float)(x + dx), (float)(y - ascent)), sf);
             FillStroke(gp, st, opacity);
+            sf.Dispose();
         }
         warn.Add("testo reso in modo semplice");
     }
@@ -762,13 +767,13 @@ internal partial class SvgRenderer {
         res.Kind = gr.LocalName == "linearGradient" ? 2 : 3;
         if (res.Kind == 3) return res;
         bool bbox = GAttr(gr, "gradientUnits", 0) != "userSpaceOnUse";
-        Func<string, string, double> num = (nm, def) => {
+        Func<string, string, double, double> num = (nm, def, rf) => {
             string sv = GAttr(gr, nm); if (sv.Length == 0) sv = def;
-            // In user space, percentages are taken against 100.
-            return bbox ? (sv.EndsWith("%") ? double.Parse(sv.TrimEnd('%'), IC) / 100 : double.Parse(sv, IC)) : Len(sv, 0, 100);
+            // In user space, percentages are taken against UW/UH, as in MakeBrush.
+            return bbox ? (sv.EndsWith("%") ? double.Parse(sv.TrimEnd('%'), IC) / 100 : double.Parse(sv, IC)) : Len(sv, 0, rf);
         };
         using (var gt = ParseTransform(GAttr(gr, "gradientTransform", 0))) {
-            var pts = new[] { new PointF((float)num("x1", "0%"), (float)num("y1", "0%")), new PointF((float)num("x2", "100%"), (float)num("y2", "0%")) };
+            var pts = new[] { new PointF((float)num("x1", "0%", UW), (float)num("y1", "0%", UH)), new PointF((float)num("x2", "100%", UW), (float)num("y2", "0%", UH)) };
             gt.TransformPoints(pts);
             // The box mapping follows gradientTransform, the same order as MakeBrush. Text passes
             // an empty box, which collapses bbox points to the origin.

@@ -79,8 +79,14 @@ static class Upscale {
                 // The tile starts Pad pixels before its core; reads outside the image clamp to the
                 // nearest edge pixel.
                 int pw = cx - Pad, ph = cy - Pad;                            // padded cut: replicated edges
-                // Empty cores are skipped but still count toward progress. Their RGB stays 0.
-                if (CoreEmpty(px, w, h, cx, cy)) { done++; if (progress != null) progress(done / (double)total); continue; }
+                // Empty cores are skipped but still count toward progress. Their RGB is the bled
+                // colour of each source pixel, so alpha that reaches in from a neighbour core does
+                // not show black.
+                if (CoreEmpty(px, w, h, cx, cy)) {
+                    for (int y = cy * factor; y < Math.Min(h, cy + Core) * factor; y++)
+                        for (int x = cx * factor; x < Math.Min(w, cx + Core) * factor; x++) outRgb[(long)y * ow + x] = darkSrc[y / factor * w + x / factor] & 0xFFFFFF;
+                    done++; if (progress != null) progress(done / (double)total); continue;
+                }
                 for (int y = 0; y < Tile; y++) {
                     int sy = Math.Max(0, Math.Min(h - 1, ph + y));
                     for (int x = 0; x < Tile; x++) {

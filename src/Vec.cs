@@ -55,8 +55,10 @@ static class Vec
     public static Bitmap RenderPage(string path, int page, int maxSide)
     {
         LastWarning = "";
-        // Always uses the PDF renderer, whatever the extension.
-        return PdfVec.Render(path, maxSide, page);
+        // SVG has only page 0, drawn by its own renderer, as in Render.
+        string e = Path.GetExtension(path).ToLowerInvariant();
+        if (e == ".ai" || e == ".pdf") return PdfVec.Render(path, maxSide, page);
+        return new SvgRenderer(path).Render(maxSide);
     }
 
     /// <summary>Il lato maggiore naturale del documento, limitato tra minSide e maxSide.</summary>

@@ -73,6 +73,13 @@ public class AiTests
             Until(() => w.Doc.W == 120);
             Assert.Equal(2, w.Doc.Layers.Count);
         }
+        // A transparent first core beside an opaque pixel: where alpha reaches into the skipped
+        // core, its colour is that pixel's and not black.
+        int[] px = new int[113 * 4];
+        for (int y = 0; y < 4; y++) px[y * 113 + 112] = Color.Gold.ToArgb();
+        int[] up = Upscale.Run(px, 113, 4, 2, null, null);
+        Assert.NotEqual(0, up[2 * 226 + 223] >> 24);
+        Assert.Equal(Color.Gold.ToArgb() & 0xFFFFFF, up[2 * 226 + 223] & 0xFFFFFF);
     }
 
     [Fact]

@@ -50,6 +50,23 @@ public class ImagingTests
             Assert.Equal(Color.FromArgb(255, 0, 0, 255), b.GetPixel(30, 10));
             Assert.Equal(0, b.GetPixel(39, 0).A);
         }
+        using (Bitmap b = Vec.RenderPage(f, 0, 40)) Assert.Equal(Color.FromArgb(255, 255, 0, 0), b.GetPixel(5, 10));
+        // Drawn four times larger than the viewBox: user-space percentages of the gradient, the
+        // stroke width and the text position still follow the viewBox.
+        File.WriteAllText(f, "<svg xmlns='http://www.w3.org/2000/svg' width='100' height='100' viewBox='0 0 100 100'><defs>" +
+            "<linearGradient id='g' gradientUnits='userSpaceOnUse' x2='100%'><stop offset='0' stop-color='red'/><stop offset='1' stop-color='blue'/></linearGradient></defs>" +
+            "<rect width='100' height='100' fill='url(#g)'/><line x1='0' y1='50' x2='100' y2='50' stroke='lime' stroke-width='10%'/>" +
+            "<text x='50%' y='95' font-size='30' fill='black'>M</text></svg>");
+        using (Bitmap b = Vec.Render(f, 400))
+        {
+            Color mid = b.GetPixel(200, 80);
+            Assert.True(mid.R > 90 && mid.B > 90, "purple halfway: " + mid);
+            Assert.Equal(Color.Lime.ToArgb(), b.GetPixel(200, 200).ToArgb());
+            Assert.NotEqual(Color.Lime.ToArgb(), b.GetPixel(200, 170).ToArgb());
+            bool text = false;
+            for (int y = 290; y < 380; y++) for (int x = 200; x < 300; x++) text |= b.GetPixel(x, y).GetBrightness() < 0.1;
+            Assert.True(text);
+        }
     }
 
     [Fact]

@@ -174,6 +174,14 @@ public class ToolsPanelsTests
             Assert.NotNull(w.Doc.Sel);
             btn("✒").PerformClick(); Win.Pump(2);
             Assert.Equal(PhotoEditor.TPen, w.Get<int>("tool"));
+            // An open path with handles on its ends closes its selection with a straight line,
+            // not with a curve from the last node's out handle to the first node's in handle.
+            w.Drag(MouseButtons.Left, P(5, 20), P(5, 10));
+            w.Drag(MouseButtons.Left, P(20, 5));
+            w.Drag(MouseButtons.Left, P(35, 20), P(35, 30));
+            w.Key(Keys.Control | Keys.Enter);
+            Assert.Equal(255, w.Doc.Sel[15 * 40 + 20]);
+            Assert.Equal(0, w.Doc.Sel[24 * 40 + 20]);
         }
     }
 
