@@ -55,10 +55,10 @@ static class Vec
     public static Bitmap RenderPage(string path, int page, int maxSide)
     {
         LastWarning = "";
-        // SVG has only page 0, drawn by its own renderer, as in Render.
+        // SVG has only page 0, which Render draws.
         string e = Path.GetExtension(path).ToLowerInvariant();
-        if (e == ".ai" || e == ".pdf") return PdfVec.Render(path, maxSide, page);
-        return new SvgRenderer(path).Render(maxSide);
+        if (e != ".ai" && e != ".pdf") return Render(path, maxSide);
+        return PdfVec.Render(path, maxSide, page);
     }
 
     /// <summary>Il lato maggiore naturale del documento, limitato tra minSide e maxSide.</summary>
