@@ -29,7 +29,7 @@ partial class PhotoEditor
 
         // Clip the image rectangle to the client area so the checkerboard and the bitmap draw only
         // what is on screen, however far the view is zoomed.
-        Rectangle onScr = Rectangle.Intersect(Rectangle.Ceiling(RectangleF.Inflate(imgR, 0, 0)), vis);
+        Rectangle onScr = Rectangle.Intersect(Rectangle.Ceiling(imgR), vis);
         if (onScr.Width > 0 && onScr.Height > 0)
         {
             // The 16x16 tile (two dark 8 px squares) is built once and cached. The brush tiles
@@ -264,7 +264,7 @@ partial class PhotoEditor
             // The horizontal drag is divided by z so the circle's edge tracks the mouse. For
             // example, 50 px right at z = 0.5 adds 200 to the size, which is 100 px of on-screen
             // diameter, so the radius grows by 50 px. The result is clamped to 1..2000.
-            bSize = (float)Math.Max(1, Math.Min(2000, adjSize0 + 2 * dx / z));
+            bSize = Math.Max(1, Math.Min(2000, adjSize0 + 2 * dx / z));
             // Dragging up 150 px raises hardness by 1.0. The result is clamped to 0..1.
             bHard = Math.Max(0, Math.Min(1, adjHard0 - dy / 150f));
             SyncBrushUi(); cv.Invalidate(); return;

@@ -160,7 +160,7 @@ internal partial class PhotoEditor : Form
 
     void DrawPaths(Graphics g)
     {
-        bool pen = tool == TPen || tool == TNode;
+        bool pathTool = tool == TPen || tool == TNode;
         var sm = g.SmoothingMode;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         for (int pi = 0; pi < doc.Paths.Count; pi++)
@@ -168,7 +168,7 @@ internal partial class PhotoEditor : Form
             var p = doc.Paths[pi];
             bool cur = pi == doc.PathSel;
             if (p.Nodes.Count == 0) continue;
-            if (!cur && !pen) continue;
+            if (!cur && !pathTool) continue;
             PointF? tail = null;
             if (cur && tool == TPen && PenMode == 0 && PenOpen && pDrag == 0 && mouseIn)
                 tail = ImgToScr(ImgPt(mouse));
@@ -178,11 +178,11 @@ internal partial class PhotoEditor : Form
                 {
                     // A dark wide stroke under a thin light one keeps the outline visible on both
                     // light and dark photos.
-                    using (var pen2 = new Pen(Color.FromArgb(cur ? 200 : 110, 0, 0, 0), 3.5f)) g.DrawPath(pen2, gp);
-                    using (var pen3 = new Pen(cur ? Th.Sel : Color.FromArgb(150, 255, 255, 255), 1.5f)) g.DrawPath(pen3, gp);
+                    using (var pen = new Pen(Color.FromArgb(cur ? 200 : 110, 0, 0, 0), 3.5f)) g.DrawPath(pen, gp);
+                    using (var pen = new Pen(cur ? Th.Sel : Color.FromArgb(150, 255, 255, 255), 1.5f)) g.DrawPath(pen, gp);
                 }
             }
-            if (!cur || !pen) continue;
+            if (!cur || !pathTool) continue;
             foreach (var nd in p.Nodes)
             {
                 bool s = nd == pSel || pMulti.Contains(nd);
@@ -194,13 +194,13 @@ internal partial class PhotoEditor : Form
                         bool has = which == 1 ? nd.HasIn : nd.HasOut;
                         if (!has) continue;
                         var hp = ImgToScr(which == 1 ? nd.In : nd.Out);
-                        using (var pen3 = new Pen(Color.FromArgb(190, 255, 255, 255))) g.DrawLine(pen3, sp, hp);
+                        using (var pen = new Pen(Color.FromArgb(190, 255, 255, 255))) g.DrawLine(pen, sp, hp);
                         g.FillEllipse(Brushes.White, hp.X - 3.5f, hp.Y - 3.5f, 7, 7);
-                        using (var pen4 = new Pen(Color.Black)) g.DrawEllipse(pen4, hp.X - 3.5f, hp.Y - 3.5f, 7, 7);
+                        using (var pen = new Pen(Color.Black)) g.DrawEllipse(pen, hp.X - 3.5f, hp.Y - 3.5f, 7, 7);
                     }
                 }
                 g.FillRectangle(s ? Brushes.Orange : Brushes.White, sp.X - 4, sp.Y - 4, 8, 8);
-                using (var pen5 = new Pen(Color.Black)) g.DrawRectangle(pen5, sp.X - 4, sp.Y - 4, 8, 8);
+                using (var pen = new Pen(Color.Black)) g.DrawRectangle(pen, sp.X - 4, sp.Y - 4, 8, 8);
             }
             if (pDrag == 8)
             {
@@ -215,7 +215,7 @@ internal partial class PhotoEditor : Form
             if (tool == TPen && PenMode == 0 && PenOpen && p.Nodes.Count > 2)
             {
                 var first = ImgToScr(p.Nodes[0].P);
-                using (var pen6 = new Pen(Th.Sel, 1.5f)) g.DrawEllipse(pen6, first.X - 7, first.Y - 7, 14, 14);
+                using (var pen = new Pen(Th.Sel, 1.5f)) g.DrawEllipse(pen, first.X - 7, first.Y - 7, 14, 14);
             }
         }
         g.SmoothingMode = sm;
@@ -243,10 +243,10 @@ internal partial class PhotoEditor : Form
                 ConvertDown(p, e, m);
                 return;
         }
-        var curp = CurPath;
-        if (curp != null && (ModifierKeys & Keys.Alt) != 0)
+        var cp = CurPath;
+        if (cp != null && (ModifierKeys & Keys.Alt) != 0)
         {
-            var hit = HitNode(curp, m);
+            var hit = HitNode(cp, m);
             if (hit != null)
             {
                 pSel = hit;
@@ -257,7 +257,6 @@ internal partial class PhotoEditor : Form
                 return;
             }
         }
-        var cp = CurPath;
         if (cp != null && !PenOpen && cp.Nodes.Count > 0)
         {
             var nd = HitNode(cp, m);
@@ -365,8 +364,8 @@ internal partial class PhotoEditor : Form
                         cv.Invalidate();
                         return;
                     }
-                    bool shift2 = (ModifierKeys & Keys.Shift) != 0;
-                    if (shift2)
+                    bool shift = (ModifierKeys & Keys.Shift) != 0;
+                    if (shift)
                     {
                         // Add returns false when the node is already in the set, so Shift-click
                         // toggles membership.
@@ -499,17 +498,17 @@ internal partial class PhotoEditor : Form
         }
         if (kind == 7 && !pMoved && pSel != null && CurPath != null)
         {
-            var cpC = CurPath;
+            var cp = CurPath;
             if (pAlt)
             {
                 // The last node of a path still being drawn keeps its in handle, so only the next
                 // segment starts straight.
-                bool firstOpen = !cpC.Closed && cpC.Nodes.Count > 0 && cpC.Nodes[cpC.Nodes.Count - 1] == pSel && !cpC.Done;
+                bool firstOpen = !cp.Closed && cp.Nodes.Count > 0 && cp.Nodes[cp.Nodes.Count - 1] == pSel && !cp.Done;
                 if (firstOpen) pSel.Out = pSel.P;
                 else { pSel.In = pSel.Out = pSel.P; }
                 pSel.Smooth = false;
             }
-            else ToggleSmooth(cpC, pSel);
+            else ToggleSmooth(cp, pSel);
         }
         pAlt = false;
         // Kinds 1 and 7 change nodes even without movement, so they are always recorded. Other

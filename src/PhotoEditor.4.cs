@@ -101,7 +101,7 @@ partial class PhotoEditor : Form
 		int x = 210;
 		for (int i = 0; i < 5; i++)
 		{
-			int mi = i == 1 ? 1 : i;
+			int mi = i;
 			Button b = UI.Btn(nms[i], x, 8, w[i], 30, Th.Bg3, () => SetPenMode(mi), tips, tts[i], Th.F9);
 			b.Visible = false;
 			optPen[i] = b;
@@ -310,7 +310,7 @@ partial class PhotoEditor : Form
 		BuildUi();
 		BuildLinkUi();
 		StartLinkWatch();
-		SetTool(4);
+		SetTool(TBrush);
 
 		this.AllowDrop = true;
 		this.DragEnter += OnDragEnter;
@@ -433,7 +433,7 @@ partial class PhotoEditor : Form
 			}
 		}
 		catch { }
-		int lx = THist;
+		int lx = 10;
 		if (logoBmp != null)
 		{
 			int lh = 34;
@@ -454,7 +454,7 @@ partial class PhotoEditor : Form
 		foreach (ToolStripItem it in menu.Items)
 		{
 			it.Margin = new Padding(0, 0, 8, 0);
-			it.Padding = it.Text == "?" ? new Padding(9, 7, 9, 7) : new Padding(TPen, 7, TPen, 7);
+			it.Padding = it.Text == "?" ? new Padding(9, 7, 9, 7) : new Padding(12, 7, 12, 7);
 			it.AutoSize = true;
 			// AutoSize is off, so the menu width is summed from each item plus its 8 px right
 			// margin.
@@ -469,15 +469,14 @@ partial class PhotoEditor : Form
 		header.Resize += (s, e) => { };
 	}
 
-	private ToolStripMenuItem M(string text)
+	private ToolStripMenuItem NewMenuItem(string text)
 	{
-		var it = new ToolStripMenuItem(text) { ForeColor = Th.Text, BackColor = Th.Bg2 };
-		return it;
+		return new ToolStripMenuItem(text) { ForeColor = Th.Text, BackColor = Th.Bg2 };
 	}
 
 	private ToolStripMenuItem Item(ToolStripMenuItem parent, string text, Keys keys, Action act)
 	{
-		var it = M(text);
+		var it = NewMenuItem(text);
 		if (keys != Keys.None) it.ShortcutKeys = keys;
 		it.Click += (s, e) => act();
 		parent.DropDownItems.Add(it);

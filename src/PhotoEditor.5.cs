@@ -8,7 +8,7 @@ partial class PhotoEditor : Form {
     // ------------------------- menu -------------------------
 
     void BuildMenus() {
-        ToolStripMenuItem file = M("File");
+        ToolStripMenuItem file = NewMenuItem("File");
         Item(file,"Nuovo...", Keys.Control|Keys.N, delegate { NewDocument(); });
         Item(file,"Apri...", Keys.Control|Keys.O, delegate { OpenDialog(); });
         Item(file,"Inserisci file collegato come livello...", Keys.None, delegate { InsertLinked(); });
@@ -20,7 +20,7 @@ partial class PhotoEditor : Form {
         Sep(file);
         Item(file,"Esci", Keys.Alt|Keys.F4, delegate { Close(); });
 
-        ToolStripMenuItem edit = M("Modifica");
+        ToolStripMenuItem edit = NewMenuItem("Modifica");
         Item(edit,"Annulla", Keys.Control|Keys.Z, delegate { DoUndo(); });
         Item(edit,"Ripeti", Keys.Control|Keys.Y, delegate { DoRedo(); });
         Sep(edit);
@@ -37,7 +37,7 @@ partial class PhotoEditor : Form {
         Item(edit,"Rimuovi oggetto (riempimento intelligente)",
             Keys.Control|Keys.Shift|Keys.Back, delegate { RemoveObject(); });
 
-        ToolStripMenuItem sel = M("Selezione");
+        ToolStripMenuItem sel = NewMenuItem("Selezione");
         Item(sel,"Seleziona tutto", Keys.Control|Keys.A, delegate {
             // While warp mode is active, Select All goes to the warp grid and leaves the selection
             // alone.
@@ -47,7 +47,7 @@ partial class PhotoEditor : Form {
         Sep(sel);
         Item(sel,"Seleziona e maschera...", Keys.Control|Keys.Alt|Keys.R, delegate { RefineSelection(); });
 
-        ToolStripMenuItem image = M("Immagine");
+        ToolStripMenuItem image = NewMenuItem("Immagine");
         Item(image,"Dimensione immagine...", Keys.Control|Keys.Alt|Keys.I, delegate { ImageSize(); });
         Item(image,"Dimensione tela...", Keys.Control|Keys.Alt|Keys.C, delegate { CanvasSize(); });
         Sep(image);
@@ -65,7 +65,7 @@ partial class PhotoEditor : Form {
         Sep(image);
         Item(image,"Ritaglia alla selezione", Keys.None, delegate { CropToSel(); });
 
-        ToolStripMenuItem layer = M("Livello");
+        ToolStripMenuItem layer = NewMenuItem("Livello");
         Item(layer,"Nuovo livello", Keys.Control|Keys.Shift|Keys.N, delegate { NewLayer(); });
         Item(layer,"Duplica livello", Keys.Control|Keys.J, delegate { DuplicateLayer(); });
         Item(layer,"Elimina livello", Keys.None, delegate { DeleteLayer(); });
@@ -82,7 +82,7 @@ partial class PhotoEditor : Form {
         Item(layer,"Porta in alto", Keys.Control|Keys.Shift|Keys.OemCloseBrackets, delegate { MoveLayer(1); });
         Item(layer,"Porta in basso", Keys.Control|Keys.Shift|Keys.OemOpenBrackets, delegate { MoveLayer(-1); });
         Sep(layer);
-        ToolStripMenuItem fx = M("Stile del livello");
+        ToolStripMenuItem fx = NewMenuItem("Stile del livello");
         Item(fx,"Ombra esterna e interna...", Keys.None, delegate { LayerStyle(); });
         Sep(fx);
         Item(fx,"Copia effetti", Keys.None, delegate { CopyFx(); });
@@ -92,7 +92,7 @@ partial class PhotoEditor : Form {
         // call below.
         layer.DropDownItems.Add(fx);
         Sep(layer);
-        ToolStripMenuItem mask = M("Maschera di livello");
+        ToolStripMenuItem mask = NewMenuItem("Maschera di livello");
         // The AddMask codes 0–3 follow the order of these four items.
         Item(mask,"Rivela tutto", Keys.None, delegate { AddMask(0); });
         Item(mask,"Nascondi tutto", Keys.None, delegate { AddMask(1); });
@@ -111,7 +111,7 @@ partial class PhotoEditor : Form {
         Item(layer,"Unisci con il livello sotto", Keys.Control|Keys.E, delegate { MergeDown(); });
         Item(layer,"Appiattisci immagine", Keys.None, delegate { FlattenImage(); });
 
-        ToolStripMenuItem adj = M("Regola");
+        ToolStripMenuItem adj = NewMenuItem("Regola");
         Item(adj,"Luminosità / Contrasto...", Keys.None, delegate { AdjBrightness(); });
         Item(adj,"Tonalità / Saturazione...", Keys.Control|Keys.U, delegate { AdjHue(); });
         Item(adj,"Livelli...", Keys.Control|Keys.L, delegate { AdjLevels(); });
@@ -120,12 +120,12 @@ partial class PhotoEditor : Form {
         Item(adj,"Scala di grigi", Keys.None, delegate { QuickAdjust("Scala di grigi", Img.Gray); });
         Item(adj,"Seppia", Keys.None, delegate { QuickAdjust("Seppia", Img.Sepia); });
 
-        ToolStripMenuItem filter = M("Filtro");
+        ToolStripMenuItem filter = NewMenuItem("Filtro");
         Item(filter,"Sfocatura gaussiana...", Keys.None, delegate { FilBlur(); });
         Item(filter,"Maschera di nitidezza...", Keys.None, delegate { FilSharpen(); });
         Item(filter,"Aggiungi rumore...", Keys.None, delegate { FilNoise(); });
 
-        ToolStripMenuItem view = M("Visualizza");
+        ToolStripMenuItem view = NewMenuItem("Visualizza");
         // Zooms about the canvas centre. 1.25 and 0.8 are reciprocal, so zooming in and then out
         // returns the same scale.
         Item(view,"Ingrandisci", Keys.Control|Keys.Oemplus,
@@ -137,7 +137,7 @@ partial class PhotoEditor : Form {
         Item(view,"Dimensioni reali (100%)", Keys.Control|Keys.D1,
             delegate { SetZoomCenter(1); });
 
-        ToolStripMenuItem help = M("?");
+        ToolStripMenuItem help = NewMenuItem("?");
         help.ToolTipText = "Scorciatoie da tastiera (F1)";
         Item(help,"Scorciatoie da tastiera", Keys.F1, delegate { ShowHelp(); });
         menu.Items.AddRange(new ToolStripItem[] { file, edit, sel, image, layer, adj, filter, view, help });
@@ -162,11 +162,11 @@ partial class PhotoEditor : Form {
             b.FlatAppearance.MouseOverBackColor = Th.Bg3;
             // These tools get a drawn icon instead of a glyph. The text is cleared so the two
             // don't overlap.
-            if (ti == 6) {
+            if (ti == TDrop) {
                 b.Text = ""; b.Image = ToolIcons.Syringe(Th.Text); b.ImageAlign = ContentAlignment.MiddleCenter;
-            } else if (ti == 7) {
+            } else if (ti == TFill) {
                 b.Text = ""; b.Image = ToolIcons.Bucket(Th.Text); b.ImageAlign = ContentAlignment.MiddleCenter;
-            } else if (ti == 9) {
+            } else if (ti == TClone) {
                 b.Text = ""; b.Image = ToolIcons.Stamp(Th.Text); b.ImageAlign = ContentAlignment.MiddleCenter;
             } else if (ti == THist) {
                 b.Text = ""; b.Image = ToolIcons.HistBrush(Th.Text); b.ImageAlign = ContentAlignment.MiddleCenter;
@@ -179,7 +179,7 @@ partial class PhotoEditor : Form {
             toolPanel.Controls.Add(b);
         }
         // swatch colori: primo piano davanti allo sfondo
-        int top = 8 + ic.Length * 40 + THist;
+        int top = 8 + ic.Length * 40 + 10;
         bgBtn = new Button { Left = 20, Top = top + 20, Width = 24, Height = 24,
             FlatStyle = FlatStyle.Flat, BackColor = bgc, TabStop = false, UseVisualStyleBackColor = false };
         bgBtn.FlatAppearance.BorderColor = Color.White;

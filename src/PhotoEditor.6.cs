@@ -163,7 +163,7 @@ partial class PhotoEditor : Form
         double pc = side / (double)Math.Max(nat.Width, nat.Height);
         int res = -1; bool upd = false;
         var f = UI.Dialog("Apri file vettoriale", 380, 210);
-        var l = UI.Lbl("Dimensione originale: " + nat.Width + " x " + nat.Height + " px. Il file si disegna nitido alla dimensione scelta.", 14, TPen, 350, Th.Dim, Th.F8);
+        var l = UI.Lbl("Dimensione originale: " + nat.Width + " x " + nat.Height + " px. Il file si disegna nitido alla dimensione scelta.", 14, 12, 350, Th.Dim, Th.F8);
         l.Height = 34; f.Controls.Add(l);
         var nw = UI.Num(110, 56, 90, 16, 16000, (int)Math.Round(nat.Width * pc));
         var nh = UI.Num(110, 88, 90, 16, 16000, (int)Math.Round(nat.Height * pc));

@@ -41,9 +41,9 @@ partial class PhotoEditor
     void BuildWarpOptions()
     {
         lWCols = UI.Lbl("Colonne", 0, 14, 56, Th.Dim, Th.F9);
-        nWCols = UI.Num(0, TWarp, 46, 1, TPen, 3, 0);
+        nWCols = UI.Num(0, 11, 46, 1, 12, 3, 0);
         lWRows = UI.Lbl("Righe", 0, 14, 44, Th.Dim, Th.F9);
-        nWRows = UI.Num(0, TWarp, 46, 1, TPen, 3, 0);
+        nWRows = UI.Num(0, 11, 46, 1, 12, 3, 0);
         btnWAll = UI.Btn("Tutti i punti", 0, 8, 90, 30, Th.Bg3, delegate { WarpSelectAll(); }, tips,
             "Sceglie tutti i punti (Ctrl+A): compaiono le maniglie per ruotare e ingrandire tutta la griglia", Th.F8);
         btnWNone = UI.Btn("Nessuno", 0, 8, 70, 30, Th.Bg3,
@@ -93,8 +93,8 @@ partial class PhotoEditor
         // uiSet stays set while Value is written, so the ValueChanged handler returns without
         // effect.
         uiSet = true;
-        nWCols.Value = Math.Max(1, Math.Min(TPen, wMesh.NX));
-        nWRows.Value = Math.Max(1, Math.Min(TPen, wMesh.NY));
+        nWCols.Value = Math.Max(1, Math.Min(12, wMesh.NX));
+        nWRows.Value = Math.Max(1, Math.Min(12, wMesh.NY));
         uiSet = false;
     }
 
@@ -189,7 +189,7 @@ partial class PhotoEditor
         int W = fl.W, H = fl.H;
         // The scale follows the half-resolution screen, z·0.5, kept within 0.02..1. For example, z
         // = 0.5 gives s = 0.25, and z = 3 gives s = 1, the full source.
-        float s = Math.Min(1f, Math.Max(0.02f, z * 0.5f));
+        float s = Math.Min(1f, Math.Max(0.02f, z * WarpPreviewScale));
         int w = Math.Max(1, (int)Math.Round(W * s)), h = Math.Max(1, (int)Math.Round(H * s));
         int[] pre = new int[w * h];
         int[] fp = fl.Px;
@@ -232,12 +232,12 @@ partial class PhotoEditor
         if (wSm == null) WarpSmall();
         // The mesh goes into half-screen coordinates, so the offsets are halved too. wSmK maps it
         // onto the reduced image.
-        WarpMesh m = wMesh.Scaled(z * 0.5f, ox * 0.5f, oy * 0.5f, wSmK);
+        WarpMesh m = wMesh.Scaled(z * WarpPreviewScale, ox * WarpPreviewScale, oy * WarpPreviewScale, wSmK);
         Rectangle r;
         // The render target is half the canvas plus one pixel, so that odd sizes are still
         // covered. r is in half-screen pixels.
         int[] outp = WarpMesh.Render(wSm, wSmW, wSmH, m,
-            cv.ClientSize.Width / 2 + 1, cv.ClientSize.Height / 2 + 1, out r, THist);
+            cv.ClientSize.Width / 2 + 1, cv.ClientSize.Height / 2 + 1, out r, 10);
         WarpClearPrev();
         if (outp != null) { wPrev = PxIO.ToBitmap(outp, r.Width, r.Height); wPrevPos = r.Location; }
         cv.Invalidate();
@@ -274,7 +274,7 @@ partial class PhotoEditor
             int n = c ? wMesh.NX : wMesh.NY;
             for (int k = 0; k <= n; k++)
             {
-                PointF[] pts = ScrQuad(wMesh.Line(c, k, THist));
+                PointF[] pts = ScrQuad(wMesh.Line(c, k, 10));
                 for (int s = 0; s + 1 < pts.Length; s++)
                 {
                     double dx = pts[s + 1].X - pts[s].X, dy = pts[s + 1].Y - pts[s].Y;
@@ -609,8 +609,8 @@ partial class PhotoEditor
             g.PixelOffsetMode = PixelOffsetMode.Half;
             // Position and size are divided by 0.5 to bring the half-resolution preview back to
             // screen pixels. Ceiling avoids a one-pixel gap at the right and bottom edges.
-            g.DrawImage(wPrev, new Rectangle((int)(wPrevPos.X / 0.5f), (int)(wPrevPos.Y / 0.5f),
-                (int)Math.Ceiling(wPrev.Width / 0.5f), (int)Math.Ceiling(wPrev.Height / 0.5f)));
+            g.DrawImage(wPrev, new Rectangle((int)(wPrevPos.X / WarpPreviewScale), (int)(wPrevPos.Y / WarpPreviewScale),
+                (int)Math.Ceiling(wPrev.Width / WarpPreviewScale), (int)Math.Ceiling(wPrev.Height / WarpPreviewScale)));
             g.InterpolationMode = im;
             g.PixelOffsetMode = pm;
         }
@@ -620,7 +620,7 @@ partial class PhotoEditor
             int n = col ? wMesh.NX : wMesh.NY;
             for (int k = 0; k <= n; k++)
             {
-                PointF[] pts = ScrQuad(wMesh.Line(col, k, TPen));
+                PointF[] pts = ScrQuad(wMesh.Line(col, k, 12));
                 bool border = k == 0 || k == n;
                 // A dark, wider stroke is drawn under the blue line so the grid stays visible on
                 // any image. Border lines are slightly thicker.

@@ -26,7 +26,7 @@ internal partial class PhotoEditor : Form
     public const int THist = 10;
     public const int TWarp = 11;
     private const long HistMaxPx = 90000000L;
-    private const float PrevQ = 0.5f;
+    private const float WarpPreviewScale = 0.5f;
     public const int TPen = 12;
     public const int TNode = 13;
 
@@ -658,6 +658,6 @@ internal partial class PhotoEditor : Form
 
     private void UpdateZoomUi()
     {
-        if (zoomLbl != null) zoomLbl.Text = (int)Math.Round((double)(z * 100f)) + "%";
+        if (zoomLbl != null) zoomLbl.Text = (int)Math.Round(z * 100f) + "%";
     }
 }

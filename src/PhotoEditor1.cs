@@ -10,21 +10,21 @@ internal partial class PhotoEditor : Form
     {
         // Nome dello strumento in cima alla barra: si vede sempre qual e' lo
         // strumento attivo.
-        toolNameLbl = new Label { Left = TPen, Top = TNode, Width = 190, Height = 20, ForeColor = Th.Text, Font = Th.F9B };
+        toolNameLbl = new Label { Left = 12, Top = 13, Width = 190, Height = 20, ForeColor = Th.Text, Font = Th.F9B };
         optPanel.Controls.Add(toolNameLbl);
 
         lSize = UI.Lbl("Dimensione", 0, 14, 80, Th.Dim, Th.F9);
-        sSize = new Slim { Min = 1, Max = 500, Default = 30, Top = TPen, Width = 112, BackColor = Th.Bg1 };
-        nSize = UI.Num(0, TWarp, 58, 1, 500, 30);
+        sSize = new Slim { Min = 1, Max = 500, Default = 30, Top = 12, Width = 112, BackColor = Th.Bg1 };
+        nSize = UI.Num(0, 11, 58, 1, 500, 30);
         lHard = UI.Lbl("Durezza", 0, 14, 80, Th.Dim, Th.F9);
-        sHard = new Slim { Min = 0, Max = 100, Default = 70, Top = TPen, Width = 112, BackColor = Th.Bg1 };
-        nHard = UI.Num(0, TWarp, 58, 0, 100, 70);
+        sHard = new Slim { Min = 0, Max = 100, Default = 70, Top = 12, Width = 112, BackColor = Th.Bg1 };
+        nHard = UI.Num(0, 11, 58, 0, 100, 70);
         lOpac = UI.Lbl("Opacità", 0, 14, 80, Th.Dim, Th.F9);
-        sOpac = new Slim { Min = 1, Max = 100, Default = 100, Top = TPen, Width = 112, BackColor = Th.Bg1 };
-        nOpac = UI.Num(0, TWarp, 58, 1, 100, 100);
+        sOpac = new Slim { Min = 1, Max = 100, Default = 100, Top = 12, Width = 112, BackColor = Th.Bg1 };
+        nOpac = UI.Num(0, 11, 58, 1, 100, 100);
         lTol = UI.Lbl("Tolleranza", 0, 14, 80, Th.Dim, Th.F9);
-        sTol = new Slim { Min = 0, Max = 100, Default = 32, Top = TPen, Width = 112, BackColor = Th.Bg1 };
-        nTol = UI.Num(0, TWarp, 58, 0, 100, 32);
+        sTol = new Slim { Min = 0, Max = 100, Default = 32, Top = 12, Width = 112, BackColor = Th.Bg1 };
+        nTol = UI.Num(0, 11, 58, 0, 100, 32);
         grpSize = new Control[] { lSize, nSize, sSize };
         grpHard = new Control[] { lHard, nHard, sHard };
         grpOpac = new Control[] { lOpac, nOpac, sOpac };
@@ -46,16 +46,16 @@ internal partial class PhotoEditor : Form
         sSize.DragEnd += (s, e2) => Cfg.Set("BrushSize", (int)bSize);
         // Hardness is stored as an integer percent, so 0.7 becomes 70.
         sHard.DragEnd += (s, e2) => Cfg.Set("BrushHard", (int)(bHard * 100));
-        chkAlign = new CheckBox { Text = "Allineato", Top = TPen, Width = 90, Checked = true, ForeColor = Th.Text, Visible = false };
+        chkAlign = new CheckBox { Text = "Allineato", Top = 12, Width = 90, Checked = true, ForeColor = Th.Text, Visible = false };
         // Changing alignment drops the stored clone offset, so the next stroke sets it up again.
         chkAlign.CheckedChanged += (s, e2) => { cloneAligned = chkAlign.Checked; cloneOffsetSet = false; };
         tips.SetToolTip(chkAlign, "Acceso: la distanza dal punto sorgente resta la stessa anche dopo aver rilasciato il mouse. Spento: ogni nuovo tratto riparte dal punto sorgente");
-        chkAllL = new CheckBox { Text = "Tutti i livelli", Top = TPen, Width = 110, Checked = false, ForeColor = Th.Text, Visible = false };
+        chkAllL = new CheckBox { Text = "Tutti i livelli", Top = 12, Width = 110, Checked = false, ForeColor = Th.Text, Visible = false };
         chkAllL.CheckedChanged += (s, e2) => cloneAll = chkAllL.Checked;
         tips.SetToolTip(chkAllL, "Copia da tutti i livelli visibili invece che solo dal livello corrente");
         optPanel.Controls.Add(chkAlign);
         optPanel.Controls.Add(chkAllL);
-        chkContig = new CheckBox { Text = "Pixel contigui", Top = TPen, Width = 120, Checked = true, ForeColor = Th.Text };
+        chkContig = new CheckBox { Text = "Pixel contigui", Top = 12, Width = 120, Checked = true, ForeColor = Th.Text };
         chkContig.CheckedChanged += (s, e2) => contiguous = chkContig.Checked;
         Label lh = UI.Lbl("Maiusc = aggiungi alla selezione   •   Alt = sottrai dalla selezione   •   Doppio clic o Invio chiude il poligono", 210, 14, 700, Th.Dim, Th.F8);
         optSel = new Control[] { lh };
@@ -67,13 +67,13 @@ internal partial class PhotoEditor : Form
         applyBtn.Visible = cancelBtn.Visible = false;
         foreach (var g in new Control[][] { grpSize, grpHard, grpOpac, grpTol })
             optPanel.Controls.AddRange(g);
-        removeBtn = UI.Btn("RIMUOVI OGGETTO", THist, 8, 150, 30, Th.AccentDark, () => RemoveObject(),
+        removeBtn = UI.Btn("RIMUOVI OGGETTO", 10, 8, 150, 30, Th.AccentDark, () => RemoveObject(),
             tips, "Toglie dalla foto quello che hai selezionato e lo riempie con lo sfondo circostante (intelligenza artificiale in locale, circa 10 secondi). Crea un nuovo livello, quindi l'originale resta intatto (Ctrl+Maiusc+Backspace)", Th.F9B);
         removeBtn.ForeColor = Color.White;
         removeBtn.Visible = false;
         removeBtn.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         optPanel.Controls.Add(removeBtn);
-        refineBtn = UI.Btn("SELEZIONA E MASCHERA", THist, 8, 170, 30, Th.AccentDark, () => RefineSelection(),
+        refineBtn = UI.Btn("SELEZIONA E MASCHERA", 10, 8, 170, 30, Th.AccentDark, () => RefineSelection(),
             tips, "Rifinisce il bordo della selezione (capelli, sfumature) e la trasforma in maschera di livello, selezione o nuovo livello (Ctrl+Alt+R)", Th.F9B);
         refineBtn.ForeColor = Color.White;
         refineBtn.Visible = false;
@@ -143,11 +143,11 @@ internal partial class PhotoEditor : Form
     void SetTool(int t)
     {
         // A floating transformation stays open only when switching to the tool that owns it: TWarp
-        // while wOn is set, tool 0 otherwise. Any other tool commits it first.
-        if (fActive && (wOn ? t != TWarp : t != 0)) CommitFloat();
-        // Polygon points collected by tool 2 are discarded on leaving it, so a half-drawn polygon
+        // while wOn is set, TMove otherwise. Any other tool commits it first.
+        if (fActive && (wOn ? t != TWarp : t != TMove)) CommitFloat();
+        // Polygon points collected by TPoly are discarded on leaving it, so a half-drawn polygon
         // never carries over.
-        if (tool == 2 && t != 2) pPoly.Clear();
+        if (tool == TPoly && t != TPoly) pPoly.Clear();
         selMode = 0;
         // prevTool changes only on a real switch, so picking the same tool again keeps the earlier
         // previous tool.
@@ -195,20 +195,18 @@ internal partial class PhotoEditor : Form
     {
         if (lLkScale != null)
         {
-            bool lk = linkUiShown;
-            foreach (Control c in new Control[] { lLkScale, nLkScale, lLkRot, nLkRot }) c.Visible = lk;
-            if (lk) { lLkScale.Left = 210; nLkScale.Left = 284; lLkRot.Left = 380; nLkRot.Left = 484; }
+            foreach (Control c in new Control[] { lLkScale, nLkScale, lLkRot, nLkRot }) c.Visible = linkUiShown;
+            if (linkUiShown) { lLkScale.Left = 210; nLkScale.Left = 284; lLkRot.Left = 380; nLkRot.Left = 484; }
         }
         UpdatePenOptions();
-        int nx = 0;
         deselBtn.Visible = deselShown;
         refineBtn.Visible = deselShown;
         removeBtn.Visible = deselShown;
-        toolNameLbl.Left = TPen + nx;
+        toolNameLbl.Left = 12;
         PlaceRightButtons();
-        bool bt = tool == 4 || tool == 5 || tool == 9 || tool == THist;
-        bool pb = tool == 3;
-        bool mg = tool == 7;
+        bool isBrush = tool == TBrush || tool == TEraser || tool == TClone || tool == THist;
+        bool isWand = tool == TWand;
+        bool isFill = tool == TFill;
         // Every optional control is hidden first, so only the blocks added below for the current
         // tool remain visible.
         chkAlign.Visible = chkAllL.Visible = false;
@@ -219,33 +217,33 @@ internal partial class PhotoEditor : Form
         chkContig.Visible = false;
         foreach (Control c in optSel)
         {
-            c.Visible = tool == 1 || tool == 2;
-            c.Left = 210 + nx;
+            c.Visible = tool == TRect || tool == TPoly;
+            c.Left = 210;
         }
         List<Control[]> groups = new List<Control[]>();
         // The order of the groups sets their left-to-right order in the bar.
-        if (bt) { groups.Add(grpSize); groups.Add(grpHard); groups.Add(grpOpac); }
-        else if (pb) groups.Add(grpTol);
-        else if (mg) { groups.Add(grpTol); groups.Add(grpOpac); }
-        int x = 210 + nx;
+        if (isBrush) { groups.Add(grpSize); groups.Add(grpHard); groups.Add(grpOpac); }
+        else if (isWand) groups.Add(grpTol);
+        else if (isFill) { groups.Add(grpTol); groups.Add(grpOpac); }
+        int x = 210;
         foreach (var g in groups)
         {
             g[0].Left = x; g[1].Left = x + 82; g[2].Left = x + 146;
             foreach (var c in g) c.Visible = true;
             x += 270;
         }
-        if (tool == 9)
+        if (tool == TClone)
         {
             chkAlign.Visible = chkAllL.Visible = true;
             chkAlign.Left = x + 4;
             chkAllL.Left = chkAlign.Left + 96;
         }
-        if (pb || mg)
+        if (isWand || isFill)
         {
             chkContig.Visible = true;
-            // The magic wand puts the checkbox at a fixed 480 and pushes the opacity block 130 to
+            // The fill tool puts the checkbox at a fixed 480 and pushes the opacity block 130 to
             // the right. With tolerance at 210 and opacity at 480, opacity ends up at 610.
-            if (mg) { chkContig.Left = 480 + nx; foreach (Control c in grpOpac) c.Left += 130; }
+            if (isFill) { chkContig.Left = 480; foreach (Control c in grpOpac) c.Left += 130; }
             else chkContig.Left = x;
         }
         LayoutWarpOptions();
@@ -254,7 +252,7 @@ internal partial class PhotoEditor : Form
     /// <summary>Pannello destro: snippet colore (in alto), livelli sotto.</summary>
     void BuildRight()
     {
-        int x = THist, y = 8;
+        int x = 10, y = 8;
         int w = 270;
         rightPanel.Controls.Add(UI.Lbl("COLORE", x, y, 200, Th.Dim, Th.F8B));
         y += 22;
@@ -283,7 +281,7 @@ internal partial class PhotoEditor : Form
         for (int i = 0; i < 3; i++)
         {
             rightPanel.Controls.Add(UI.Lbl(rn[i], x + 86 + i * 60, y + 4, 14, Th.Dim, Th.F8));
-            var n = UI.Num(x + 86 + i * 60 + TPen, y + 2, 46, 0, 255, 0);
+            var n = UI.Num(x + 86 + i * 60 + 12, y + 2, 46, 0, 255, 0);
             rgb[i] = n;
             rightPanel.Controls.Add(n);
             n.ValueChanged += (s, e) =>
@@ -294,7 +292,7 @@ internal partial class PhotoEditor : Form
         }
         y += 40;
         rightPanel.Controls.Add(new Panel { Left = x, Top = y, Width = w, Height = 1, BackColor = Th.Line });
-        y += THist;
+        y += 10;
         // Scheda LIVELLI / TRACCIATI: stessa intestazione in entrambe
         tabLayers = new Button { Text = "LIVELLI", Left = x, Top = y - 2, Width = 92, Height = 22,
             FlatStyle = FlatStyle.Flat, BackColor = Th.AccentDark, ForeColor = Th.Text, Font = Th.F8B, TabStop = false };
@@ -384,20 +382,20 @@ internal partial class PhotoEditor : Form
             cv.Invalidate();
             Push("Metodo di fusione", () => { L.Blend = ov; doc.Compose(); }, () => { L.Blend = nv; doc.Compose(); });
         };
-        rightPanel.Resize += (s, e) => PlaceHexBtn();
+        rightPanel.Resize += (s, e) => PlaceColorFields();
     }
 
     // The R, G, B fields keep to the right edge of the panel, each label before its field; the
     // hex field takes the width left of them.
-    void PlaceHexBtn()
+    void PlaceColorFields()
     {
-        int right = rightPanel.ClientSize.Width - THist;
+        int right = rightPanel.ClientSize.Width - 10;
         for (int i = 0; i < 3; i++)
         {
             rgb[i].Left = right - 46 - (2 - i) * 60;
-            rightPanel.Controls[rightPanel.Controls.GetChildIndex(rgb[i]) - 1].Left = rgb[i].Left - TPen;
+            rightPanel.Controls[rightPanel.Controls.GetChildIndex(rgb[i]) - 1].Left = rgb[i].Left - 12;
         }
-        hexBox.Width = Math.Max(60, rgb[0].Left - TPen - 8 - hexBox.Left);
+        hexBox.Width = Math.Max(60, rgb[0].Left - 12 - 8 - hexBox.Left);
     }
 
     /// <summary>Colore della selezione attiva (primario o secondario).</summary>
