@@ -338,8 +338,8 @@ partial class PhotoEditor : Form
     {
         // Undo removes the layer by reference and restores the previous current index.
         doc.Layers.Insert(index, L); int oldCur = doc.Cur; doc.Cur = index; doc.Compose();
-        Push(name, () => { doc.Layers.Remove(L); doc.Cur = oldCur; doc.Compose(); AfterHistory(null as string); },
-            () => { doc.Layers.Insert(index, L); doc.Cur = index; doc.Compose(); AfterHistory(null as string); });
+        Push(name, () => { doc.Layers.Remove(L); doc.Cur = oldCur; doc.Compose(); AfterHistory(null); },
+            () => { doc.Layers.Insert(index, L); doc.Cur = index; doc.Compose(); AfterHistory(null); });
     }
 
     void NewLayer()
@@ -368,8 +368,8 @@ partial class PhotoEditor : Form
         int idx = doc.Cur; Layer L = doc.Layers[idx];
         // Clamping Cur makes deleting the top layer select the new top.
         doc.Layers.RemoveAt(idx); doc.Cur = Math.Min(idx, doc.Layers.Count - 1); doc.Compose();
-        Push("Elimina livello", () => { doc.Layers.Insert(idx, L); doc.Cur = idx; doc.Compose(); AfterHistory(null as string); },
-            () => { doc.Layers.Remove(L); doc.Cur = Math.Min(idx, doc.Layers.Count - 1); doc.Compose(); AfterHistory(null as string); });
+        Push("Elimina livello", () => { doc.Layers.Insert(idx, L); doc.Cur = idx; doc.Compose(); AfterHistory(null); },
+            () => { doc.Layers.Remove(L); doc.Cur = Math.Min(idx, doc.Layers.Count - 1); doc.Compose(); AfterHistory(null); });
     }
 
     void MoveLayerTo(int from, int to)
@@ -379,8 +379,8 @@ partial class PhotoEditor : Form
         doc.Layers.RemoveAt(from); doc.Layers.Insert(to, L); doc.Cur = to; doc.Compose();
         // Undo reverses the move exactly: moving 0 to 2 turns A,B,C into B,C,A, and RemoveAt(2)
         // plus Insert at 0 gives A,B,C again.
-        Push("Sposta livello", () => { doc.Layers.RemoveAt(to); doc.Layers.Insert(from, L); doc.Cur = from; doc.Compose(); AfterHistory(null as string); },
-            () => { doc.Layers.RemoveAt(from); doc.Layers.Insert(to, L); doc.Cur = to; doc.Compose(); AfterHistory(null as string); });
+        Push("Sposta livello", () => { doc.Layers.RemoveAt(to); doc.Layers.Insert(from, L); doc.Cur = from; doc.Compose(); AfterHistory(null); },
+            () => { doc.Layers.RemoveAt(from); doc.Layers.Insert(to, L); doc.Cur = to; doc.Compose(); AfterHistory(null); });
     }
 
     void MoveLayer(int delta) { if (doc != null) MoveLayerTo(doc.Cur, doc.Cur + delta); }

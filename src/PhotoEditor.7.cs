@@ -359,7 +359,7 @@ internal partial class PhotoEditor : Form {
             if (same) { ox = lastCopyRect.X; oy = lastCopyRect.Y; }
             for (int y = 0; y < bh; y++) { int dy = oy + y; if (dy < 0 || dy >= H) continue; for (int x = 0; x < bw; x++) { int dx = ox + x; if (dx >= 0 && dx < W) nl.Px[dy * W + dx] = px[y * bw + x]; } }
             AddLayerObj(nl, "Incolla", doc.Cur + 1);
-            SetTool(0);
+            SetTool(TMove);
             cv.Invalidate();
             SetStatus(same ? "Incollato in un nuovo livello, nello stesso punto da cui è stato copiato." : "Incollato in un nuovo livello: usa Sposta per posizionarlo.");
         }
@@ -452,11 +452,11 @@ internal partial class PhotoEditor : Form {
 
     private void AdjBrightness() {
         AdjParam[] ps = new AdjParam[] { new AdjParam("Luminosità", -100, 100, 0, 0), new AdjParam("Contrasto", -100, 100, 0, 0) };
-        RunAdjust("Luminosità / Contrasto", ps, new Processor((s, d, W, H, r, m, v) => Img.Apply(s, d, W, r, m, Img.BrightnessContrast((int)v[0], (int)v[1]))));
+        RunAdjust("Luminosità / Contrasto", ps, (s, d, W, H, r, m, v) => Img.Apply(s, d, W, r, m, Img.BrightnessContrast((int)v[0], (int)v[1])));
     }
 
     private void AdjHue() {
         AdjParam[] ps = new AdjParam[] { new AdjParam("Tonalità", -180, 180, 0, 0), new AdjParam("Saturazione", -100, 100, 0, 0), new AdjParam("Luminosità", -100, 100, 0, 0) };
-        RunAdjust("Tonalità / Saturazione", ps, new Processor((s, d, W, H, r, m, v) => Img.Apply(s, d, W, r, m, Img.HueSat((int)v[0], (int)v[1], (int)v[2]))));
+        RunAdjust("Tonalità / Saturazione", ps, (s, d, W, H, r, m, v) => Img.Apply(s, d, W, r, m, Img.HueSat((int)v[0], (int)v[1], (int)v[2])));
     }
 }

@@ -56,8 +56,8 @@ partial class PhotoEditor : Form
         // when the dialog started.
         Document d = doc;
 
-        int[][] hist = new int[4][];
-        for (int i = 0; i < 4; i++) hist[i] = new int[256];
+        int[][] histogram = new int[4][];
+        for (int i = 0; i < 4; i++) histogram[i] = new int[256];
         for (int y = r.Top; y < r.Bottom; y++)
             for (int x = r.Left; x < r.Right; x++)
             {
@@ -71,10 +71,10 @@ partial class PhotoEditor : Form
                 int cr = c >> 16 & 255, cg = c >> 8 & 255, cb = c & 255;
                 // The luminance weights add up to 1000, so the index stays in 0..255. For example,
                 // white gives 255*1000/1000 = 255.
-                hist[0][(cr * 299 + cg * 587 + cb * 114) / 1000]++;
-                hist[1][cr]++;
-                hist[2][cg]++;
-                hist[3][cb]++;
+                histogram[0][(cr * 299 + cg * 587 + cb * 114) / 1000]++;
+                histogram[1][cr]++;
+                histogram[2][cg]++;
+                histogram[3][cb]++;
             }
 
         Action<Func<int, int>> preview = f =>
@@ -87,7 +87,7 @@ partial class PhotoEditor : Form
             cv.Invalidate();
         };
 
-        using (LevelsDialog dlg = new LevelsDialog(hist, preview))
+        using (LevelsDialog dlg = new LevelsDialog(histogram, preview))
         {
             if (dlg.ShowDialog(this) == DialogResult.OK)
             {
@@ -165,17 +165,17 @@ partial class PhotoEditor : Form
         {
             switch (k)
             {
-                case Keys.V: SetTool(0); return true;
-                case Keys.M: SetTool(1); return true;
-                case Keys.L: SetTool(2); return true;
-                case Keys.W: SetTool(3); return true;
-                case Keys.B: SetTool(4); return true;
-                case Keys.E: SetTool(5); return true;
-                case Keys.I: SetTool(6); return true;
-                case Keys.G: SetTool(7); return true;
+                case Keys.V: SetTool(TMove); return true;
+                case Keys.M: SetTool(TRect); return true;
+                case Keys.L: SetTool(TPoly); return true;
+                case Keys.W: SetTool(TWand); return true;
+                case Keys.B: SetTool(TBrush); return true;
+                case Keys.E: SetTool(TEraser); return true;
+                case Keys.I: SetTool(TDrop); return true;
+                case Keys.G: SetTool(TFill); return true;
                 // S picks index 9 and T picks index 8, following the order of ToolNames.
-                case Keys.S: SetTool(9); return true;
-                case Keys.T: SetTool(8); return true;
+                case Keys.S: SetTool(TClone); return true;
+                case Keys.T: SetTool(TText); return true;
                 case Keys.Y: SetTool(THist); return true;
                 case Keys.OemPipe: ToggleMaskView(); return true;
                 case Keys.X: SwapColors(); return true;

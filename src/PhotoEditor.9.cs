@@ -53,13 +53,13 @@ partial class PhotoEditor : Form
     {
         if (doc == null || aiBusy || removing) return;
         // Stima indipendente dalla macchina: il lavoro scala col numero di piastrelle da 288 px.
-        double secItem = (doc.W + 287) / 288 * ((doc.H + 287) / 288) * 5.0;
+        double estSec = (doc.W + 287) / 288 * ((doc.H + 287) / 288) * 5.0;
         if (!AiParts.DnReady)
         {
-            if (!await EnsureAi(false, false, "ridurre il rumore (l'elaborazione è lenta: circa " + FmtSec(secItem) + " per questa immagine)", false, true)) return;
+            if (!await EnsureAi(false, false, "ridurre il rumore (l'elaborazione è lenta: circa " + FmtSec(estSec) + " per questa immagine)", false, true)) return;
         }
-        else if (secItem > 60
-            && MessageBox.Show(this, "L'elaborazione è lenta: circa " + FmtSec(secItem) + " per questa immagine.\n\nProcedere?",
+        else if (estSec > 60
+            && MessageBox.Show(this, "L'elaborazione è lenta: circa " + FmtSec(estSec) + " per questa immagine.\n\nProcedere?",
                "Nice Photo Editor", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
         if (doc == null) return;
         CommitFloatSilently();

@@ -30,9 +30,9 @@ internal partial class PhotoEditor
 
         float op = bOpac / 100f;
         bool lockAlpha = sLayer.LockAlpha && !sMaskMode;
-        bool erase = tool == 5;
-        bool clone = tool == 9 && cloneBuf != null;
-        bool hist = tool == THist && histBuf != null;
+        bool erase = tool == TEraser;
+        bool clone = tool == TClone && cloneBuf != null;
+        bool histBrush = tool == THist && histBuf != null;
         Color c = fg;
         int cr = c.R, cg = c.G, cb = c.B;
         byte[] sel = doc.Sel;
@@ -74,7 +74,7 @@ internal partial class PhotoEditor
                 }
 
                 // --- pennello storia: ripristina dalla sorgente, non dipinge colore ---
-                if (hist)
+                if (histBrush)
                 {
                     px[i] = Img.Lerp(sBase[i], histBuf[i], (int)(cov8 / 255f * op * 255 + 0.5f));
                     continue;
@@ -98,17 +98,17 @@ internal partial class PhotoEditor
                     a *= srcA / 255f;                       // un bordo di livello non passa a nero
                 }
 
-                int before2 = sBase[i];
-                float da = (before2 >> 24 & 255) / 255f;
+                int basePx = sBase[i];
+                float da = (basePx >> 24 & 255) / 255f;
 
                 if (lockAlpha)
                 {
                     // --- trasparenza bloccata: dipinge solo dove il livello è già opaco ---
                     if (da <= 0 || erase) continue;
-                    px[i] = (before2 & unchecked((int)0xFF000000))
-                        | ((int)((before2 >> 16 & 255) * (1 - a) + (oc >> 16 & 255) * a + 0.5f) << 16)
-                        | ((int)((before2 >> 8 & 255) * (1 - a) + (oc >> 8 & 255) * a + 0.5f) << 8)
-                        | (int)((before2 & 255) * (1 - a) + (oc & 255) * a + 0.5f);
+                    px[i] = (basePx & unchecked((int)0xFF000000))
+                        | ((int)((basePx >> 16 & 255) * (1 - a) + (oc >> 16 & 255) * a + 0.5f) << 16)
+                        | ((int)((basePx >> 8 & 255) * (1 - a) + (oc >> 8 & 255) * a + 0.5f) << 8)
+                        | (int)((basePx & 255) * (1 - a) + (oc & 255) * a + 0.5f);
                     continue;
                 }
 
@@ -117,22 +117,22 @@ internal partial class PhotoEditor
                     // Erasing only scales alpha and keeps the colour bits. Alpha 255 erased at a =
                     // 0.5 becomes 128.
                     float ao = da * (1 - a);
-                    px[i] = ((int)(ao * 255 + 0.5f) << 24) | (before2 & 0x00FFFFFF);
+                    px[i] = ((int)(ao * 255 + 0.5f) << 24) | (basePx & 0x00FFFFFF);
                     continue;
                 }
 
                 // This is source-over with straight (non-premultiplied) alpha. The colour weights
                 // are divided by the result alpha, so painting at a = 0.5 on a transparent pixel
                 // gives alpha 128 with the pure brush colour, not a colour darkened toward black.
-                float ao2 = a + da * (1 - a);
-                if (ao2 <= 0) { px[i] = 0; continue; }
-                float wd = da * (1 - a) / ao2;
-                float ws = a / ao2;
-                int r2 = (int)((oc >> 16 & 255) * ws + (before2 >> 16 & 255) * wd + 0.5f);
-                int g2 = (int)((oc >> 8 & 255) * ws + (before2 >> 8 & 255) * wd + 0.5f);
-                int b2 = (int)((oc & 255) * ws + (before2 & 255) * wd + 0.5f);
+                float outA = a + da * (1 - a);
+                if (outA <= 0) { px[i] = 0; continue; }
+                float wd = da * (1 - a) / outA;
+                float ws = a / outA;
+                int outR = (int)((oc >> 16 & 255) * ws + (basePx >> 16 & 255) * wd + 0.5f);
+                int outG = (int)((oc >> 8 & 255) * ws + (basePx >> 8 & 255) * wd + 0.5f);
+                int outB = (int)((oc & 255) * ws + (basePx & 255) * wd + 0.5f);
                 // The Min guards against rounding producing 256.
-                px[i] = ((int)(ao2 * 255 + 0.5f) << 24) | (Math.Min(255, (int)r2) << 16) | (Math.Min(255, (int)g2) << 8) | Math.Min(255, (int)b2);
+                px[i] = ((int)(outA * 255 + 0.5f) << 24) | (Math.Min(255, outR) << 16) | (Math.Min(255, outG) << 8) | Math.Min(255, outB);
             }
         }
     }
@@ -149,7 +149,7 @@ internal partial class PhotoEditor
             if (sMaskMode)
                 PushMaskPatch("Pennello sulla maschera", sLayer, sDirty, sBaseM);
             else
-                PushPatch(tool == 5 ? "Gomma" : tool == THist ? "Pennello storia" : "Pennello", sLayer, sDirty, sBase, null, null);
+                PushPatch(tool == TEraser ? "Gomma" : tool == THist ? "Pennello storia" : "Pennello", sLayer, sDirty, sBase, null, null);
         }
         sBaseM = null; sMaskMode = false;
         cloneBuf = null; histBuf = null; sBase = null; sCov = null;
@@ -198,10 +198,10 @@ internal partial class PhotoEditor
 
     void PolyDrag(MouseEventArgs e)
     {
-        PointF sLast = ImgToScr(pPoly[pPoly.Count - 1]);
+        PointF lastScr = ImgToScr(pPoly[pPoly.Count - 1]);
         // Freehand points are added only after 4 screen pixels of movement, which keeps the vertex
         // count down.
-        if (Dist(new PointF(e.X, e.Y), sLast) < 4) return;
+        if (Dist(new PointF(e.X, e.Y), lastScr) < 4) return;
         polyDragged = true;
         pPoly.Add(ClampImg(ImgPt(e.Location)));
         cv.Invalidate();
@@ -361,16 +361,16 @@ internal partial class PhotoEditor
             byte[] fm = FloodMask(FileIO.MaskToPx(L.Mask), W, H, (int)p.X, (int)p.Y, tol, contiguous);
             byte[] before = (byte[])L.Mask.Clone();
             byte[] sel = doc.Sel;
-            int gk = Lum(fg), oa = bOpac * 255 / 100;
+            int gray = Lum(fg), oa = bOpac * 255 / 100;
             bool any = false;
             for (int i = 0; i < fm.Length; i++)
             {
                 if (fm[i] == 0) continue;
                 int cov = sel != null ? sel[i] : 255;
                 // Mask fill: with before 0, grey 200 and k 128, the result is 100.
-                int k = (int)cov * oa / 255;
+                int k = cov * oa / 255;
                 if (k <= 0) continue;
-                L.Mask[i] = (byte)(before[i] + (gk - before[i]) * k / 255);
+                L.Mask[i] = (byte)(before[i] + (gray - before[i]) * k / 255);
                 any = true;
             }
             if (any)
@@ -384,7 +384,7 @@ internal partial class PhotoEditor
         }
 
         byte[] mask = FloodMask(L.Px, W, H, (int)p.X, (int)p.Y, tol, contiguous);
-        byte[] selB = doc.Sel;
+        byte[] selMask = doc.Sel;
         // px is the untouched copy. Blends read from it, and it becomes the undo source.
         int[] px = (int[])L.Px.Clone();
         int o = unchecked((int)0xFF000000) | fg.R << 16 | fg.G << 8 | fg.B;
@@ -395,7 +395,7 @@ internal partial class PhotoEditor
             {
                 int i = y * W + x;
                 if (mask[i] == 0) continue;
-                int cov = selB != null ? selB[i] : 255;
+                int cov = selMask != null ? selMask[i] : 255;
                 if (cov == 0) continue;
                 int a = cov * op / 255;
                 if (a <= 0) continue;
@@ -511,16 +511,16 @@ internal partial class PhotoEditor
         for (int yy = vis.Top; yy < vis.Bottom; yy++) Array.Copy(fBase, yy * W + vis.X, px, yy * W + vis.X, vis.Width);
 
         // Con la deformazione si disegna la griglia, altrimenti il quadrilatero.
-        Rectangle r; int[] w;
-        if (wOn) w = WarpMesh.Render(fl.Px, fl.W, fl.H, wMesh, W, H, out r, 36);
-        else w = Img.Warp(fl.Px, fl.W, fl.H, fQuad, W, H, out r);
-        if (w != null)
+        Rectangle r; int[] warped;
+        if (wOn) warped = WarpMesh.Render(fl.Px, fl.W, fl.H, wMesh, W, H, out r, 36);
+        else warped = Img.Warp(fl.Px, fl.W, fl.H, fQuad, W, H, out r);
+        if (warped != null)
             for (int yy = 0; yy < r.Height; yy++)
             {
                 int row = (r.Y + yy) * W + r.X;
                 for (int xx = 0; xx < r.Width; xx++)
                 {
-                    int s = w[yy * r.Width + xx];
+                    int s = warped[yy * r.Width + xx];
                     if (s >> 24 == 0) continue;
                     px[row + xx] = Img.Over(s, px[row + xx]);
                 }
@@ -528,9 +528,9 @@ internal partial class PhotoEditor
 
         // Both the old and the new area are recomposed, so the spot the content just left is
         // cleared as well as the spot it moved to.
-        Rectangle upd = w != null ? Rectangle.Union(vis, r) : vis;
+        Rectangle upd = warped != null ? Rectangle.Union(vis, r) : vis;
         // When the warp draws nothing, the next frame has no area to restore.
-        fDirty = w != null ? r : Rectangle.Empty;
+        fDirty = warped != null ? r : Rectangle.Empty;
         fLayer.Touch();
         doc.Compose(upd);
         layersCtl.InvalidateThumbs();
@@ -629,7 +629,7 @@ internal partial class PhotoEditor
     {
         if (doc == null) return;
         if (fActive) return;
-        SetTool(0);
+        SetTool(TMove);
         if (CurLinked) SetStatus("Livello collegato: trascina per spostare, un angolo per ingrandire, appena fuori da un angolo per ruotare.");
         else if (Lift()) SetStatus("Trasformazione: trascina per spostare, un angolo per ridimensionare, appena fuori da un angolo per ruotare, Ctrl + angolo per deformare. Invio = conferma, Esc = annulla.");
     }

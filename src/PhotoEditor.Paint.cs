@@ -55,7 +55,7 @@ partial class PhotoEditor
             0, 14, 520, Th.Dim, Th.F8);
         warpCtrls = new Control[] { lWCols, nWCols, lWRows, nWRows, btnWAll, btnWNone, btnWReset, warpHint };
         foreach (Control c in warpCtrls) { c.Visible = false; optPanel.Controls.Add(c); }
-        EventHandler re = delegate
+        EventHandler resample = delegate
         {
             // uiSet is checked so that SyncWarpSpinners setting the values does not resample the
             // grid a second time.
@@ -66,8 +66,8 @@ partial class PhotoEditor
             Recomposite();
             cv.Invalidate();
         };
-        nWCols.ValueChanged += re;
-        nWRows.ValueChanged += re;
+        nWCols.ValueChanged += resample;
+        nWRows.ValueChanged += resample;
     }
 
     void LayoutWarpOptions()
@@ -315,7 +315,7 @@ partial class PhotoEditor
         int j = Math.Min(wMesh.NY - 1, (int)Math.Floor(cj));
         double u = ci - i, v = cj - j;
         wPullI = i; wPullJ = j;
-        // These are the bilinear weights of the four corners of cell (i, j), in the order that 422
+        // These are the bilinear weights of the four corners of cell (i, j), in the order that WarpMove
         // decodes: k&1 is the column step and k>>1 is the row step.
         wPullW = new[] { (1 - u) * (1 - v), u * (1 - v), (1 - u) * v, u * v };
         wPullS = 0;
@@ -645,10 +645,10 @@ partial class PhotoEditor
         {
             RectangleF r = WGroupBox();
             PointF[] h = WGroupHandles();
-            using (Pen g2 = new Pen(Color.Black, 3))
+            using (Pen outline = new Pen(Color.Black, 3))
             {
-                g.DrawRectangle(g2, r.X, r.Y, r.Width, r.Height);
-                g.DrawLine(g2, h[4].X, r.Top, h[4].X, h[4].Y);
+                g.DrawRectangle(outline, r.X, r.Y, r.Width, r.Height);
+                g.DrawLine(outline, h[4].X, r.Top, h[4].X, h[4].Y);
             }
             using (Pen ink = new Pen(Th.Sel, 1.4f) { DashStyle = DashStyle.Dash })
             {
@@ -688,10 +688,10 @@ partial class PhotoEditor
     // Istruzioni degli strumenti del percorso nella riga di stato
     static string PathToolTip(int i)
     {
-        if (i == 12) return "Penna (P): clic = nodo, trascina = curva, clic sul primo nodo = chiudi," +
+        if (i == TPen) return "Penna (P): clic = nodo, trascina = curva, clic sul primo nodo = chiudi," +
             " Invio = fine, Alt+clic su un punto = togli le curve (sull'ultimo solo quella in uscita)," +
             " Alt+trascina = nuove curve, tieni Ctrl = modifica nodi e curve, Ctrl+Invio = in selezione";
-        if (i == 13) return "Modifica nodi (A): trascina nodi e maniglie, doppio clic su un nodo" +
+        if (i == TNode) return "Modifica nodi (A): trascina nodi e maniglie, doppio clic su un nodo" +
             " = angolo/curva, doppio clic sul tracciato = nuovo nodo, Canc = elimina";
         return ToolNames[i];
     }
