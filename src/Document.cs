@@ -155,8 +155,8 @@ class WarpMesh
     public PointF Eval(double u, double v)
     {
         Ext();
-        u = Math.Max(0d, Math.Min((double)NX, u));
-        v = Math.Max(0d, Math.Min((double)NY, v));
+        u = Math.Max(0d, Math.Min(NX, u));
+        v = Math.Max(0d, Math.Min(NY, v));
         PointF basePt = default(PointF);
         if (Parent != null) basePt = Parent.Eval(PRow ? u : MapK(u, PK, PA), PRow ? MapK(v, PK, PA) : v);
         // u=NX falls in the last cell at fu=1 rather than past the end.
@@ -175,8 +175,8 @@ class WarpMesh
 
     public void Src(double u, double v, out double sx, out double sy)
     {
-        u = Math.Max(0d, Math.Min((double)NX, u));
-        v = Math.Max(0d, Math.Min((double)NY, v));
+        u = Math.Max(0d, Math.Min(NX, u));
+        v = Math.Max(0d, Math.Min(NY, v));
         int i = Math.Min(NX - 1, (int)Math.Floor(u));
         int j = Math.Min(NY - 1, (int)Math.Floor(v));
         // Source coordinates are linear per cell. With CU={0,50,100} and u=1.5, sx=75.
@@ -411,8 +411,8 @@ class WarpMesh
                 }
             double ru = (u1 - u0) / su * 1.5;
             double rv = (v1 - v0) / sv * 1.5;
-            u0 = Math.Max(0d, bu - ru); u1 = Math.Min((double)NX, bu + ru);
-            v0 = Math.Max(0d, bv - rv); v1 = Math.Min((double)NY, bv + rv);
+            u0 = Math.Max(0d, bu - ru); u1 = Math.Min(NX, bu + ru);
+            v0 = Math.Max(0d, bv - rv); v1 = Math.Min(NY, bv + rv);
         }
     }
 
@@ -429,7 +429,7 @@ class WarpMesh
             }
         // Subdivision per cell is about one step per 5 px of the longest knot edge, kept within
         // 4..maxGn. A 120 px edge gives 24.
-        int gn = (int)Math.Max(4d, Math.Min((double)maxGn, Math.Ceiling(maxEdge / 5d)));
+        int gn = (int)Math.Max(4d, Math.Min(maxGn, Math.Ceiling(maxEdge / 5d)));
         List<double[]> cells = new List<double[]>();
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
         for (int j = 0; j < ny; j++)

@@ -36,7 +36,7 @@ internal static class Ffm
     /// <summary>
     /// Wraps the argument in quotes and backslash-escapes inner quotes for the command line.
     /// </summary>
-    public static string Q(string s) { return "\"" + s.Replace("\"", "\\\"") + "\""; }
+    public static string Quote(string s) { return "\"" + s.Replace("\"", "\\\"") + "\""; }
 
     public static void Run(string args)
     {

@@ -33,7 +33,7 @@ static class FileIO
                 quality = JpegQuality(b, 90);
             else if (e == ".webp")
             {
-                bool ll; quality = WebpQuality(b, out ll, 85); lossless = ll;
+                quality = WebpQuality(b, out lossless, 85);
             }
             // Misura approssimativa ma significativa: la sorgente con perdita viene esportata a 5 punti
             // in più, mantenendo un guadagno visivo senza penalizzare le dimensioni in modo eccessivo.
@@ -57,12 +57,12 @@ static class FileIO
         { b = buf; pos = start + 2; end = stop; value = (buf[start] << 8) | buf[start + 1]; }
         public int Bool(int prob)
         {
-            int split = 1 + ((range - 1) * prob >> 8), DEC, bitBig = split << 8;
-            if (value >= bitBig) { DEC = 1; range -= split; value -= bitBig; }
-            else { DEC = 0; range = split; }
+            int split = 1 + ((range - 1) * prob >> 8), bit, bitBig = split << 8;
+            if (value >= bitBig) { bit = 1; range -= split; value -= bitBig; }
+            else { bit = 0; range = split; }
             while (range < 128) { value <<= 1; range <<= 1;
                 if (++bits == 8) { bits = 0; if (pos < end) value |= b[pos]; pos++; } }
-            return DEC;
+            return bit;
         }
         public int Lit(int n) { int r = 0; while (n-- > 0) r = (r << 1) | Bool(128); return r; }
     }
@@ -134,7 +134,7 @@ static class FileIO
         int part0 = start + 10;                            // 3 tag + 3 start code + 4 dim.
         var d = new BoolDec(b, part0, start + size);
         d.Lit(1); d.Lit(1);                                // spazio colore + clamping
-        bool segOn = d.Lit(1) != 0, updAlpha = false;
+        bool segOn = d.Lit(1) != 0, segAbsolute = false;
         double sum = 0; int cnt = 0;
         if (segOn)
         {
@@ -142,7 +142,7 @@ static class FileIO
             bool updData = d.Lit(1) != 0;
             if (updData)
             {
-                updAlpha = d.Lit(1) != 0;                  // valori assoluti per segmento
+                segAbsolute = d.Lit(1) != 0;                  // valori assoluti per segmento
                 for (int i = 0; i < 4; i++)                // quantizzatore per segmento
                     if (d.Lit(1) != 0) { int v = d.Lit(7); if (d.Lit(1) != 0) v = -v; sum += v; cnt++; }
                 for (int i = 0; i < 4; i++) if (d.Lit(1) != 0) { d.Lit(6); d.Lit(1); }   // livelli del filtro
@@ -154,7 +154,7 @@ static class FileIO
             for (int i = 0; i < 8; i++) if (d.Lit(1) != 0) { d.Lit(6); d.Lit(1); }
         d.Lit(2);                          // log2 di partizioni token
         int ac = d.Lit(7);                 // Y_AC (luma, indice 0..127, più alto => più compresso)
-        double dq = (updAlpha && cnt > 0) ? sum / cnt : ac;
+        double dq = (segAbsolute && cnt > 0) ? sum / cnt : ac;
         double f = 1.0 - dq / 127.0;
         double curve = f * f * f;
         double ij = (curve < 0.5) ? curve * 1.5 : (curve + 1) / 2.0;
@@ -190,7 +190,7 @@ static class FileIO
         else if (e == ".webp")                               // System.Drawing non decodifica VP8: ponte ffmpeg
         {
             string png = Ffm.Tmp(".png");
-            try { Ffm.Run("-y -i " + Ffm.Q(path) + " -frames:v 1 -c:v png " + Ffm.Q(png)); src = LoadBitmap(png); }
+            try { Ffm.Run("-y -i " + Ffm.Quote(path) + " -frames:v 1 -c:v png " + Ffm.Quote(png)); src = LoadBitmap(png); }
             finally { try { File.Delete(png); } catch { } }
         }
         else src = LoadBitmap(path);

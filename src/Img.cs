@@ -105,7 +105,7 @@ internal static class Img
         int[] dst = new int[rw * rh];
         for (int oy = 0; oy < rh; oy++)
         {
-            // Sampling uses pixel centres. The −0.5 applied at 90 brings coordinates back to index
+            // Sampling uses pixel centres. The −0.5 applied to fx and fy below brings coordinates back to index
             // space, where an integer is a pixel centre.
             double dyc = oy + y0t + 0.5;
             for (int ox = 0; ox < rw; ox++)
@@ -253,7 +253,7 @@ internal static class Img
     {
         // Saturation −100 gives factor 0, which is grey. +100 doubles saturation, clamped to 1 at
         // 208.
-        double sf = sat >= 0 ? 1 + sat / 100.0 : 1 + sat / 100.0;
+        double sf = 1 + sat / 100.0;
         return p =>
         {
             double h, s, l;
@@ -336,7 +336,7 @@ internal static class Img
                 int j = y * aw + x;
                 a[j] = al;
                 // Channels are premultiplied by alpha so transparent pixels do not darken the
-                // blur. The division at 297 undoes this.
+                // blur. The division by alpha in the output loop undoes this.
                 cr[j] = ((p >> 16) & 255) * al / 255f;
                 cg[j] = ((p >> 8) & 255) * al / 255f;
                 cb[j] = (p & 255) * al / 255f;
@@ -597,10 +597,10 @@ internal static class Img
                 int m = mask == null ? 255 : mask[i];
                 if (m == 0 || ((s >> 24) & 255) == 0) { dst[i] = s; continue; }
                 // amount is a percentage, giving offsets up to ±amount·2.55.
-                int a = (int)((rng.NextDouble() * 2 - 1) * amount * 2.55);
-                int rr = mono ? a : (int)((rng.NextDouble() * 2 - 1) * amount * 2.55);
-                int gg = mono ? a : (int)((rng.NextDouble() * 2 - 1) * amount * 2.55);
-                int f = (s & unchecked((int)0xFF000000)) | Cl(((s >> 16) & 255) + a) << 16 | Cl(((s >> 8) & 255) + rr) << 8 | Cl((s & 255) + gg);
+                int dr = (int)((rng.NextDouble() * 2 - 1) * amount * 2.55);
+                int dg = mono ? dr : (int)((rng.NextDouble() * 2 - 1) * amount * 2.55);
+                int db = mono ? dr : (int)((rng.NextDouble() * 2 - 1) * amount * 2.55);
+                int f = (s & unchecked((int)0xFF000000)) | Cl(((s >> 16) & 255) + dr) << 16 | Cl(((s >> 8) & 255) + dg) << 8 | Cl((s & 255) + db);
                 dst[i] = m == 255 ? f : Lerp(s, f, m);
             }
         }

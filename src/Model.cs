@@ -24,7 +24,7 @@ internal static class Th
     public static readonly Font F8B = new Font("Segoe UI", 8.0f, FontStyle.Bold);
     public static readonly Font F11 = new Font("Segoe UI", 11f);
     public static readonly Font Sym = new Font("Segoe UI Symbol", 13f);
-    public static readonly Font F16B = new Font("Segoe UI", 15f, FontStyle.Bold);
+    public static readonly Font F15B = new Font("Segoe UI", 15f, FontStyle.Bold);
 
     public static Color Lighten(Color c, int n)
     {

@@ -444,7 +444,7 @@ partial class PhotoEditor : Form
 		}
 		else
 		{
-			header.Controls.Add(new Label { Text = "Nice Photo Editor", Left = lx, Top = 8, Width = 200, Height = 30, Font = Th.F16B, ForeColor = Th.Accent });
+			header.Controls.Add(new Label { Text = "Nice Photo Editor", Left = lx, Top = 8, Width = 200, Height = 30, Font = Th.F15B, ForeColor = Th.Accent });
 			lx += 210;
 		}
 		menu = new MenuStrip { Dock = DockStyle.None, Left = lx, Top = 0, Height = 48, BackColor = Th.Bg2, ForeColor = Th.Text,

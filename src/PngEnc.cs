@@ -148,15 +148,14 @@ internal static class PngEnc {
                 // Smallest PNG depth that holds the palette, e.g. 5 colours give 4 bits.
                 int psize = pal.Length; bd = psize <= 2 ? 1 : psize <= 4 ? 2 : psize <= 16 ? 4 : 8; colt = 3; bpp = 1;
                 // Rows are padded to whole bytes: w=10 at 4 bits gives 5 bytes.
-                int rb0 = (w * bd + 7) / 8;
-                raw = new byte[rb0 * h];
+                rb = (w * bd + 7) / 8;
+                raw = new byte[rb * h];
                 for (var y = 0; y < h; y++)
                     for (var x = 0; x < w; x++) {
                         var v = idx[y * w + x];
-                        if (bd == 8) raw[y * rb0 + x] = v;
-                        else { int bp = x * bd; raw[y * rb0 + bp / 8] |= (byte)(v << (8 - bd - bp % 8)); }
+                        if (bd == 8) raw[y * rb + x] = v;
+                        else { int bp = x * bd; raw[y * rb + bp / 8] |= (byte)(v << (8 - bd - bp % 8)); }
                     }
-                rb = rb0;
                 plte = new byte[psize * 3];
                 bool tr = false; int last = 0;
                 for (var i = 0; i < psize; i++) { plte[i * 3] = (byte)(pal[i] >> 16); plte[i * 3 + 1] = (byte)(pal[i] >> 8); plte[i * 3 + 2] = (byte)pal[i]; if (((pal[i] >> 24) & 0xFF) != 255) tr = true; }

@@ -34,7 +34,7 @@ static class Psd {
         if (mode != 3 && mode != 1) throw new Exception("Sono supportati solo i file PSD in RGB o scala di grigi (questo ha modalità " + mode + ").");
         if (depth != 8 && depth != 16) throw new Exception("Sono supportati solo i PSD a 8 o 16 bit per canale.");
         if ((long)W * H > 120000000L) throw new Exception("Immagine troppo grande.");
-        r.Skip((long)r.U32()); r.Skip((long)r.U32());
+        r.Skip(r.U32()); r.Skip(r.U32());
 
         long lmLen = r.U32(); int lmStart = r.P + (int)lmLen;
         Document doc = new Document(W, H);
@@ -42,7 +42,7 @@ static class Psd {
         if (lmLen > 0) {
             long linLen = r.U32(); int inStart = r.P + (int)linLen;
             if (linLen > 0) {
-                int lc = r.S16(); int count = Math.Abs(lc);
+                int count = Math.Abs(r.S16());
                 for (int i = 0; i < count; i++) recs.Add(ReadRec(r, chans));
                 // dati canali, nello stesso ordine dei record
                 foreach (Rec rc in recs) {
@@ -196,12 +196,12 @@ static class Psd {
         while (pos < end && d < dlen) {
             int n = (sbyte)src[pos++];
             if (n >= 0) {
-                int cnt2 = n + 1;
-                for (int i = 0; i < cnt2 && d < dlen && pos < end; i++) dst[dpos + d++] = src[pos++];
+                int run = n + 1;
+                for (int i = 0; i < run && d < dlen && pos < end; i++) dst[dpos + d++] = src[pos++];
             } else if (n != -128) {
-                int cnt2 = 1 - n;
+                int run = 1 - n;
                 byte b = pos < end ? src[pos++] : (byte)0;
-                for (int i = 0; i < cnt2 && d < dlen; i++) dst[dpos + d++] = b;
+                for (int i = 0; i < run && d < dlen; i++) dst[dpos + d++] = b;
             }
         }
     }
@@ -243,18 +243,18 @@ static class Psd {
             if (2L * chans * H > r.B.Length - r.P) throw new Exception("Non è un file PSD valido.");
             int[] bc = new int[used * H];
             for (int i = 0; i < bc.Length; i++) bc[i] = r.U16();
-            long p = (long)r.P + 2L * (chans - used) * H; int bi = 0;
+            long p = r.P + 2L * (chans - used) * H; int bi = 0;
             for (int c = 0; c < used; c++) for (int y = 0; y < H; y++) {
                 if (p > r.B.Length) p = r.B.Length;
                 UnPack(r.B, (int)p, bc[bi], ch[c], y * W * bpp, W * bpp); p += bc[bi++];
             }
         } else throw new Exception("Compressione dei dati uniti non supportata.");
         for (int i = 0; i < W * H; i++) {
-            int v0 = ch[0][i * bpp];
-            int rr = mode == 1 ? v0 : ch[Math.Min(1, chans - 1)][i * bpp];
-            int gg = mode == 1 ? v0 : ch[Math.Min(2, chans - 1)][i * bpp];
+            int red = ch[0][i * bpp];
+            int green = mode == 1 ? red : ch[Math.Min(1, chans - 1)][i * bpp];
+            int blue = mode == 1 ? red : ch[Math.Min(2, chans - 1)][i * bpp];
             int a = chans > (mode == 1 ? 1 : 3) ? ch[mode == 1 ? 1 : 3][i * bpp] : 255;
-            dst[i] = (a << 24) | (v0 << 16) | (rr << 8) | gg;
+            dst[i] = (a << 24) | (red << 16) | (green << 8) | blue;
         }
     }
 
@@ -335,8 +335,7 @@ static class Psd {
                     MemoryStream cm = new MemoryStream();
                     W16(cm, 1); // compressione PackBits
                     if (w > 0 && h > 0) {
-                        int[] cc; byte[] data;
-                        data = EncodeRle(cp[i], w, h, out cc);
+                        int[] cc; byte[] data = EncodeRle(cp[i], w, h, out cc);
                         foreach (int v in cc) W16(cm, v);
                         cm.Write(data, 0, data.Length);
                     }
@@ -387,19 +386,19 @@ static class Psd {
 
         // immagine unita
         int chans = hasAlpha ? 4 : 3;
-        byte[][] mp2 = new byte[chans][];
-        for (int i = 0; i < chans; i++) mp2[i] = new byte[W * H];
+        byte[][] mergedPlanes = new byte[chans][];
+        for (int i = 0; i < chans; i++) mergedPlanes[i] = new byte[W * H];
         for (int i = 0; i < W * H; i++) {
             int v = doc.Comp[i];
-            mp2[0][i] = (byte)(v >> 16); mp2[1][i] = (byte)(v >> 8); mp2[2][i] = (byte)v;
-            if (chans == 4) mp2[3][i] = (byte)(v >> 24);
+            mergedPlanes[0][i] = (byte)(v >> 16); mergedPlanes[1][i] = (byte)(v >> 8); mergedPlanes[2][i] = (byte)v;
+            if (chans == 4) mergedPlanes[3][i] = (byte)(v >> 24);
         }
         W16(file, 1);
         var counts = new List<int>();
-        MemoryStream data2 = new MemoryStream();
-        for (int i = 0; i < chans; i++) { int[] cc; byte[] data = EncodeRle(mp2[i], W, H, out cc); counts.AddRange(cc); data2.Write(data, 0, data.Length); }
+        MemoryStream mergedData = new MemoryStream();
+        for (int i = 0; i < chans; i++) { int[] cc; byte[] data = EncodeRle(mergedPlanes[i], W, H, out cc); counts.AddRange(cc); mergedData.Write(data, 0, data.Length); }
         foreach (int v in counts) W16(file, v);
-        byte[] rest = data2.ToArray(); file.Write(rest, 0, rest.Length);
+        byte[] rest = mergedData.ToArray(); file.Write(rest, 0, rest.Length);
 
         File.WriteAllBytes(path, file.ToArray());
     }

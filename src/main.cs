@@ -128,7 +128,7 @@ internal static class Exporter {
                 if (Ffm.Available) {
                     // Quality 100 maps to 2, 82 to 7, 0 to 31; out-of-range values are clamped.
                     int qv = Math.Max(2, Math.Min(31, (int)Math.Round((100 - o.Quality) * 0.29 + 2)));
-                    Ffm.Run($"-y -i {Ffm.Q(tmp_png)} -c:v mjpeg -q:v {qv} -huffman optimal -pix_fmt yuvj420p -an {Ffm.Q(tmp)}");
+                    Ffm.Run($"-y -i {Ffm.Quote(tmp_png)} -c:v mjpeg -q:v {qv} -huffman optimal -pix_fmt yuvj420p -an {Ffm.Quote(tmp)}");
                     return System.IO.File.ReadAllBytes(tmp);
                 }
                 using (Bitmap bmp = PxIO.ToBitmap(px2, w, h)) using (MemoryStream ms = new MemoryStream()) {
@@ -141,8 +141,8 @@ internal static class Exporter {
                 }
             }
             // Any Format other than 0 and 1 takes this WebP path.
-            string q = "-y -i " + Ffm.Q(tmp_png) + " -c:v libwebp -compression_level 6 " +
-                (o.Lossless ? "-lossless 1 -quality 100" : "-quality " + o.Quality) + " -an " + Ffm.Q(tmp);
+            string q = "-y -i " + Ffm.Quote(tmp_png) + " -c:v libwebp -compression_level 6 " +
+                (o.Lossless ? "-lossless 1 -quality 100" : "-quality " + o.Quality) + " -an " + Ffm.Quote(tmp);
             Ffm.Run(q);
             return System.IO.File.ReadAllBytes(tmp);
         } finally {
