@@ -23,11 +23,11 @@ static class Denoise {
         for (int yy = 0; yy < ty; yy++)
             for (int xx = 0; xx < tx; xx++) {
                 if (cancelled != null && cancelled()) throw new OperationCanceledException();
-                int cx = xx * Core, cy = yy * Core, pw = cx - Pad, ph = cy - Pad;
+                int cx = xx * Core, cy = yy * Core, padX = cx - Pad, padY = cy - Pad;
                 for (int y = 0; y < Tile; y++) {
-                    int sy = Mirror(ph + y, h);
+                    int sy = Mirror(padY + y, h);
                     for (int x = 0; x < Tile; x++) {
-                        int v = px[sy * w + Mirror(pw + x, w)], o = y * Tile + x;
+                        int v = px[sy * w + Mirror(padX + x, w)], o = y * Tile + x;
                         input[o] = ((v >> 16) & 255) / 255f;
                         input[P + o] = ((v >> 8) & 255) / 255f;
                         input[2 * P + o] = (v & 255) / 255f;

@@ -84,9 +84,9 @@ internal static class PdfVec {
     Type tDoc = WT("Windows.Data.Pdf.PdfDocument"), tFile = WT("Windows.Storage.StorageFile");
     var gf = tFile.GetMethod("GetFileFromPathAsync");
     var f = CallAsync(gf, null, System.IO.Path.GetFullPath(path));
-    var loadB = tDoc.GetMethods().First(m => m.Name == "LoadFromFileAsync" && m.GetParameters().Length == 1);
-    var docs = CallAsync(loadB, null, f);
-    return Convert.ToInt32(tDoc.GetProperty("PageCount").GetValue(docs));
+    var loadM = tDoc.GetMethods().First(m => m.Name == "LoadFromFileAsync" && m.GetParameters().Length == 1);
+    var doc = CallAsync(loadM, null, f);
+    return Convert.ToInt32(tDoc.GetProperty("PageCount").GetValue(doc));
     });
   }
   public static Bitmap Render(string path, int maxSide, int page = 0) {

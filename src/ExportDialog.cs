@@ -24,7 +24,7 @@ class ExportDialog : DlgBase {
     private long pngBase = -1;
     private int pngBaseW;
     private Color backColor = Color.White;
-    private Timer deb;
+    private Timer debounce;
     public string SavedPath;
     private readonly string startDir;
 
@@ -106,8 +106,8 @@ class ExportDialog : DlgBase {
 
         // Debounce: each change restarts the 400 ms timer, so Estimate runs once the controls have
         // been still for 400 ms.
-        deb = new Timer { Interval = 400 };
-        deb.Tick += delegate { deb.Stop(); Estimate(); };
+        debounce = new Timer { Interval = 400 };
+        debounce.Tick += delegate { debounce.Stop(); Estimate(); };
         fmt.SelectedIndexChanged += delegate { UpdatePanels(); Schedule(); };
         pal.SelectedIndexChanged += delegate { UpdatePanels(); Schedule(); };
         q.ValueChanged += delegate { qLbl.Text = q.Value + "%"; Schedule(); };
@@ -156,9 +156,9 @@ class ExportDialog : DlgBase {
 
     private void Schedule() {
         // This returns while the debounce timer does not exist yet.
-        if (deb == null) return;
+        if (debounce == null) return;
         sizeLbl.Text = "Calcolo della dimensione...";
-        deb.Stop(); deb.Start();
+        debounce.Stop(); debounce.Start();
     }
 
     private void Estimate() {

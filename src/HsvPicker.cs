@@ -121,7 +121,7 @@ internal class HsvPicker : Control
         Rectangle sqR = SqRect, barR = BarRect;
         g.DrawImageUnscaled(sq, sqR.X, sqR.Y);
         // hue bar
-        using (Brush b = new System.Drawing.Drawing2D.LinearGradientBrush(
+        using (var b = new System.Drawing.Drawing2D.LinearGradientBrush(
                     new Rectangle(barR.X, barR.Y, barR.Width, barR.Height + 1),
                     Color.Red, Color.Red, 90f))
         {
@@ -129,7 +129,7 @@ internal class HsvPicker : Control
             cb.Positions = new[] { 0f, 1f / 6, 2f / 6, 3f / 6, 4f / 6, 5f / 6, 1f };
             cb.Colors = new[] { Color.FromArgb(255, 0, 0), Color.FromArgb(255, 255, 0), Color.FromArgb(0, 255, 0),
                                 Color.FromArgb(0, 255, 255), Color.FromArgb(0, 0, 255), Color.FromArgb(255, 0, 255), Color.FromArgb(255, 0, 0) };
-            ((System.Drawing.Drawing2D.LinearGradientBrush)b).InterpolationColors = cb;
+            b.InterpolationColors = cb;
             g.FillRectangle(b, barR);
         }
         // indicators

@@ -73,26 +73,26 @@ class AdjParam { public string Name; public double Min, Max, Val; public int Dec
 }
 
 class AdjustDialog : DlgBase {
-    const int GS = 10000;
+    const int CurveSteps = 10000;
     public double[] Values;
     Slim[] sl; NumericUpDown[] nu; AdjParam[] ps; Action<double[]> preview; CheckBox chk;
     bool syncing;
     /// <summary>
     /// Converts a value to a slider position. Linear parameters use value × 10^Dec (Dec 1: 2.5 →
-    /// 25). Curved ones map the clamped fraction t onto 0..GS as t^(1/Gamma). With Gamma 2 on
+    /// 25). Curved ones map the clamped fraction t onto 0..CurveSteps as t^(1/Gamma). With Gamma 2 on
     /// 0..100, the value 25 gives t 0.25 and position 5000.
     /// </summary>
     int Pos(int i, double v) { var p = ps[i];
         if (p.Gamma == 1) return (int)Math.Round(v * Math.Pow(10, p.Dec));
         double t = (v - p.Min) / (p.Max - p.Min);
-        return (int)Math.Round(GS * Math.Pow(Math.Max(0, Math.Min(1, t)), 1 / p.Gamma));
+        return (int)Math.Round(CurveSteps * Math.Pow(Math.Max(0, Math.Min(1, t)), 1 / p.Gamma));
     }
     /// <summary>
     /// Inverse of Pos, clamped to Min..Max and rounded to Dec places. Curved parameters round-trip
     /// only to within that rounding.
     /// </summary>
     double Val(int i, int pos) { var p = ps[i];
-        double v = p.Gamma == 1 ? pos / Math.Pow(10, p.Dec) : p.Min + (p.Max - p.Min) * Math.Pow(pos / (double)GS, p.Gamma);
+        double v = p.Gamma == 1 ? pos / Math.Pow(10, p.Dec) : p.Min + (p.Max - p.Min) * Math.Pow(pos / (double)CurveSteps, p.Gamma);
         return Math.Round(Math.Max(p.Min, Math.Min(p.Max, v)), p.Dec);
     }
     public AdjustDialog(string title, AdjParam[] p, Action<double[]> onPreview) : base(title, 380, 130 + p.Length * 52) {
@@ -105,8 +105,8 @@ class AdjustDialog : DlgBase {
             // One step is the smallest shown decimal, e.g. 0.01 for Dec 2.
             nu[i].Increment = (decimal)(1 / m);
             Controls.Add(nu[i]);
-            // Curved sliders span 0..GS. Linear ones span Min..Max scaled to integers by 10^Dec.
-            sl[i] = new Slim { Min = curve ? 0 : (int)Math.Round(p[i].Min * m), Max = curve ? GS : (int)Math.Round(p[i].Max * m), Default = Pos(i, p[i].Val),
+            // Curved sliders span 0..CurveSteps. Linear ones span Min..Max scaled to integers by 10^Dec.
+            sl[i] = new Slim { Min = curve ? 0 : (int)Math.Round(p[i].Min * m), Max = curve ? CurveSteps : (int)Math.Round(p[i].Max * m), Default = Pos(i, p[i].Val),
                 Left = 8, Top = 34 + i * 52, Width = 345, BackColor = Th.Bg1 };
             sl[i].SetSilently(Pos(i, p[i].Val));
             Controls.Add(sl[i]);

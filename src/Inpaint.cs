@@ -34,7 +34,7 @@ static class Inpaint {
         int cropX = Math.Max(0, Math.Min(W - cropSize, centerX - cropSize / 2));
         int cropY = Math.Max(0, Math.Min(H - cropSize, centerY - cropSize / 2));
         var crop = new int[cropSize * cropSize];
-        var cm = new byte[cropSize * cropSize];
+        var cropMask = new byte[cropSize * cropSize];
         for (int y = 0; y < cropSize; y++) {
             int s = ((cropY + y) * W + cropX), d = y * cropSize;
             for (int x = 0; x < cropSize; x++) {
@@ -42,12 +42,12 @@ static class Inpaint {
                 // The model sees no alpha. Fully transparent pixels become opaque white, and
                 // partly transparent ones keep their RGB and are made opaque.
                 crop[d + x] = a == 255 ? v : unchecked((int)0xFF000000 | (a == 0 ? 0xFFFFFF : (v & 0xFFFFFF)));
-                cm[d + x] = mask[s + x];
+                cropMask[d + x] = mask[s + x];
             }
         }
         int[] ip = cropSize == 512 ? crop : Img.Resize(crop, cropSize, cropSize, 512, 512, true);
         var m = new int[cropSize * cropSize];
-        for (int i = 0; i < m.Length; i++) m[i] = unchecked((int)0xFF000000 | (cm[i] << 16) | (cm[i] << 8) | cm[i]);
+        for (int i = 0; i < m.Length; i++) m[i] = unchecked((int)0xFF000000 | (cropMask[i] << 16) | (cropMask[i] << 8) | cropMask[i]);
         int[] mp = cropSize == 512 ? m : Img.Resize(m, cropSize, cropSize, 512, 512, true);
         var img = new float[3 * 512 * 512];
         var msk = new float[512 * 512];
@@ -70,7 +70,7 @@ static class Inpaint {
         }
         int[] cropResult = cropSize == 512 ? res : Img.Resize(res, 512, 512, cropSize, cropSize, true);
         // The blend alpha comes from the grown mask. A feather of 12 blurs it by 9.6 px.
-        byte[] featherAlpha = Img.BlurMask(cm, cropSize, cropSize, Math.Max(1.5, featherPixels * 0.8));
+        byte[] featherAlpha = Img.BlurMask(cropMask, cropSize, cropSize, Math.Max(1.5, featherPixels * 0.8));
         // The result is an overlay: pixels outside the feathered hole stay 0, fully transparent.
         var outBuf = new int[W * H];
         for (int y = 0; y < cropSize; y++)

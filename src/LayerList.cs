@@ -86,9 +86,9 @@ class LayerList : Control {
                 }
             }
             if (L.LockAlpha) {               // padlock
-                int px = Width - RowH, pyy = y + 16;
-                using (var pen = new Pen(Th.Dim, 1.5f)) g.DrawArc(pen, px + 1.5f, pyy - 6, 7, 8, 180, 180);
-                using (var b = new SolidBrush(Th.Dim)) g.FillRectangle(b, px, pyy, 10, 8);
+                int lockX = Width - 46, lockY = y + 16;
+                using (var pen = new Pen(Th.Dim, 1.5f)) g.DrawArc(pen, lockX + 1.5f, lockY - 6, 7, 8, 180, 180);
+                using (var b = new SolidBrush(Th.Dim)) g.FillRectangle(b, lockX, lockY, 10, 8);
             }
             if (L.HasFx) using (var fxFont = new Font("Segoe UI", 8, FontStyle.Bold | FontStyle.Italic)) TextRenderer.DrawText(g, "fx", fxFont,
                 new Rectangle(Width - 26, y + 14, 22, 16), Th.Accent, TextFormatFlags.NoPadding);
@@ -194,8 +194,8 @@ class LayerList : Control {
         // thumbnail, which is active only when a mask exists. Everything else selects the layer
         // and may start a drag.
         if (e.X < 30) { ed.ToggleVisiblePublic(idx); return; }
-        Layer L0 = doc.Layers[idx];
-        if (e.Button == MouseButtons.Left && e.X >= 78 && e.X <= 118 && L0.Mask != null) { ed.LayerThumbClick(idx, 1, Control.ModifierKeys); return; }
+        Layer L = doc.Layers[idx];
+        if (e.Button == MouseButtons.Left && e.X >= 78 && e.X <= 118 && L.Mask != null) { ed.LayerThumbClick(idx, 1, Control.ModifierKeys); return; }
         if (e.Button == MouseButtons.Left && e.X >= 34 && e.X < 78) { ed.LayerThumbClick(idx, 0, Control.ModifierKeys); return; }
         ed.SelectLayerPublic(idx);
         dragIdx = idx;

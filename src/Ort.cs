@@ -44,9 +44,9 @@ static class Ort {
         if (p == IntPtr.Zero) throw new Exception("onnxruntime.dll non e' valido.");
         IntPtr b = ((GetApiBaseD)Marshal.GetDelegateForFunctionPointer(p, typeof(GetApiBaseD)))();
         // GetApi is the first field of the structure that OrtGetApiBase returns.
-        IntPtr gpa = Marshal.ReadIntPtr(b, 0);                                 // GetApi
+        IntPtr getApi = Marshal.ReadIntPtr(b, 0);                                 // GetApi
         // Asks for API version 17. A null table means the loaded DLL does not offer that version.
-        api = ((GetApiD)Marshal.GetDelegateForFunctionPointer(gpa, typeof(GetApiD)))(17);
+        api = ((GetApiD)Marshal.GetDelegateForFunctionPointer(getApi, typeof(GetApiD)))(ApiVersion);
         if (api == IntPtr.Zero) throw new Exception("onnxruntime.dll non supporta la versione richiesta dell'interfaccia.");
         Check(Fn<CreateEnvD>(3)(3, "npe", out env));
         Check(Fn<CreateMemD>(69)(1, 0, out memInfo));
@@ -141,9 +141,9 @@ static class Ort {
                 new long[] { 1, 1, 512, 512 }, (UIntPtr)4, 1, out tm));
             // The tensors are passed in the same order as inNames, so the mask goes first when the
             // model lists "mask" as its first input.
-            IntPtr[] names = Marshal.PtrToStringAnsi(inNames[0]) == "mask"
+            IntPtr[] inputs = Marshal.PtrToStringAnsi(inNames[0]) == "mask"
                 ? new[] { tm, ti } : new[] { ti, tm };
-            Check(Fn<RunD>(9)(session, IntPtr.Zero, inNames, names, (UIntPtr)2, new[] { outNames[0] }, (UIntPtr)1, outs));
+            Check(Fn<RunD>(9)(session, IntPtr.Zero, inNames, inputs, (UIntPtr)2, new[] { outNames[0] }, (UIntPtr)1, outs));
             IntPtr data; Check(Fn<GetDataD>(51)(outs[0], out data));
             // The output is assumed to be 3×512×512 = 786,432 floats.
             float[] r = new float[3 * 512 * 512];

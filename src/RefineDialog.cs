@@ -7,7 +7,7 @@ using System.Windows.Forms;
 /// </summary>
 class RefineDialog : DlgBase {
     readonly byte[] orig; readonly int w, h;
-    NumericUpDown[] v = new NumericUpDown[4]; ComboBox outp; CheckBox deco;
+    NumericUpDown[] nums = new NumericUpDown[4]; ComboBox outp; CheckBox deco;
     /// <summary>0 maschera di livello, 1 selezione, 2 nuovo livello con maschera, 3 nuovo livello ritagliato.</summary>
     public int Output => outp.SelectedIndex;
     public bool Decontaminate => deco.Checked;
@@ -18,7 +18,7 @@ class RefineDialog : DlgBase {
         int[] min = { -50, 0, 0, 0 }, max = { 50, 20, 50, 100 };
         for (int i = 0; i < 4; i++) {
             Controls.Add(UI.Lbl(names[i], 16, 14 + i * 52, 240, Th.Dim));
-            NumericUpDown n = v[i] = UI.Num(268, 10 + i * 52, 86, min[i], max[i], 0); Controls.Add(n);
+            NumericUpDown n = nums[i] = UI.Num(268, 10 + i * 52, 86, min[i], max[i], 0); Controls.Add(n);
             Slim s = new Slim { Min = min[i], Max = max[i], Default = 0, Left = 8, Top = 34 + i * 52, Width = 345, BackColor = Th.Bg1 };
             Controls.Add(s);
             // The slider only moves the box; the box syncs the slider back and previews once.
@@ -41,6 +41,6 @@ class RefineDialog : DlgBase {
         FormClosing += delegate { preview(orig); };
     }
     public byte[] Final() {
-        return Img.RefineMask(orig, w, h, (double)v[0].Value, (double)v[1].Value, (double)v[2].Value, (double)v[3].Value);
+        return Img.RefineMask(orig, w, h, (double)nums[0].Value, (double)nums[1].Value, (double)nums[2].Value, (double)nums[3].Value);
     }
 }

@@ -201,11 +201,11 @@ internal partial class SvgRenderer {
         if (string.IsNullOrWhiteSpace(s)) return m;
         foreach (Match mm in Regex.Matches(s, @"(matrix|translate|scale|rotate|skewX|skewY)\s*\(([^)]*)\)")) {
             var args = Nums(mm.Groups[2].Value);
-            using (Matrix t = ParseTransform1(mm.Groups[1].Value, args)) m.Multiply(t, MatrixOrder.Prepend);
+            using (Matrix t = ParseOneTransform(mm.Groups[1].Value, args)) m.Multiply(t, MatrixOrder.Prepend);
         }
         return m;
     }
-    private static Matrix ParseTransform1(string name, List<double> n) {
+    private static Matrix ParseOneTransform(string name, List<double> n) {
         var t = new Matrix();
         switch (name) {
             // matrix() needs six numbers; with fewer, identity is returned. The preallocated
@@ -865,13 +865,13 @@ internal partial class SvgRenderer {
             if (hasVb) {
                 sxf = Width / vbW; syf = Height / vbH;
                 string[] al = par.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                bool nonu = al.Length > 0 && al[0] == "none";
+                bool stretch = al.Length > 0 && al[0] == "none";
                 double s = al.Length > 1 && al[1] == "slice" ? Math.Max(sxf, syf) : Math.Min(sxf, syf);
                 double ax = al.Length > 0 && al[0].StartsWith("xMin") ? 0 : (al.Length > 0 && al[0].StartsWith("xMax") ? 1 : 0.5);
                 double ay = al.Length > 0 && al[0].Contains("YMin") ? 0 : (al.Length > 0 && al[0].Contains("YMax") ? 1 : 0.5);
                 // Matrix calls prepend, so points first lose the viewBox origin, then are scaled,
                 // then aligned.
-                if (nonu) { vb.Scale((float)sxf, (float)syf); vb.Translate((float)(-vbX), (float)(-vbY)); }
+                if (stretch) { vb.Scale((float)sxf, (float)syf); vb.Translate((float)(-vbX), (float)(-vbY)); }
                 else { vb.Translate((float)((Width - vbW * s) * ax), (float)((Height - vbH * s) * ay)); vb.Scale((float)s, (float)s); vb.Translate((float)(-vbX), (float)(-vbY)); }
                 vw = vbW; vh = vbH;
             }
@@ -913,8 +913,8 @@ internal partial class SvgRenderer {
         // "destination" result first), and the element's own content is skipped. Other filters are
         // ignored with a warning.
         if (filt.Length > 0 && filt != "none") {
-            var filt1 = RefOf(filt);
-            var fimgs = filt1 == null ? new List<XmlElement>() : filt1.ChildNodes.Cast<XmlNode>().OfType<XmlElement>().Where(x => x.LocalName == "feImage").ToList();
+            var filterEl = RefOf(filt);
+            var fimgs = filterEl == null ? new List<XmlElement>() : filterEl.ChildNodes.Cast<XmlNode>().OfType<XmlElement>().Where(x => x.LocalName == "feImage").ToList();
             if (fimgs.Count > 0) {
                 foreach (var fi in fimgs.OrderBy(x => x.GetAttribute("result") == "destination" ? 0 : 1)) {
                     var img = RefOf(Href(fi)); if (img != null) CollectNode(img, st, m, vw, vh, opacity, res, depth + 1);
@@ -1090,8 +1090,8 @@ internal partial class SvgRenderer {
         if (hasVb) {
             double sxf = Width / vbW, syf = Height / vbH;
             string[] al = par.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            bool nonu = al.Length > 0 && al[0] == "none";
-            if (nonu) { vb.Scale((float)sxf, (float)syf); vb.Translate((float)(-vbX), (float)(-vbY)); }
+            bool stretch = al.Length > 0 && al[0] == "none";
+            if (stretch) { vb.Scale((float)sxf, (float)syf); vb.Translate((float)(-vbX), (float)(-vbY)); }
             else {
                 double s = al.Length > 1 && al[1] == "slice" ? Math.Max(sxf, syf) : Math.Min(sxf, syf);
                 double ax = al.Length > 0 && al[0].StartsWith("xMin") ? 0 : (al.Length > 0 && al[0].StartsWith("xMax") ? 1 : 0.5);

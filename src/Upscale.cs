@@ -69,7 +69,7 @@ static class Upscale {
         int ow = w * factor, oh = h * factor;
         var outRgb = new int[(long)ow * oh];                                // alpha resized separately (bilinear)
         int tx = (w + Core - 1) / Core, ty = (h + Core - 1) / Core;
-        var darkSrc = Bleed(px, w, h);
+        var bled = Bleed(px, w, h);
         var input = new float[3 * Tile * Tile];
         int done = 0, total = tx * ty;
         for (int yy = 0; yy < ty; yy++)
@@ -78,20 +78,20 @@ static class Upscale {
                 int cx = xx * Core, cy = yy * Core;         // Core-pixel block produces Core*f realEsrgan output pixels
                 // The tile starts Pad pixels before its core; reads outside the image clamp to the
                 // nearest edge pixel.
-                int pw = cx - Pad, ph = cy - Pad;                            // padded cut: replicated edges
+                int padX = cx - Pad, padY = cy - Pad;                            // padded cut: replicated edges
                 // Empty cores are skipped but still count toward progress. Their RGB is the bled
                 // colour of each source pixel, so alpha that reaches in from a neighbour core does
                 // not show black.
                 if (CoreEmpty(px, w, h, cx, cy)) {
                     for (int y = cy * factor; y < Math.Min(h, cy + Core) * factor; y++)
-                        for (int x = cx * factor; x < Math.Min(w, cx + Core) * factor; x++) outRgb[(long)y * ow + x] = darkSrc[y / factor * w + x / factor] & 0xFFFFFF;
+                        for (int x = cx * factor; x < Math.Min(w, cx + Core) * factor; x++) outRgb[(long)y * ow + x] = bled[y / factor * w + x / factor] & 0xFFFFFF;
                     done++; if (progress != null) progress(done / (double)total); continue;
                 }
                 for (int y = 0; y < Tile; y++) {
-                    int sy = Math.Max(0, Math.Min(h - 1, ph + y));
+                    int sy = Math.Max(0, Math.Min(h - 1, padY + y));
                     for (int x = 0; x < Tile; x++) {
-                        int sx = Math.Max(0, Math.Min(w - 1, pw + x));
-                        int pcol = darkSrc[sy * w + sx];
+                        int sx = Math.Max(0, Math.Min(w - 1, padX + x));
+                        int pcol = bled[sy * w + sx];
                         int o = y * Tile + x;
                         input[o] = ((pcol >> 16) & 255) / 255f;
                         input[Tile * Tile + o] = ((pcol >> 8) & 255) / 255f;
@@ -106,7 +106,7 @@ static class Upscale {
                 int cw = Math.Min(Core, w - cx), ch = Math.Min(Core, h - cy);
                 for (int y = 0; y < ch; y++) {
                     for (int fy = 0; fy < factor; fy++) {
-                        long rowIn = ((cy + y) * factor + fy) * (long)ow;
+                        long rowOut = ((cy + y) * factor + fy) * (long)ow;
                         for (int x = 0; x < cw; x++) {
                             for (int fx = 0; fx < factor; fx++) {
                                 float rr, gg, bb;
@@ -128,7 +128,7 @@ static class Upscale {
                                     rr = sr / 4; gg = sg / 4; bb = sb / 4;
                                 }
                                 // Alpha is left 0 here and filled in by ApplyAlpha.
-                                outRgb[rowIn + (cx + x) * factor + fx] = Cl(rr) << 16 | Cl(gg) << 8 | Cl(bb);
+                                outRgb[rowOut + (cx + x) * factor + fx] = Cl(rr) << 16 | Cl(gg) << 8 | Cl(bb);
                             }
                         }
                     }

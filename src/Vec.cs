@@ -28,7 +28,7 @@ static class Vec
         {
             SizeF pg = PdfVec.PageSize(path);
             // Rounded and raised to at least 1: a 0.4 wide page gives 1 pixel.
-            return new Size((int)Math.Max(1, Math.Round((double)pg.Width)), (int)Math.Max(1, Math.Round((double)pg.Height)));
+            return new Size((int)Math.Max(1, Math.Round(pg.Width)), (int)Math.Max(1, Math.Round(pg.Height)));
         }
         var r = new SvgRenderer(path);
         return new Size((int)Math.Max(1, Math.Round(r.Width)), (int)Math.Max(1, Math.Round(r.Height)));

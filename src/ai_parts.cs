@@ -112,7 +112,7 @@ static class AiParts
       http.DefaultRequestHeaders.UserAgent.ParseAdd("NicePhotoEditor/1.0");
 
       // onnxruntime.dll dal pacchetto ufficiale: dall'archivio serve solo quel file.
-      string dnn = Path.Combine(Dir, "onnxruntime.dll");
+      string dllFile = Path.Combine(Dir, "onnxruntime.dll");
       if (!DllReady)
       {
         string zip = Path.Combine(Dir, "ort.zip.part");
@@ -123,7 +123,7 @@ static class AiParts
         // this one's should end.
         done += OrtZipSize;
         progress("Estraggo onnxruntime...", done / total);
-        string part = dnn + ".part";
+        string part = dllFile + ".part";
         using (ZipArchive zipArchive = ZipFile.OpenRead(zip))
         {
           ZipArchiveEntry entry = zipArchive.GetEntry(OrtZipEntry);
@@ -133,8 +133,8 @@ static class AiParts
         }
         File.Delete(zip);
         if (Sha256(part) != OrtDllSha) { File.Delete(part); throw new InvalidDataException("Il file onnxruntime.dll scaricato non e' quello atteso."); }
-        if (File.Exists(dnn)) File.Delete(dnn);
-        File.Move(part, dnn);
+        if (File.Exists(dllFile)) File.Delete(dllFile);
+        File.Move(part, dllFile);
       }
 
       if (lama && !Sized(LamaPath, LamaSize))
@@ -231,7 +231,7 @@ static class AiParts
 // Barra di avanzamento per i processi lenti, annullabile.
 class AiProgressForm : Form
 {
-  Label text;
+  Label msgLbl;
   BusyBar bar;
   Form owner;
   public readonly System.Threading.CancellationTokenSource Cts = new System.Threading.CancellationTokenSource();
@@ -253,9 +253,9 @@ class AiProgressForm : Form
     Font = Th.F9;
     Icon = Res.AppIcon;
 
-    text = new Label() { Left = 16, Top = 16, Width = 380, Height = 22,
+    msgLbl = new Label() { Left = 16, Top = 16, Width = 380, Height = 22,
                          Text = "Avvio...", ForeColor = Th.Text, Font = Th.F9B, AutoEllipsis = true };
-    Controls.Add(text);
+    Controls.Add(msgLbl);
 
     bar = new BusyBar() { Left = 16, Top = 46, Width = 380, Height = 14 };
     Controls.Add(bar);
@@ -288,7 +288,7 @@ class AiProgressForm : Form
     if (InvokeRequired) { try { BeginInvoke((Action<string, double>)Report, t, f); } catch { } return; }
     // A negative fraction updates only the text, hiding the percentage and leaving the bar as it
     // was.
-    text.Text = t + (f >= 0 ? "  " + (f * 100).ToString("0") + "%" : "");
+    msgLbl.Text = t + (f >= 0 ? "  " + (f * 100).ToString("0") + "%" : "");
     if (f >= 0) bar.Value = f;
   }
 }
