@@ -3,7 +3,7 @@
 
 Each is a plain ONNX graph, hand-encoded as protobuf (standard library only),
 with the input/output names and shapes its caller in src/ uses, computing
-something simple, and padded to the exact byte size AiParts (src/ai_parts.cs)
+something simple, and padded to the exact byte size AiParts (src/AiParts.cs)
 checks for:
   isnet_general_use.onnx      input[1,3,1024,1024] (rgb/255-0.5) -> mask[1,1,1024,1024] = channel mean + 0.5
   realesr_general_x4v3.onnx   input[1,3,128,128] -> output[1,3,512,512], 4x linear Resize
@@ -19,7 +19,7 @@ import os
 import struct
 import sys
 
-# Sizes from src/ai_parts.cs (LamaSize, UpscaleSize, BgSize, DnGraphSize, DnDataSize).
+# Sizes from src/AiParts.cs (LamaSize, UpscaleSize, BgSize, DnGraphSize, DnDataSize).
 LAMA, UPSCALE, BG, DN_GRAPH, DN_DATA = 208044816, 4876654, 178648008, 3798678, 73138176
 
 # --- protobuf wire format ---
