@@ -8,7 +8,7 @@ partial class PhotoEditor : Form
 {
     private async void RemoveObject()
     {
-        // SOLO AI: riempimento intelligente dell'area selezionata; il risultato va in un nuovo livello.
+        // Riempimento intelligente dell'area selezionata; il risultato va in un nuovo livello.
         if (doc == null || doc.Current == null || removing || aiBusy) return;
         if (doc.Sel == null)
             { SetStatus("Seleziona l'oggetto da togliere (anche in modo largo, con il lazo o il poligono) e poi usa Rimuovi oggetto."); return; }
@@ -175,7 +175,7 @@ partial class PhotoEditor : Form
 
     private async void RemoveBackground()
     {
-        // SOLO AI: il soggetto isolato va in un NUOVO livello, l'originale resta intatto.
+        // Il soggetto isolato va in un NUOVO livello, l'originale resta intatto.
         if (doc == null || aiBusy || removing) return;
         if (!await EnsureAi(false, false, "togliere lo sfondo", true)) return;
         // The document may have been closed during the download prompt.

@@ -174,7 +174,7 @@ partial class PhotoEditor : Form {
                 b.Text = ""; b.Image = ToolIcons.WarpGrid(Th.Text); b.ImageAlign = ContentAlignment.MiddleCenter;
             }
             b.Click += delegate { SetTool(ti); };
-            tips.SetToolTip(b, PathToolTip(i));
+            tips.SetToolTip(b, ToolTipFor(i));
             toolBtns[i] = b;
             toolPanel.Controls.Add(b);
         }

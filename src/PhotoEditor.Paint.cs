@@ -685,8 +685,8 @@ partial class PhotoEditor
         pMulti.Clear();
     }
 
-    // Istruzioni degli strumenti del percorso nella riga di stato
-    static string PathToolTip(int i)
+    // Suggerimento del pulsante di ogni strumento; Penna e Modifica nodi hanno le istruzioni complete
+    static string ToolTipFor(int i)
     {
         if (i == TPen) return "Penna (P): clic = nodo, trascina = curva, clic sul primo nodo = chiudi," +
             " Invio = fine, Alt+clic su un punto = togli le curve (sull'ultimo solo quella in uscita)," +
